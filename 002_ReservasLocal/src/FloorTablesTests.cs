@@ -176,7 +176,7 @@ namespace ReservasLocal {
             return FloorBook.Markets.SelectMany(delegate(string m){
                 // This holds one entry per non-base row per market, using the current catalogue
                 // adjustments. Callers mutate their own copies.
-                return book.GetRows(m).Where(x=>!x.IsBase).Select(x=>new FloorDependencyValue{Market=m,Class=x.Class,Daily=x.DeltaAmounts[0],Weekly=x.DeltaAmounts[1],Monthly=x.DeltaAmounts[2]});
+                return book.GetRows(m, null).Where(x=>!x.IsBase).Select(x=>new FloorDependencyValue{Market=m,Class=x.Class,Daily=x.DeltaAmounts[0],Weekly=x.DeltaAmounts[1],Monthly=x.DeltaAmounts[2]});
             }).ToList();
         }
         private static void Overrides(FloorBook book) {
@@ -261,7 +261,7 @@ namespace ReservasLocal {
             FloorDraft us=book.NewDraft("US");us.Bases.Single(x=>x.Class=="CFAR").Weekly=270.01m;Check(book.GetRows("US",us).Single(x=>x.Class=="SFAR").Amounts[1]==319.51m,"US CFAR semanal 270,01 + SFAR 49,50 = 319,51 independiente del diario");
             Overrides(book);
             foreach (string market in FloorBook.Markets) {
-                List<FloorRow> rows = book.GetRows(market); FloorDraft neutral=book.NewDraft(market);
+                List<FloorRow> rows = book.GetRows(market, null); FloorDraft neutral=book.NewDraft(market);
                 // Each market has 20 classes, of which 4 are bases.
                 Check(rows.Count==20 && rows.Count(x=>x.IsBase)==4,market+" 20 clases y 4 bases");
                 // Row order follows the first appearance of each class in the catalogue.
@@ -274,10 +274,10 @@ namespace ReservasLocal {
                 Check(edited.SelectMany(x=>x.Deltas).SequenceEqual(rows.SelectMany(x=>x.Deltas)),market+" dependencias literales intactas");
                 foreach(FloorRow row in rows.Where(x=>!x.IsBase)){Dictionary<string,object> dep=source.Tariffs.First(x=>Catalog.Text(x,"kind")=="dependencia"&&Catalog.Text(x,"market")==market&&Catalog.Text(x,"vehicleClass")==row.Class);Check(row.ReferenceClass==Catalog.Text(dep,"referenceClass"),market+" "+row.Class+" referencia documentada");}
                 foreach(int p in new[]{1,2}){FloorDraft only=book.NewDraft(market);if(p==1)only.Bases[1].Weekly++;else only.Bases[1].Monthly++;List<FloorRow> changed=book.GetRows(market, only);bool[] expected=new[]{false,false,false};expected[p]=true;Check(changed.Single(x=>x.Class==only.Bases[1].Class).ChangedPeriods.SequenceEqual(expected),market+" base período independiente "+p);Projection(book,only,market+" período independiente "+p);}
-                FloorDraft clone=FloorBook.Clone(neutral);clone.Bases[0].Daily+=5;Check(clone.Bases[0].Daily!=neutral.Bases[0].Daily && book.GetRows(market).SelectMany(x=>x.SourceTexts).SequenceEqual(rows.SelectMany(x=>x.SourceTexts)),market+" clone y fuente aislados");
+                FloorDraft clone=FloorBook.Clone(neutral);clone.Bases[0].Daily+=5;Check(clone.Bases[0].Daily!=neutral.Bases[0].Daily && book.GetRows(market, null).SelectMany(x=>x.SourceTexts).SequenceEqual(rows.SelectMany(x=>x.SourceTexts)),market+" clone y fuente aislados");
             }
             // Spanish thousands separators are read as such, so "1.080,0" becomes 1080.
-            Check(book.GetRows("US").Single(x=>x.Class=="SFAR").Amounts.SequenceEqual(new[]{54m,319.5m,1278m}),"US SFAR 54 / 319,5 / 1.278");Check(book.GetRows("US").Single(x=>x.Class=="CFAR").Amounts[2]==1080,"miles españoles: 1.080,0 = 1080");Check(book.GetRows("EMEA").Single(x=>x.Class=="ECAR").Amounts[0]==37.05m,"EMEA ECAR decimal 37,05 exacto");Check(book.GetRows("US").Single(x=>x.Class=="ECMR").Deltas.All(x=>x=="-"),"guiones de dependencia preservados");
+            Check(book.GetRows("US", null).Single(x=>x.Class=="SFAR").Amounts.SequenceEqual(new[]{54m,319.5m,1278m}),"US SFAR 54 / 319,5 / 1.278");Check(book.GetRows("US", null).Single(x=>x.Class=="CFAR").Amounts[2]==1080,"miles españoles: 1.080,0 = 1080");Check(book.GetRows("EMEA", null).Single(x=>x.Class=="ECAR").Amounts[0]==37.05m,"EMEA ECAR decimal 37,05 exacto");Check(book.GetRows("US", null).Single(x=>x.Class=="ECMR").Deltas.All(x=>x=="-"),"guiones de dependencia preservados");
             ArithmeticMatrix(catalogPath,book);PersistedProjections(book,outputDir);
             FloorDraft invalid=book.NewDraft("US");invalid.Name="";Reject(delegate{FloorBook.Validate(invalid);},"nombre obligatorio");
             invalid=book.NewDraft("US");invalid.Bases[0].Daily=0.001m;Reject(delegate{FloorBook.Validate(invalid);},"máximo 2 decimales");

@@ -75,7 +75,7 @@ namespace ReservasLocal
             {
                 // The handler is async void, so any exception from the dialog or the import is
                 // caught here. Without the catch it would escape onto the UI thread.
-                try{using(var dlg=new OpenFileDialog()){dlg.Title="Importar reporte de hoy";dlg.Filter="Reportes Excel|*.xlsx;*.xlsm|Todos|*.*";if(dlg.ShowDialog(this)==DialogResult.OK)await ImportReportAsync(dlg.FileNames);}}
+                try{await Import();}
                 catch(Exception ex){ShowErrorDialog("No se pudo importar el reporte",ex);}
             }; dailyNotice.Controls.Add(importTodayButton);
             // Typing is debounced: each Tick stops the timer so one burst of typing runs

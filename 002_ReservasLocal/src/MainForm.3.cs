@@ -20,7 +20,7 @@ namespace ReservasLocal
             layout.RowStyles.Add(new RowStyle(SizeType.AutoSize));
             var header = new FlowLayoutPanel { Dock = DockStyle.Fill, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, WrapContents = true, Padding = new Padding(0, 4, 0, 4) };
             header.Controls.Add(new Label { Text = "Cargas por lote y hoja\nLa actividad conserva las observaciones originales de cada fuente.", AutoSize = true, Margin = new Padding(0, 0, 16, 0) });
-            header.Controls.Add(Button("Importar reporte", async (s, e) => await ImportAsync(true), true));
+            header.Controls.Add(Button("Importar reporte", async (s, e) => await Import(), true));
             layout.Controls.Add(header, 0, 0);
             imports.SelectionMode = DataGridViewSelectionMode.FullRowSelect;
             imports.MultiSelect = false;

@@ -309,14 +309,7 @@ namespace ReservasLocal
             if(startupUpdates!=null)return;
             startupUpdates=new StartupUpdateCheck(token=>UpdateSettings.CreateClient().CheckAsync(token));
             FormClosed+=(s,e)=>startupUpdates.Dispose();
-            Shown+=async(s,e)=>{
-                var result=await startupUpdates.RunOnceAsync();
-                // The form can close while the check is awaited, and BeginInvoke needs a live
-                // handle.
-                if(result.Status!=StartupUpdateStatus.UpdateAvailable||IsDisposed||!IsHandleCreated)return;
-                // The update dialog is posted to run after the Shown handler returns.
-                BeginInvoke(new Action(BeginUpdate));
-            };
+            Shown+=MainForm_Shown;
         }
 
         private void BeginUpdate()

@@ -19,9 +19,8 @@ public sealed partial class MainForm : Form {
         // clears it when the download stage was reached. Cancelling the picker never toggles it.
         bool snapshotBusy = false;
         try {
-            // A null offset loads from 0, with pages the size the picker expects.
-            Func<int?, Task<SharedConfigurationPage>> loader = offset =>
-                SharedClient.SnapshotsAsync(offset.GetValueOrDefault(), SharedConfigurationPickerDialog.PageSize);
+            // A null "before" loads the newest page; the service pages the size the picker expects.
+            Func<int?, Task<SharedConfigurationPage>> loader = ListSharedConfigurations;
             string entryId;
             using (var picker = new SharedConfigurationPickerDialog(loader)) {
                 // A presenter, when set, replaces the modal ShowDialog, for example to drive the
@@ -80,7 +79,7 @@ public sealed partial class MainForm : Form {
     /// An async void handler is required by the event signature. Exceptions from RunAsync are
     /// therefore not observed by any caller.
     /// </summary>
-    private async void MainForm_Shown(object sender, EventArgs e) { await startupUpdates.RunAsync(ApplyStartupUpdate); }
+    private async void MainForm_Shown(object sender, EventArgs e) { await startupUpdates.RunAsync(ShowAvailableUpdate); }
 }
 public sealed class ViewColumn { public int Width; public bool Visible; public int Index; }
 #region Confirmación de importación
