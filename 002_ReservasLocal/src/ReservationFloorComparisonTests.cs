@@ -109,7 +109,7 @@ namespace ReservasLocal {
       var periodicDivision = new ReservationFloorComparer(catalog, _ => rational);
       foreach (var ticks in new[] { -1, 0, 1 }) {
         var reservation = ReservationFor(catalog, "US", 12,
-          20.002m + ticks * .0000001m, new DateTime(2026, 10, 2));
+          200.02m + ticks * .0000001m, new DateTime(2026, 10, 2));
         var comparison = periodicDivision.Compare(reservation);
         Check(checks, comparison.Direction == ticks && comparison.PeriodFloor == 100.01m,
           "Cociente semanal periódico conserva dirección exacta: " + ticks);
@@ -294,10 +294,9 @@ namespace ReservasLocal {
         store.ActivateFloorVersion(savedPortable.Id, true);
         var materialized = new ReservationFloorComparer(catalog, d => store.GetEffectiveFloorVersion(d));
         foreach (var market in FloorBook.Markets) foreach (var days in new[] { 1, 6, 24 }) {
-          // These are the SFAR dependency amounts on top of the base: 30+.25+1 = 31.25 a day? More
-          // exactly, the market offset is added on the next line, and the three bases are 31.25,
-          // 192.87 and 708.99 for market index 0.
-          var baseValue = days == 1 ? 31.25m : days == 6 ? 192.87m : 708.99m;
+          // These are the SFAR dependency amounts on top of the base: 30.25, 192.87 and 708.99 for
+          // market index 0; the market offset is added on the next line.
+          var baseValue = days == 1 ? 30.25m : days == 6 ? 192.87m : 708.99m;
           var seat = baseValue + Array.IndexOf(FloorBook.Markets, market);
           var current = ReservationFor(catalog, market, days, seat, date);
           current.VehicleClass = "SFAR";
