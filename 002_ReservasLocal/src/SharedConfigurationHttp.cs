@@ -13,7 +13,8 @@ namespace ReservasLocal
 /// </summary>
 internal sealed class SharedConfigurationHttp : ISharedConfigurationTransport
 {
-    private const string Host = "https://config-sync.example";
+    // RESERVAS_SHARED_CONFIGURATION_URL replaces the host (e.g. http://127.0.0.1:8790 for stubs/shared-configuration-service.js).
+    private static readonly string Host = Environment.GetEnvironmentVariable("RESERVAS_SHARED_CONFIGURATION_URL") ?? "https://config-sync.example";
     private const int MaximumEncodedBytes = 2101248;
     public async Task<CloudHttpReply> SendAsync(string method, string path, string body)
     {
