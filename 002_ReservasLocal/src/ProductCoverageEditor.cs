@@ -7,7 +7,7 @@ using System.Windows.Forms;
 namespace ReservasLocal {
     public sealed class ProductCoverageEditor : UserControl
     {
-        private static readonly string[] PrimaryCodes = { "CDW", "TPL", "DP", "CDW-TP", "TPL1", "RSP", "KM LIBRE", "TAX" };
+        internal static readonly string[] PrimaryCodes = { "CDW", "TPL", "DP", "CDW-TP", "TPL1", "RSP", "KM LIBRE", "TAX" };
 
         private readonly Catalog catalog;
         private readonly ClientConfigurationService service;
@@ -311,7 +311,7 @@ namespace ReservasLocal {
             return choices;
         }
 
-        private static string SourceState(Product product, string code) {
+        internal static string SourceState(Product product, string code) {
             // Without a catalog product, or without a matching coverage row, every unconfigured
             // code shows "No especificada" and starts unticked.
             if (product == null) return "No especificada";
@@ -320,13 +320,17 @@ namespace ReservasLocal {
             return row == null ? "No especificada" : Catalog.CoverageState(Catalog.Text(row, "state"));
         }
 
+        private List<ClientCoverageOption> LoadAllOptions() {
+            var document = service.Load();
+            return AllOptions(catalog, document == null ? null : document.Options);
+        }
+
         /// <summary>
         /// Builds the full option list for the management dialog: every primary code and every
         /// coverage code from any catalog product appears, visible by default, and the stored
-        /// document only overrides Hidden or adds extra codes.
+        /// options only override Hidden or add extra codes.
         /// </summary>
-        private List<ClientCoverageOption> LoadAllOptions() {
-            var document = service.Load();
+        internal static List<ClientCoverageOption> AllOptions(Catalog catalog, IEnumerable<ClientCoverageOption> stored) {
             var options = new Dictionary<string, ClientCoverageOption>(StringComparer.OrdinalIgnoreCase);
             Action<string, bool> add = (code, hidden) => {
                 if (string.IsNullOrWhiteSpace(code)) return;
@@ -334,11 +338,9 @@ namespace ReservasLocal {
                 if (options.ContainsKey(normalized)) return;
                 options.Add(normalized, new ClientCoverageOption { Code = normalized, Hidden = hidden });
             };
-            foreach (var code in PrimaryCodes) add(code, false);
-            foreach (var product in catalog.Products.Where(value => value != null))
-                foreach (var row in Catalog.Maps(product.Data, "coverages")) add(Catalog.Text(row, "code"), false);
-            if (document != null && document.Options != null) {
-                foreach (var option in document.Options) {
+            foreach (var code in ClientConfigurationService.BaseCodes(catalog)) add(code, false);
+            if (stored != null) {
+                foreach (var option in stored) {
                     if (option == null || string.IsNullOrWhiteSpace(option.Code)) continue;
                     ClientCoverageOption shared;
                     // An existing entry takes the stored Hidden flag rather than being added

@@ -147,7 +147,7 @@ namespace ReservasLocal {
                 // A strict encoder makes GetByteCount throw on unpaired surrogates. That exception
                 // is turned into the same invalid-reply error.
                 if (json == null || new UTF8Encoding(false, true).GetByteCount(json) > MaxEnvelopeBytes) throw Invalid();
-                return new SharedConfigurationJson(json).Read();
+                return new SharedConfigurationJson(json, 1000).Read();
             } catch (EncoderFallbackException) { throw Invalid(); }
         }
 
@@ -183,9 +183,9 @@ namespace ReservasLocal {
             throw new IOException("El servicio de configuraciones compartidas no está disponible. La configuración local se conserva.");
         }
 
-        private sealed class SharedConfigurationJson {
-            private readonly string text; private int position; private int nodes;
-            internal SharedConfigurationJson(string text) { this.text = text; }
+        internal sealed class SharedConfigurationJson {
+            private readonly string text; private readonly int maxNodes; private int position; private int nodes;
+            internal SharedConfigurationJson(string text, int maxNodes) { this.text = text; this.maxNodes = maxNodes; }
             private void Space() { while (position < text.Length && " \r\n\t".IndexOf(text[position]) >= 0) position++; }
             private char Take() { if (position >= text.Length) throw Invalid(); return text[position++]; }
             /// <summary>
@@ -194,9 +194,9 @@ namespace ReservasLocal {
             /// </summary>
             internal object Read() { object value = Value(0); Space(); if (position != text.Length) throw Invalid(); return value; }
             private object Value(int depth) {
-                // The depth cap and the 1000-value total bound the recursion and the work done on
-                // any reply, however it is nested.
-                if (depth > 8 || ++nodes > 1000) throw Invalid();
+                // The depth cap and the value total (1000 for replies) bound the recursion and the
+                // work done on any reply, however it is nested.
+                if (depth > 8 || ++nodes > maxNodes) throw Invalid();
                 Space(); char c = Take();
                 if (c == '{') {
                     // Duplicate keys are detected without regard to case, so a body holding both

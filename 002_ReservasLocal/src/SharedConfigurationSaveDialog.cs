@@ -213,7 +213,7 @@ namespace ReservasLocal
         /// Grows a wrapped label's minimum height to fit its text at the current width, and never
         /// goes below baseHeight.
         /// </summary>
-        private static void FitWrappedLabel(Label label, int baseHeight)
+        internal static void FitWrappedLabel(Label label, int baseHeight)
         {
             int width = label.ClientSize.Width;
             // Before the first layout the width can be zero, and measuring at that width would
