@@ -53,7 +53,11 @@ internal static void Restart(string executable,string dataDirectory){Process.Sta
 /// </summary>
 internal static string Quote(string value){if(value.IndexOf('"')>=0||value.IndexOf('\0')>=0)throw new ArgumentException("Ruta inválida.");return "\""+value.TrimEnd('\\')+"\"";}}
 internal static class UpdateSettings{
-public const string BaseUrl="https://updates.example/";
+/// <summary>
+/// RESERVAS_UPDATE_URL, when set, replaces the update origin (e.g. a local feed); AppUpdateClient still
+/// requires an HTTPS root on the default port.
+/// </summary>
+public static readonly string BaseUrl=Environment.GetEnvironmentVariable("RESERVAS_UPDATE_URL")??"https://updates.example/";
 public const string PublicKeyXml="<RSAKeyValue><Modulus>rfrUrtyfzg544kyVepzWzEve1hvfVCxVbGQ5x2dME/dSIqREGPnbOtQslyRf26wPCvRewZW1k0TkNtURA0l7LTkHgkh56ykSVptAM2aHWSQZxiHNpRt+MTIN6DAKsgFiA5idP9/htKf1Codg22VB9spFr+xvc3taTaW5nqK5B7viPGDZs9r9VAoumuZS5LjzRhAQNt1Fl8CW8R8Y9AkXkXmvvsZMXU4LEEBxTTp7yn3EdM6j/NjF1hKSIsxmPp6RKFCqDlQELUPic5fDsXjE3RAT/KKoAOwpIR4EnOROViv98FcNE7fREPAW/Erpz3FElh/vFq1uVmpzr1Ctq+1/cRxBHvqIZ0JuyxwGtDzHf93+LnPMFW2ITTVhAKT9e58oTefe1UnGmdC1NfnkRPrrmplVDtt4TgqHbjJEb9wx9BBMPGtO/DfImIDC75hplB+npXbxeY/5tGS8dARu9MFINM0jiA9Ccdo2lYR40HHXxg3m0YJZVGRp4DsFpUZLaYpp</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>";
 /// <summary>
 /// A pointer size of 8 bytes means a 64-bit process. The client asks for the build matching the

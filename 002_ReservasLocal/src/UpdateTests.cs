@@ -109,8 +109,8 @@ namespace ReservasLocal {
 			// changes the hash. The unchecked cast wraps modulo 256.
 			if (content == null) for (int index = 0; index < installer.Length; index++) installer[index] = (byte)unchecked(index * 37);
 			Dictionary<string, object> manifest = new Dictionary<string, object> {
-				{"schema", 1}, {"appId", "ReservasAmigosLocal"}, {"version", "1.2.0.0"},
-				{"architecture", "x64"}, {"installer", "ReservasAmigos-1.2.0-Windows-x64.exe"},
+				{"schema", 1}, {"appId", "SyteFenLocal"}, {"version", "1.2.0.0"},
+				{"architecture", "x64"}, {"installer", "SyteFen-1.2.0-Windows-x64.exe"},
 				{"size", installer.Length}, {"sha256", Hash(installer)}, {"notes", "Actualización de prueba, sin datos personales."}
 			};
 			if (mutate != null) mutate(manifest);
@@ -155,7 +155,7 @@ namespace ReservasLocal {
 						// The last value must be 100. It is only reported after the hash has been
 						// checked.
 						Assert(progress.Values[0] == 0 && progress.Values[progress.Values.Count - 1] == 100, "Progreso termina tras verificar hash");
-						Assert(feed.Requests[2] == "/releases/ReservasAmigos-1.2.0-Windows-x64.exe", "Ruta exacta de instalador");
+						Assert(feed.Requests[2] == "/releases/SyteFen-1.2.0-Windows-x64.exe", "Ruta exacta de instalador");
 						// Verification is called twice to show that re-verifying keeps the
 						// installer lock valid rather than releasing or reopening it.
 						prepared.VerifyBeforeInstall();
@@ -213,7 +213,7 @@ namespace ReservasLocal {
 					BadManifest(rsa, key, delegate(Dictionary<string, object> m) { m["extra"] = true; }, "Campos adicionales rechazados");
 					foreach (string path in new string[] {
 						"../evil.exe", "..\\evil.exe", "https://evil.test/a.exe", "/a.exe", "x.exe:evil",
-						"ReservasAmigos-1.2.0-Windows-x86.exe", "ReservasAmigos-1.2.1-Windows-x64.exe"
+						"SyteFen-1.2.0-Windows-x86.exe", "SyteFen-1.2.1-Windows-x64.exe"
 					}) {
 						BadManifest(rsa, key, delegate(Dictionary<string, object> m) { m["installer"] = path; }, "Ruta/nombre peligroso: " + path);
 					}
@@ -229,7 +229,7 @@ namespace ReservasLocal {
 					// A request count of two means only the manifest and signature were fetched;
 					// no installer request is made when the version is not newer.
 					Assert(Check(client) == null && feed.Requests.Count == 2, "Misma versión no ofrece ni descarga instalador");
-					feed = Make(rsa, delegate(Dictionary<string, object> m) { m["architecture"] = "x86"; m["installer"] = "ReservasAmigos-1.2.0-Windows-x86.exe"; }, null);
+					feed = Make(rsa, delegate(Dictionary<string, object> m) { m["architecture"] = "x86"; m["installer"] = "SyteFen-1.2.0-Windows-x86.exe"; }, null);
 					client = new AppUpdateClient(Origin, key, "x86", new Version(1, 1, 1, 0), feed, 5000);
 					Assert(Check(client).Architecture == "x86" && feed.Requests[0] == "/x86/latest.json", "Canal x86 válido");
 					feed = Make(rsa, null, null);
