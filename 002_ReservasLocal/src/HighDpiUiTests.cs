@@ -352,7 +352,7 @@ namespace ReservasLocal
 
         private static void CheckHeaderTitle(List<string> checks, MainForm form)
         {
-            Label title = FindLabel(form, "SYTEFEN");
+            Label title = FindLabel(form, "RESERVAS AMIGOS");
             // A missing title is recorded as a failed check rather than thrown, and the remaining
             // checks go on.
             if (title == null) { Check(checks, false, "el encabezado principal conserva el título"); return; }

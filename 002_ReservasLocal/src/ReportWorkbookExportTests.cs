@@ -240,6 +240,40 @@ namespace ReservasLocal
             return false;
         }
 
+        /// <summary>
+        /// Commits a batch of 151 Next 60 Days rows and 3 Modified rows, exports it with the
+        /// two-sheet writer and inspects the package, then runs the styled Modified checks. Any
+        /// failed check throws, so a returned dictionary always has "passed" true.
+        /// </summary>
+        public static Dictionary<string, object> Run(string catalogPath, string dataDir)
+        {
+            checks = new List<string>();
+            var catalog = new Catalog(catalogPath);
+            using (var store = new Store(Path.Combine(dataDir, "reservas.sqlite")))
+            {
+                // More rows than one grid page. Only the last Next row carries an extra field, and
+                // the first Modified row shares its ID with the first Next row.
+                var next = Enumerable.Range(0, 151).Select(i => Row((i + 1).ToString("00000", CultureInfo.InvariantCulture), i, "Next")).ToList();
+                next[150].Raw.Add("Reserva sólo en última fila", "última fila");
+                var modified = Enumerable.Range(0, 3).Select(i => Row((i + 1).ToString("00000", CultureInfo.InvariantCulture), i, "Modified")).ToList();
+                var id = Commit(store, Batch("F11-completo", Reference, true, next, modified));
+                var state = State(store);
+                var output = Path.Combine(dataDir, "F11-exportacion.xlsx");
+                var result = ReportWorkbookExport.Write(store, id, output);
+                Check(result.ReportId == id && result.Next60Count == 151 && result.ModifiedCount == 3 && result.ModifiedPresent && result.Warning == "",
+                    "resultado acredita lote y conteos exportados");
+                Inspect(output, id);
+                Check(State(store) == state, "exportar no reescribe datos, snapshots ni preferencias");
+                // Rejected exports must leave the earlier file exactly as it was.
+                var hash = Hash(output);
+                Reject(() => ReportWorkbookExport.Write(store, id, Path.Combine(dataDir, "F11-exportacion.csv")), "destino sin extensión .xlsx rechazado");
+                Reject(() => ReportWorkbookExport.Write(store, id + 1000, output), "lote inexistente rechazado");
+                Check(Hash(output) == hash, "exportación rechazada no altera el archivo existente");
+                StyledChecks(store, catalog, dataDir);
+            }
+            return new Dictionary<string, object> { { "passed", true }, { "checks", checks }, { "count", checks.Count } };
+        }
+
         static void StyledChecks(Store store, Catalog catalog, string dataDir)
         {
             // Nine Modified rows occupy sheet rows 2 to 10. Each row below exercises one
