@@ -1,5 +1,6 @@
 #!/bin/bash
-# Runs the app's own self-tests (the --*-test switches of Program.2.cs and the UI checks), each in
+# Runs the app's own self-tests (the --*-test switches of Program.2.cs and the UI checks), then the
+# installer test (tests/installer-test.sh, with the built installer), each in
 # a new data folder under one Xvfb started here, reads each exit code and JSON / failure.txt,
 # prints one line per switch and ends with the line "N passed, N failed".
 # Usage: tests/run-self-tests.sh [BUILD_DIR] [--switch ...]
@@ -71,6 +72,7 @@ all=(
  "--ui-view-check|ui-view-check.json"
  "--ui-compat-test|ui-compat-test.json"
  "--floors-smoke|floors-main-tests.json"
+ "installer|-"
 )
 
 # SharedConfigurationTests starts the stubs/ service as its bridge.
@@ -146,10 +148,12 @@ for entry in "${all[@]}"; do
         [ -s "$dir/backup-data/failure.txt" ] && detail="$detail: $(first_line "$dir/backup-data/failure.txt")"
         (exit $code)
       fi;;
+    installer) bash "$root/tests/installer-test.sh" >"$dir/output.log" 2>&1;;
     *) run_app "$dir" "$switch" --data-dir "$data";;
   esac
   code=$?; secs=$((SECONDS-start)); ok=0
-  if [ -n "$detail" ]; then :
+  if [ "$switch" = installer ]; then detail=$(tail -n 1 "$dir/output.log"); [ $code -eq 0 ] && ok=1
+  elif [ -n "$detail" ]; then :
   elif [ $code -eq 124 ] || [ $code -eq 137 ]; then detail="timed out after ${limit}s"
   elif [ -s "$data/failure.txt" ]; then detail="exit $code: $(first_line "$data/failure.txt")"
   elif [ ! -s "$data/$file" ]; then
