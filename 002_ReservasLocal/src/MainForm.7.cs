@@ -36,6 +36,9 @@ namespace ReservasLocal
             grid.AlternatingRowsDefaultCellStyle.BackColor = Color.FromArgb(248, 250, 253);
             FitGridHeights(grid);
             grid.FontChanged += delegate { FitGridHeights(grid); };
+            // The ambient font reaches the cell styles only after FontChanged, through these events.
+            grid.DefaultCellStyleChanged += delegate { FitGridHeights(grid); };
+            grid.ColumnHeadersDefaultCellStyleChanged += delegate { FitGridHeights(grid); };
             return grid;
         }
 
