@@ -69,8 +69,8 @@ all=(
  "--catalog-test|catalog-tests.json"
  "--compatibility-test|compatibility-tests.json"
  "--ui-smoke|ui-smoke.json"
- "--ui-view-check|ui-view-check.json"
  "--ui-compat-test|ui-compat-test.json"
+ "--ui-view-check|ui-view-check.json"
  "--floors-smoke|floors-main-tests.json"
  "installer|-"
 )
@@ -135,6 +135,9 @@ for entry in "${all[@]}"; do
   IFS='|' read -r switch file <<<"$entry"
   if [ ${#selected[@]} -gt 0 ] && ! printf '%s\n' "${selected[@]}" | grep -qx -- "$switch"; then continue; fi
   dir=$work/${switch#--}; data=$dir/data
+  # The packaged UI checks run on the folder --self-test leaves behind (its reservas.sqlite);
+  # --ui-view-check reads the view that --ui-compat-test saved there.
+  case $switch in --ui-*|--floors-smoke) data=$work/self-test/data; rm -f "$data/failure.txt";; esac
   mkdir -p "$dir/home"; : >"$dir/output.log"
   start=$SECONDS; detail=
   case $switch in

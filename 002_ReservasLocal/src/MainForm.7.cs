@@ -43,15 +43,16 @@ namespace ReservasLocal
         }
 
         /// <summary>
-        /// A row needs the text height of "Ag" in the cell font plus the cell padding and 2 px; the
-        /// header likewise with its own font and padding.
+        /// A row needs the text height of "Ag" in the cell font, or in the grid's font where columns
+        /// use that one, plus the cell padding and 2 px; the header likewise with its own style.
         /// </summary>
         static void FitGridHeights(DataGridView grid)
         {
             var cell = grid.DefaultCellStyle;
-            int row = TextRenderer.MeasureText("Ag", cell.Font ?? grid.Font).Height + cell.Padding.Vertical + 4;
+            int text = TextRenderer.MeasureText("Ag", grid.Font).Height;
+            int row = Math.Max(text, TextRenderer.MeasureText("Ag", cell.Font ?? grid.Font).Height) + cell.Padding.Vertical + 4;
             var header = grid.ColumnHeadersDefaultCellStyle;
-            int head = TextRenderer.MeasureText("Ag", header.Font ?? grid.Font).Height + header.Padding.Vertical + 4;
+            int head = Math.Max(text, TextRenderer.MeasureText("Ag", header.Font ?? grid.Font).Height) + header.Padding.Vertical + 4;
             grid.RowTemplate.Height = row;
             grid.ColumnHeadersHeight = Math.Max(head, 4);
             foreach (DataGridViewRow existing in grid.Rows) existing.Height = row;
