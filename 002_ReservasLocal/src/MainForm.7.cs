@@ -39,6 +39,8 @@ namespace ReservasLocal
             // The ambient font reaches the cell styles only after FontChanged, through these events.
             grid.DefaultCellStyleChanged += delegate { FitGridHeights(grid); };
             grid.ColumnHeadersDefaultCellStyleChanged += delegate { FitGridHeights(grid); };
+            // A text cell that reads as a number sits right, so a mixed column aligns cell by cell.
+            grid.CellFormatting += (s, e) => { decimal n; if (e.Value is string && ReservationTable.TryNumber(e.Value, out n)) e.CellStyle.Alignment = DataGridViewContentAlignment.MiddleRight; };
             return grid;
         }
 
