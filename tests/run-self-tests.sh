@@ -22,11 +22,28 @@ rm -rf "$work" && mkdir -p "$work" || exit 2
 # Switches that cannot pass here for a reason outside the code: still run and printed, never
 # counted as passed. Key: switch; value: the reason.
 declare -A not_counted=(
+ [--compatibility-test]="needs a 32-bit process with the bundled SQLite 3.53.4"
  [--report-workbook-export-test]="Mono's JavaScriptSerializer trims JSON keys: header \"Cancel Date \" breaks the snapshot round trip"
  [--reports-test]="Mono's JavaScriptSerializer trims JSON keys: header \"Cancel Date \" breaks the snapshot round trip"
  [--calendar-indicator-test]="Mono's DataGridViewCellToolTipTextNeededEventArgs has no (int,int,string) constructor"
- [--amounts-test]="Mono's DataGridView does not show a bound row's column error as the cell ErrorText"
- [--compatibility-test]="needs a 32-bit process with the bundled SQLite 3.53.4"
+ [--amounts-test]="Mono's DataGridView shows no bound row error as ErrorText and its cell styles keep 8.25 pt instead of the grid font"
+ [--updates-core-test]="Linux does not lock open files: the open installer and staging folders can be deleted or renamed"
+ [--high-dpi-ui-test]="Mono's cell styles keep 8.25 pt instead of the grid font; an AutoSize panel does not grow with its ComboBox"
+ [--calendar-ui-test]="Mono's ScrollControlIntoView measures a nested control from its own parent"
+ [--shared-configuration-ui-test]="Mono's ScrollControlIntoView does nothing while the dialog is hidden and mis-measures nested controls"
+ [--floors-ui-test]="Mono's DataGridView never raises CellParsing, so \"(2)\" and \"-\" are not parsed"
+ [--clipboard-test]="Mono's DataGridView.OnCellMouseClick throws for the header row -1"
+ [--reservation-status-style-test]="Mono leaves DefaultCellStyle.Font null instead of the grid font"
+ [--small-screen-ui-test]="Mono's FirstDisplayedScrollingColumnIndex does not scroll, ScrollControlIntoView mis-measures, ClientSize keeps the scroll bars"
+ [--ui-compat-test]="Mono's tooltip event constructor differs, Enter moves the row after Handled, DisplayIndex does not shift columns"
+ [--ui-view-check]="Mono's DataGridViewColumn.DisplayIndex setter does not shift the other columns"
+ [--navigation-test]="Mono's DisplayIndex setter does not shift the other columns; user32 SendMessage does not reach the control"
+ [--includes-test]="Mono's DisplayIndex setter does not shift the other columns; Enter moves the row after KeyDown set Handled"
+ [--columns-test]="Mono's DataGridViewColumn.DisplayIndex setter does not shift the other columns"
+ [--scroll-test]="Mono's DisplayIndex setter does not shift the other columns; HorizontalScrollingOffset does not scroll"
+ [--client-configuration-ui-test]="Mono's DataGridViewColumn.DisplayIndex setter does not shift the other columns"
+ [--report-transfer-ui-test]="Mono's DataGridViewColumn.DisplayIndex setter does not shift the other columns"
+ [--floor-indicator-ui-test]="Mono's DataGridViewCell.Displayed is always false and GetCellDisplayRectangle ignores cutOverflow"
 )
 
 # switch|result file in its data folder. A switch passes with exit code 0 and a JSON that says
