@@ -280,7 +280,7 @@ namespace ReservasLocal {
             return codes;
         }
 
-        private static string DefaultSortKey(string view) { return view == "activity" ? "Estado" : "Retiro"; }
+        internal static string DefaultSortKey(string view) { return view == "activity" ? "Estado" : "Retiro"; }
 
         /// <summary>
         /// Stored options in stored order followed by any base code missing from them, and the

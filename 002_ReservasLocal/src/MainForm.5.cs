@@ -60,7 +60,7 @@ namespace ReservasLocal
             if(!grid.Columns.Cast<DataGridViewColumn>().Any(x=>x.Visible)&&grid.Columns.Contains("Reserva"))grid.Columns["Reserva"].Visible=true;
         }
         private string ViewPreferenceKey(){return"grid.view."+reportView;}
-        private string DefaultSortKey(){return reportView=="activity"?"Estado":"Retiro";}
+        private string DefaultSortKey(){return ClientConfigurationService.DefaultSortKey(reportView);}
         private void EnsureGridSchema()
         {
             // This migration runs once; the "3" marker stops it from running again.
