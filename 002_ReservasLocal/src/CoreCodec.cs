@@ -27,9 +27,9 @@ namespace ReservasLocal {
         public string DurationType { get { return Days > 20 ? "Mensual" : Days > 5 ? "Semanal" : Days > 0 ? "Diaria" : "No determinada"; } }
         public string SimplifiedDescription {
             get {
-                // Only " DAY" is removed, as the report's own derived column does, so "14 DAYS" leaves
-                // "S"; digits are then dropped and runs of spaces collapsed.
-                string text = (ProductDescription ?? "").Replace(" DAY","");
+                // " DAY" is removed before " DAYS", in the report's own derived column's order, so
+                // "14 DAYS" leaves "S"; digits are then dropped and runs of spaces collapsed.
+                string text = (ProductDescription ?? "").Replace(" DAY","").Replace(" DAYS","");
                 foreach (char c in "0123456789") text = text.Replace(c.ToString(), "");
                 return Regex.Replace(text.Trim(' '), " +", " ");
             }

@@ -74,14 +74,11 @@ namespace ReservasLocal
             buttons.Controls.Add(cancel);
             layout.Controls.Add(buttons, 0, 5);
 
-            foreach (var option in ProductCoverageEditor.AllOptions(catalog, options))
+            foreach (var option in options)
                 startVisible[AddCheck(option.Code, !option.Hidden)] = !option.Hidden;
 
             AcceptButton = accept;
             CancelButton = cancel;
-            // Enter in the code box adds the code rather than closing the dialog.
-            newCode.Enter += delegate { AcceptButton = addButton; };
-            newCode.Leave += delegate { AcceptButton = accept; };
             SmallScreenLayout.Attach(this, layout, new Size(440, 360));
         }
 

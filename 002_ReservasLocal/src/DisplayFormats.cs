@@ -322,8 +322,8 @@ namespace ReservasLocal
             // does not parse the text again.
             UserEdit = false;
             // A parsed value outside the range is clamped to Minimum or Maximum, and text that
-            // fails to parse keeps the previous Value.
-            if (success) Value = Math.Min(Maximum, Math.Max(Minimum, parsed));
+            // fails to parse or has more decimals than DecimalPlaces keeps the previous Value.
+            if (success && decimal.Round(parsed, DecimalPlaces) == parsed) Value = Math.Min(Maximum, Math.Max(Minimum, parsed));
         }
 
         protected override void ValidateEditText()

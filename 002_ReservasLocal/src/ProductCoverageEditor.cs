@@ -320,17 +320,13 @@ namespace ReservasLocal {
             return row == null ? "No especificada" : Catalog.CoverageState(Catalog.Text(row, "state"));
         }
 
-        private List<ClientCoverageOption> LoadAllOptions() {
-            var document = service.Load();
-            return AllOptions(catalog, document == null ? null : document.Options);
-        }
-
         /// <summary>
         /// Builds the full option list for the management dialog: every primary code and every
         /// coverage code from any catalog product appears, visible by default, and the stored
-        /// options only override Hidden or add extra codes.
+        /// document only overrides Hidden or adds extra codes.
         /// </summary>
-        internal static List<ClientCoverageOption> AllOptions(Catalog catalog, IEnumerable<ClientCoverageOption> stored) {
+        private List<ClientCoverageOption> LoadAllOptions() {
+            var document = service.Load();
             var options = new Dictionary<string, ClientCoverageOption>(StringComparer.OrdinalIgnoreCase);
             Action<string, bool> add = (code, hidden) => {
                 if (string.IsNullOrWhiteSpace(code)) return;
@@ -338,9 +334,11 @@ namespace ReservasLocal {
                 if (options.ContainsKey(normalized)) return;
                 options.Add(normalized, new ClientCoverageOption { Code = normalized, Hidden = hidden });
             };
-            foreach (var code in ClientConfigurationService.BaseCodes(catalog)) add(code, false);
-            if (stored != null) {
-                foreach (var option in stored) {
+            foreach (var code in PrimaryCodes) add(code, false);
+            foreach (var product in catalog.Products.Where(value => value != null))
+                foreach (var row in Catalog.Maps(product.Data, "coverages")) add(Catalog.Text(row, "code"), false);
+            if (document != null && document.Options != null) {
+                foreach (var option in document.Options) {
                     if (option == null || string.IsNullOrWhiteSpace(option.Code)) continue;
                     ClientCoverageOption shared;
                     // An existing entry takes the stored Hidden flag rather than being added

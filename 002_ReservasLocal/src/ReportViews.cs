@@ -202,15 +202,15 @@ namespace ReservasLocal
             nextNote.TextAlign = ContentAlignment.MiddleLeft;
             nextPage.Controls.Add(nextGrid);
             nextPage.Controls.Add(nextNote);
-            // Index 0 puts the label at the front of the z-order, so its top docking is applied
-            // after the grid's, which keeps the grid from covering the note.
-            nextPage.Controls.SetChildIndex(nextNote, 0);
+            // Index 0 puts the grid at the front of the z-order; docking runs in reverse z-order,
+            // so the note docks at the top first and the grid fills the space below it.
+            nextPage.Controls.SetChildIndex(nextGrid, 0);
             activityNote.Dock = DockStyle.Top;
             activityNote.Height = 42;
             activityNote.TextAlign = ContentAlignment.MiddleLeft;
             activityPage.Controls.Add(activityGrid);
             activityPage.Controls.Add(activityNote);
-            activityPage.Controls.SetChildIndex(activityNote, 0);
+            activityPage.Controls.SetChildIndex(activityGrid, 0);
             tabs.TabPages.Add(nextPage);
             tabs.TabPages.Add(activityPage);
             layout.Controls.Add(tabs, 0, 3);
