@@ -19,31 +19,32 @@ limit=${SELF_TEST_TIMEOUT:-300}
 work=$root/.local-work/self-tests
 rm -rf "$work" && mkdir -p "$work" || exit 2
 
-# Switches that cannot pass here for a reason outside the code: still run and printed, never
-# counted as passed. Key: switch; value: the reason.
+# Switches that cannot pass here for a reason outside the code. Key: switch; value: the reason, then
+# after "|" the text of the failure that reason causes. A failure that holds that text is printed
+# but not counted; any other failure counts as failed, and a pass counts as passed.
 declare -A not_counted=(
- [--compatibility-test]="needs a 32-bit process with the bundled SQLite 3.53.4"
- [--report-workbook-export-test]="Mono's JavaScriptSerializer trims JSON keys: header \"Cancel Date \" breaks the snapshot round trip"
- [--reports-test]="Mono's JavaScriptSerializer trims JSON keys: header \"Cancel Date \" breaks the snapshot round trip"
- [--calendar-indicator-test]="Mono's DataGridViewCellToolTipTextNeededEventArgs has no (int,int,string) constructor"
- [--amounts-test]="Mono's DataGridView shows no bound row error as ErrorText and its cell styles keep 8.25 pt instead of the grid font"
- [--updates-core-test]="Linux does not lock open files: the open installer and staging folders can be deleted or renamed"
- [--high-dpi-ui-test]="Mono's cell styles keep 8.25 pt instead of the grid font; an AutoSize panel does not grow with its ComboBox"
- [--calendar-ui-test]="Mono's ScrollControlIntoView measures a nested control from its own parent"
- [--shared-configuration-ui-test]="Mono's ScrollControlIntoView does nothing while the dialog is hidden and mis-measures nested controls"
- [--floors-ui-test]="Mono's DataGridView never raises CellParsing, so \"(2)\" and \"-\" are not parsed"
- [--clipboard-test]="Mono's DataGridView.OnCellMouseClick throws for the header row -1"
- [--reservation-status-style-test]="Mono leaves DefaultCellStyle.Font null instead of the grid font"
- [--small-screen-ui-test]="Mono's FirstDisplayedScrollingColumnIndex does not scroll, ScrollControlIntoView mis-measures, ClientSize keeps the scroll bars"
- [--ui-compat-test]="Mono's tooltip event constructor differs, Enter moves the row after Handled, DisplayIndex does not shift columns"
- [--ui-view-check]="Mono's DataGridViewColumn.DisplayIndex setter does not shift the other columns"
- [--navigation-test]="Mono's DisplayIndex setter does not shift the other columns; user32 SendMessage does not reach the control"
- [--includes-test]="Mono's DisplayIndex setter does not shift the other columns; Enter moves the row after KeyDown set Handled"
- [--columns-test]="Mono's DataGridViewColumn.DisplayIndex setter does not shift the other columns"
- [--scroll-test]="Mono's DisplayIndex setter does not shift the other columns; HorizontalScrollingOffset does not scroll"
- [--client-configuration-ui-test]="Mono's DataGridViewColumn.DisplayIndex setter does not shift the other columns"
- [--report-transfer-ui-test]="Mono's DataGridViewColumn.DisplayIndex setter does not shift the other columns"
- [--floor-indicator-ui-test]="Mono's DataGridViewCell.Displayed is always false and GetCellDisplayRectangle ignores cutOverflow"
+ [--compatibility-test]="needs a 32-bit process with the bundled SQLite 3.53.4|Compatibilidad: Proceso real x86."
+ [--report-workbook-export-test]="Mono's JavaScriptSerializer trims JSON keys: header \"Cancel Date \" breaks the snapshot round trip|Exportación XLSX: fixture válida F11-completo.xlsx"
+ [--reports-test]="Mono's JavaScriptSerializer trims JSON keys: header \"Cancel Date \" breaks the snapshot round trip|Prueba F04 falló: preview con conjuntos separados y actividad explícita"
+ [--calendar-indicator-test]="Mono's DataGridViewCellToolTipTextNeededEventArgs has no (int,int,string) constructor; the DisplayIndex setter does not shift the other columns|Constructor on type 'System.Windows.Forms.DataGridViewCellToolTipTextNeededEventArgs' not found."
+ [--amounts-test]="Mono's DataGridView shows no bound row error as ErrorText and its cell styles keep 8.25 pt instead of the grid font|La celda WinForms expone el error de cálculo al usuario"
+ [--updates-core-test]="Linux does not lock open files: the open installer and staging folders can be deleted or renamed|Falló: Handles reales impiden escritura, eliminación y cambio de directorio antes de instalar"
+ [--high-dpi-ui-test]="Mono's cell styles keep 8.25 pt instead of the grid font; an AutoSize panel does not grow with its ComboBox|filtro Marca queda dentro del área interior de sus contenedores"
+ [--calendar-ui-test]="Mono's ScrollControlIntoView measures a nested control from its own parent|El botón Guardar se alcanza al desplazar el contenido en 820×440."
+ [--shared-configuration-ui-test]="Mono's ScrollControlIntoView does nothing while the dialog is hidden and mis-measures nested controls|F10 interfaz: el viewport permite desplazar ambos botones del guardado a la vista"
+ [--floors-ui-test]="Mono's DataGridView never raises CellParsing, so \"(2)\" and \"-\" are not parsed|Los paréntesis restan en Semanal sin alterar Diario."
+ [--clipboard-test]="Mono's DataGridView.OnCellMouseClick throws for the header row -1|System.ArgumentOutOfRangeException: Index was out of range."
+ [--reservation-status-style-test]="Mono leaves DefaultCellStyle.Font null instead of the grid font|System.NullReferenceException: Object reference not set to an instance of an object"
+ [--small-screen-ui-test]="Mono's FirstDisplayedScrollingColumnIndex does not scroll, ScrollControlIntoView mis-measures, ClientSize keeps the scroll bars|F07 UI: la última columna puede alcanzarse con el desplazamiento horizontal en 1366×728."
+ [--ui-compat-test]="Mono's tooltip event constructor differs, Enter moves the row after Handled, DisplayIndex does not shift columns|Method 'System.Windows.Forms.DataGridViewCellToolTipTextNeededEventArgs..ctor(int,int,string)' not found."
+ [--ui-view-check]="Mono's DataGridViewColumn.DisplayIndex setter does not shift the other columns|Falló verificación de interfaz empaquetada: ui-view-check"
+ [--navigation-test]="Mono's DisplayIndex setter does not shift the other columns; user32 SendMessage does not reach the control|la migración de columnas conserva orden, ancho y ocultación al renombrar Estado."
+ [--includes-test]="Mono's DisplayIndex setter does not shift the other columns; Enter moves the row after KeyDown set Handled; Mono's tooltip event constructor differs|Orden relativo de columnas de una vista antigua conservado."
+ [--columns-test]="Mono's DataGridViewColumn.DisplayIndex setter does not shift the other columns|La migración conserva el orden relativo de las columnas existentes."
+ [--scroll-test]="Mono's DisplayIndex setter does not shift the other columns; HorizontalScrollingOffset does not scroll|La grilla adopta visibilidad, orden y anchos personalizados."
+ [--client-configuration-ui-test]="Mono's DataGridViewColumn.DisplayIndex setter does not shift the other columns|F08 integración: Aplicar combina visibilidad y orden del selector"
+ [--report-transfer-ui-test]="Mono's DataGridViewColumn.DisplayIndex setter does not shift the other columns|export visible respeta selección y orden de Próximos 60"
+ [--floor-indicator-ui-test]="Mono's DataGridViewCell.Displayed is always false and GetCellDisplayRectangle ignores cutOverflow|La flecha sigue a su reserva visible al desplazarse por la grilla."
 )
 
 # switch|result file in its data folder. A switch passes with exit code 0 and a JSON that says
@@ -160,12 +161,12 @@ for entry in "${all[@]}"; do
   case $switch in
     --self-test) run_app "$dir" --self-test "$root/tests/fixtures/reporte/reporte-sintetico.xlsx" "$data";;
     --compatibility-test)
-      # The legacy backup is made first by the app's own --backup from a new data folder.
-      if run_app "$dir" --backup "$dir/legacy-backup.sqlite" --data-dir "$dir/backup-data" && [ -s "$dir/legacy-backup.sqlite" ]; then
+      # The legacy backup is made first by the app's own --backup from the folder --self-test left.
+      if run_app "$dir" --backup "$dir/legacy-backup.sqlite" --data-dir "$work/self-test/data" && [ -s "$dir/legacy-backup.sqlite" ]; then
         run_app "$dir" --compatibility-test "$dir/legacy-backup.sqlite" --data-dir "$data"
       else
         code=$?; detail="--backup step failed (exit $code)"
-        [ -s "$dir/backup-data/failure.txt" ] && detail="$detail: $(first_line "$dir/backup-data/failure.txt")"
+        [ -s "$work/self-test/data/failure.txt" ] && detail="$detail: $(first_line "$work/self-test/data/failure.txt")"
         (exit $code)
       fi;;
     installer) bash "$root/tests/installer-test.sh" >"$dir/output.log" 2>&1;;
@@ -187,8 +188,8 @@ for entry in "${all[@]}"; do
     else detail="exit $code: $info"
     fi
   fi
-  if [ -n "${not_counted[$switch]:-}" ]; then
-    state="$([ $ok -eq 1 ] && echo passed || echo failed) (not counted: ${not_counted[$switch]})"; skipped=$((skipped+1))
+  if [ $ok -eq 0 ] && [ -n "${not_counted[$switch]:-}" ] && [[ $detail == *"${not_counted[$switch]#*|}"* ]]; then
+    state="failed (not counted: ${not_counted[$switch]%%|*})"; skipped=$((skipped+1))
   elif [ $ok -eq 1 ]; then state=passed; passed=$((passed+1))
   else state=failed; failed=$((failed+1))
   fi
