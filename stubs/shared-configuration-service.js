@@ -49,9 +49,13 @@ function list(db, before) {
     return reply(200, { items, nextBefore: rows.length > PAGE_SIZE ? items[items.length - 1].sequence : null });
 }
 
-function get(db, id) {
-    const row = db.prepare(`SELECT id, description, created_at AS createdAt, sequence, configuration
+function find(db, id) {
+    return db.prepare(`SELECT id, description, created_at AS createdAt, sequence, configuration
         FROM shared_configurations WHERE id = ?`).get(id);
+}
+
+function get(db, id) {
+    const row = find(db, id);
     return row ? reply(200, row) : error(404, 'Configuración no encontrada.');
 }
 
@@ -73,8 +77,7 @@ function save(db, body) {
     if (document === null || typeof document !== 'object' || Array.isArray(document)) return error(400, 'La configuración debe ser un objeto JSON.');
     // Check and insert in one write transaction, so concurrent processes cannot both claim an id.
     return db.transaction(() => {
-        const existing = db.prepare(`SELECT id, description, created_at AS createdAt, sequence, configuration
-            FROM shared_configurations WHERE id = ?`).get(id);
+        const existing = find(db, id);
         if (existing) {
             // A retry with the same content gets the stored copy back; other content under the id is refused.
             if (existing.description === description && existing.configuration === configuration) return reply(200, existing);

@@ -56,7 +56,7 @@ namespace ReservasLocal
             var header = grid.ColumnHeadersDefaultCellStyle;
             int head = Math.Max(text, TextRenderer.MeasureText("Ag", header.Font ?? grid.Font).Height) + header.Padding.Vertical + 4;
             grid.RowTemplate.Height = row;
-            grid.ColumnHeadersHeight = Math.Max(head, 4);
+            grid.ColumnHeadersHeight = head;
             foreach (DataGridViewRow existing in grid.Rows) existing.Height = row;
         }
 
