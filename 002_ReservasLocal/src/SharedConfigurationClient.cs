@@ -79,8 +79,9 @@ namespace ReservasLocal {
             payload.Add("configuration", configuration);
             string body = json.Serialize(payload);
             // The size is measured in UTF-8 bytes of the full JSON body, the same limit Parse
-            // applies to replies.
-            if (new UTF8Encoding(false, true).GetByteCount(body) > MaxEnvelopeBytes) throw new InvalidDataException("La configuración supera el tamaño permitido.");
+            // applies to replies. The configuration text must also fit the 1 MiB that the echoed
+            // reply's string cap and Decode allow.
+            if (new UTF8Encoding(false, true).GetByteCount(configuration) > 1048576 || new UTF8Encoding(false, true).GetByteCount(body) > MaxEnvelopeBytes) throw new InvalidDataException("La configuración supera el tamaño permitido.");
             CloudHttpReply reply = await this.transport.SendAsync("POST", Endpoint, body).ConfigureAwait(false);
             RequireSuccess(reply, 200, 201);
             SharedConfigurationSnapshot snapshot = Snapshot(reply.Body);

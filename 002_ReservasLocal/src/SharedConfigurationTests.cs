@@ -96,6 +96,10 @@ namespace ReservasLocal
                 string[] badDescriptions = {"", "  ", new string('x', 161), "Dos\nlíneas", "Control\u007F", "Par\uD800"};
                 foreach (string bad in badDescriptions)
                     Reject(checks, delegate { client.SaveAsync(document, bad, IdA).GetAwaiter().GetResult(); }, "descripción inválida rechazada antes de enviar");
+                // A configuration above 1 MiB fits the request but could never be read back.
+                ClientConfigurationDocument oversized = ClientConfigurationService.Decode(encoded);
+                oversized.Options.Add(new ClientCoverageOption { Code = new string('A', 1100000) });
+                Reject(checks, delegate { client.SaveAsync(oversized, "Copia sintética", IdA).GetAwaiter().GetResult(); }, "configuración de más de 1 MiB rechazada antes de enviar");
                 Check(checks, fake.Calls == callsBeforeInvalid, "entradas locales inválidas no hacen solicitudes");
 
                 // Each of these replies must be refused: a repeated key, a key differing only in
