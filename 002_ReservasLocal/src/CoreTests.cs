@@ -218,6 +218,8 @@ namespace ReservasLocal {
       }
       using(var reopened=new Store(database))checks.Assert(reopened.GetReservations().Count==count&&reopened.GetPreference("width'; DELETE FROM reservations; --")=="","Cierre y reapertura conserva datos y preferencias");
       var modifiedPath=Mutate(workbook,fixtures,"modified-only",null,true);var modified=XlsxImporter.Read(modifiedPath,TestReference);checks.Assert(modified.Errors.Count>0&&modified.Rows.Count==0,"Libro con sólo modificado no se importa como reservas originales");
+      // The original sheet renamed Modified Yesterday: Read never takes that tab as the reservation source.
+      var renamed=XlsxImporter.Read(Mutate(workbook,fixtures,"modified-name",t=>t["xl/workbook.xml"].Root.Element(Main+"sheets").Elements(Main+"sheet").Last().SetAttributeValue("name","Modified Yesterday")),TestReference);checks.Assert(renamed.Errors.Count>0&&renamed.Rows.Count==0,"Hoja Modified Yesterday con el formato original no se importa como reservas");
       // Blanking AC3 removes a header the importer requires.
       var missing=XlsxImporter.Read(Mutate(workbook,fixtures,"missing-header",t=>SetCell(Cell(t,workbook,"AC3"),"missing",true)),TestReference);
       checks.Assert(missing.Errors.Count>0,"Encabezado crítico ausente bloquea lectura");

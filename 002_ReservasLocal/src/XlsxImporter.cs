@@ -396,9 +396,9 @@ namespace ReservasLocal
                             var candidates = new List<Worksheet>();
                             foreach (var sh in sheets)
                             {
-                                // When the modified sheet is wanted, it is excluded from detection
-                                // by format. It can never stand in for the reservation sheet.
-                                if (includeModified && modifiedSheets.Contains(sh)) continue;
+                                // The modified sheet is always excluded from detection by format.
+                                // It can never stand in for the reservation sheet.
+                                if (modifiedSheets.Contains(sh)) continue;
                                 var s = load(sh);
                                 if (s.Headers != null) candidates.Add(s);
                             }
