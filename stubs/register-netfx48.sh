@@ -1,7 +1,7 @@
 #!/bin/bash
 # Stands in for the Windows registry entry that the .NET Framework setup writes
 # (HKLM\SOFTWARE\Microsoft\NET Framework Setup\NDP\v4\Full, value Release), which the installer
-# (001_part/src/InstallerBootstrap.cs) checks for .NET 4.8. Under Mono the registry is a file store:
+# (ReservasAmigosInstaller/src/InstallerBootstrap.cs) checks for .NET 4.8. Under Mono the registry is a file store:
 # this writes the Release value of the newest .NET Framework version the installed Mono provides.
 # The store is $MONO_REGISTRY_PATH when set, else /etc/mono/registry (needs root).
 set -euo pipefail

@@ -1,9 +1,9 @@
 #!/bin/bash
 # Runs the built installer with /S /TESTMODE /D=<.local-work folder>, then starts the installed
 # ReservasAmigos.exe with --native-check in a new data folder. Prints one result line; exit 0 = passed.
-# Usage: tests/installer-test.sh [installer.exe]  (default: 001_part/bin/Debug/ReservasAmigosInstaller.exe)
+# Usage: tests/installer-test.sh [installer.exe]  (default: ReservasAmigosInstaller/bin/Debug/ReservasAmigosInstaller.exe)
 cd "$(dirname "$0")/.." || exit 1
-installer=$(readlink -f "${1:-001_part/bin/Debug/ReservasAmigosInstaller.exe}")
+installer=$(readlink -f "${1:-ReservasAmigosInstaller/bin/Debug/ReservasAmigosInstaller.exe}")
 work=$PWD/.local-work/installer-test
 rm -rf "$work" && mkdir -p "$work"
 # A registry store of its own, filled by the stubs/ script, so the run does not depend on /etc/mono.

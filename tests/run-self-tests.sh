@@ -4,14 +4,14 @@
 # a new data folder under one Xvfb started here, reads each exit code and JSON / failure.txt,
 # prints one line per switch and ends with the line "N passed, N failed".
 # Usage: tests/run-self-tests.sh [BUILD_DIR] [--switch ...]
-#   BUILD_DIR: folder holding ReservasAmigos.exe (default 002_ReservasLocal/bin/Debug).
+#   BUILD_DIR: folder holding ReservasAmigos.exe (default ReservasLocal/bin/Debug).
 #   --switch ...: run only these switches.
 # Env: SELF_TEST_TIMEOUT seconds per switch (default 300). Needs mono, Xvfb, python3, timeout;
 # node for --shared-configuration-test. Work folders: .local-work/self-tests/<switch>/.
 # Exit 0 only when every counted switch passed.
 cd "$(dirname "$0")/.." || exit 2
 root=$PWD
-build=002_ReservasLocal/bin/Debug
+build=ReservasLocal/bin/Debug
 if [ $# -gt 0 ] && [ "${1#--}" = "$1" ]; then build=$1; shift; fi
 exe=$(readlink -f "$build/ReservasAmigos.exe")
 [ -f "$exe" ] || { echo "ReservasAmigos.exe not found in $build"; exit 2; }
