@@ -1,5 +1,5 @@
 #!/bin/bash
-# Runs the app's own self-tests (the --*-test switches of Program.2.cs and the UI checks), then the
+# Runs the app's own self-tests (the --*-test switches of Program.cs and the UI checks), then the
 # installer test (tests/installer-test.sh, with the built installer), each in
 # a new data folder under one Xvfb started here, reads each exit code and JSON / failure.txt,
 # prints one line per switch and ends with the line "N passed, N failed".
