@@ -72,7 +72,7 @@ internal static class CoreCodec {
   }
   private static HashSet<string> BuildCurrencies() {
     HashSet<string> set=new HashSet<string>(StringComparer.Ordinal);
-    // Cultures that RowInfo cannot build throw ArgumentException and are skipped.
+    // Cultures that RegionInfo cannot build throw ArgumentException and are skipped.
     foreach(CultureInfo ci in CultureInfo.GetCultures(CultureTypes.SpecificCultures)) try { set.Add(new RegionInfo(ci.Name).ISOCurrencySymbol); } catch(ArgumentException) {}
     // These codes are added by hand so they are accepted even when no installed culture reports
     // them.

@@ -4,7 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Web.Script.Serialization;
-using Threads = System.Threading.Tasks;
+using Tasks = System.Threading.Tasks;
 
 namespace ReservasLocal {
     /// <summary>
@@ -205,13 +205,13 @@ namespace ReservasLocal {
             using(var storeB=new Store(path)) {
                 var initial=Report(Day,"concurrent-first",Row("CONCURRENT",120));
                 ReportImportPreview left=null, right=null;
-                Threads.Task.WaitAll(Threads.Task.Run(()=>left=storeA.CommitReport(initial)),Threads.Task.Run(()=>right=storeB.CommitReport(initial)));
+                Tasks.Task.WaitAll(Tasks.Task.Run(()=>left=storeA.CommitReport(initial)),Tasks.Task.Run(()=>right=storeB.CommitReport(initial)));
                 Check(left.CanCommit && right.CanCommit && left.ReportId==right.ReportId && storeA.GetReports().Count==1 && storeA.GetImports().Count==1, "dos conexiones importan archivo idéntico sin duplicación");
                 var x=Report(Day,"concurrent-X",Row("CONCURRENT",130));
                 var y=Report(Day,"concurrent-Y",Row("CONCURRENT",140));
                 long expected=storeA.PreviewReport(x).CurrentReportId.Value;
                 Check(storeB.PreviewReport(y).CurrentReportId==expected, "previews concurrentes observan mismo vigente");
-                Threads.Task.WaitAll(Threads.Task.Run(()=>left=storeA.CommitReport(x,expected)),Threads.Task.Run(()=>right=storeB.CommitReport(y,expected)));
+                Tasks.Task.WaitAll(Tasks.Task.Run(()=>left=storeA.CommitReport(x,expected)),Tasks.Task.Run(()=>right=storeB.CommitReport(y,expected)));
                 var winner=left.CanCommit ? left : right;
                 var loser=left.CanCommit ? right : left;
                 // The first committer changes the current report, so the other's confirmation is
