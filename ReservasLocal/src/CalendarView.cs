@@ -720,7 +720,7 @@ namespace ReservasLocal
                     calendarToolTip.SetToolTip(dayButton, tooltip);
                     // The date is read back from Tag rather than captured, so each handler uses
                     // the date of the button that raised it.
-                    dayButton.Click += delegate(object o, EventArgs e) { Button box = o as Button; SelectCalendarDate((DateTime)box.Tag); };
+                    dayButton.Click += delegate(object o, EventArgs e) { Button clicked = o as Button; SelectCalendarDate((DateTime)clicked.Tag); };
                     // Keys are midnight dates because gridStart is a date, which is what
                     // DayButtonForTests looks up with date.Date.
                     daysGrid.Controls.Add(dayButton, column, row); dayButtons[date] = dayButton;

@@ -417,9 +417,9 @@ namespace ReservasLocal
                 if (!markDestination) { base.OnDrawItem(e); return; }
 
                 var itemState = e.State;
-                var normalDrawEvent = new DrawItemEventArgs(e.Graphics, e.Font, e.Bounds, e.Index,
+                var highlightedDrawEvent = new DrawItemEventArgs(e.Graphics, e.Font, e.Bounds, e.Index,
                     itemState, e.ForeColor, Color.FromArgb(218, 240, 243));
-                base.OnDrawItem(normalDrawEvent);
+                base.OnDrawItem(highlightedDrawEvent);
                 var outline = e.Bounds;
                 outline.Inflate(-1, -1);
                 if (outline.Width <= 0 || outline.Height <= 0) return;

@@ -953,8 +953,8 @@ namespace ReservasLocal
         private static string SourceShort(string source)
         {
             if (string.IsNullOrWhiteSpace(source)) { return "Fuente pendiente"; }
-            int pipe = source.IndexOf(';');
-            return pipe >= 0 ? source.Substring(0, pipe) : source;
+            int separator = source.IndexOf(';');
+            return separator >= 0 ? source.Substring(0, separator) : source;
         }
 
         private void FormatTableCell(object sender, DataGridViewCellFormattingEventArgs e)

@@ -58,10 +58,10 @@ internal static class FloorVersionCodec {
             // accept them.
             var canonicalInput=CanonicalJson(json);
             var map=CoreCodec.Serializer().Deserialize<Dictionary<string,object>>(json);
-            // A payload is treated as the older layout only when it carries a Dependencies member;
-            // that layout then requires exactly eight keys, the other exactly seven.
-            bool legacy=map!=null&&map.ContainsKey("Dependencies");
-            FloorCodec.Keys(map,legacy?new[]{"Id","Name","ValidFrom","ValidTo","Notes","SavedAt","Markets","Dependencies"}:new[]{"Id","Name","ValidFrom","ValidTo","Notes","SavedAt","Markets"});
+            // A payload that carries a Dependencies member must have exactly eight keys; the older
+            // layout, without it, exactly seven.
+            bool hasDependencies=map!=null&&map.ContainsKey("Dependencies");
+            FloorCodec.Keys(map,hasDependencies?new[]{"Id","Name","ValidFrom","ValidTo","Notes","SavedAt","Markets","Dependencies"}:new[]{"Id","Name","ValidFrom","ValidTo","Notes","SavedAt","Markets"});
             StringFields(map,new[]{"Name","ValidFrom","ValidTo","Notes","SavedAt"}); Integer(map["Id"]);
             var markets=map["Markets"] as IEnumerable;
             if(markets==null || map["Markets"] is string) throw new InvalidDataException("Mercados JSON incompatibles.");
@@ -79,7 +79,7 @@ internal static class FloorVersionCodec {
                         if(!(basis[field] is decimal||basis[field] is int||basis[field] is long)) throw new InvalidDataException("Importe JSON incompatible.");
                 }
             }
-            if(legacy) {
+            if(hasDependencies) {
                 var dependencies=map["Dependencies"] as IEnumerable;
                 if(dependencies==null || map["Dependencies"] is string) throw new InvalidDataException("Dependencias JSON incompatibles.");
                 foreach(var item in dependencies) {

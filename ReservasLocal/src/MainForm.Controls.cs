@@ -51,10 +51,10 @@ namespace ReservasLocal
         static void FitGridHeights(DataGridView grid)
         {
             var cell = grid.DefaultCellStyle;
-            int text = TextRenderer.MeasureText("Ag", grid.Font).Height;
-            int row = Math.Max(text, TextRenderer.MeasureText("Ag", cell.Font ?? grid.Font).Height) + cell.Padding.Vertical + 4;
+            int textHeight = TextRenderer.MeasureText("Ag", grid.Font).Height;
+            int row = Math.Max(textHeight, TextRenderer.MeasureText("Ag", cell.Font ?? grid.Font).Height) + cell.Padding.Vertical + 4;
             var header = grid.ColumnHeadersDefaultCellStyle;
-            int head = Math.Max(text, TextRenderer.MeasureText("Ag", header.Font ?? grid.Font).Height) + header.Padding.Vertical + 4;
+            int head = Math.Max(textHeight, TextRenderer.MeasureText("Ag", header.Font ?? grid.Font).Height) + header.Padding.Vertical + 4;
             grid.RowTemplate.Height = row;
             grid.ColumnHeadersHeight = head;
             foreach (DataGridViewRow existing in grid.Rows) existing.Height = row;

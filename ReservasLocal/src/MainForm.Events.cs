@@ -36,15 +36,15 @@ namespace ReservasLocal {
    if(first==null)return false;
    // A second row with a different product code is required. Both tooltip and click must then
    // resolve per row rather than reuse one cached value.
-   var duplicate=rows.FirstOrDefault(x=>x.Item1.Index!=first.Item1.Index && !string.Equals(x.Item2.ProductCode,first.Item2.ProductCode,StringComparison.OrdinalIgnoreCase));
-   if(duplicate==null)return false;
+   var otherProduct=rows.FirstOrDefault(x=>x.Item1.Index!=first.Item1.Index && !string.Equals(x.Item2.ProductCode,first.Item2.ProductCode,StringComparison.OrdinalIgnoreCase));
+   if(otherProduct==null)return false;
    bool ok=true;
    var productColumn=grid.Columns["Prod"];productColumn.Visible=true;productColumn.Width=177;productColumn.DisplayIndex=0;
    grid.CurrentCell=first.Item1.Cells["Reserva"];
    int beforeRow=grid.CurrentCell.RowIndex;
    foreach(string name in new[]{"Prod","Producto"}){
     int column=grid.Columns[name].Index;
-    foreach(var item in new[]{first,duplicate}){
+    foreach(var item in new[]{first,otherProduct}){
      var args=CreateToolTipArgs(column,item.Item1.Index);
      InvokeGridEvent("OnCellToolTipTextNeeded",typeof(DataGridViewCellToolTipTextNeededEventArgs),args);
      string expected=catalog.Summary(item.Item2);

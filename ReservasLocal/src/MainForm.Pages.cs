@@ -222,7 +222,7 @@ namespace ReservasLocal
         {
             productsTab=new TabPage("Productos"){Padding=new Padding(8),BackColor=Paper}; tabs.TabPages.Add(productsTab);
             var cat=catalogTabs;cat.Dock=DockStyle.Fill; productsTab.Controls.Add(cat);
-            var p=new TabPage("Productos"){Padding=new Padding(5)};var location=new TabPage("Glosario"){Padding=new Padding(5)};var rates=new TabPage("Referencias tarifarias"){Padding=new Padding(5)};cat.TabPages.AddRange(new[]{p,location,rates});
+            var p=new TabPage("Productos"){Padding=new Padding(5)};var glossaryTab=new TabPage("Glosario"){Padding=new Padding(5)};var rates=new TabPage("Referencias tarifarias"){Padding=new Padding(5)};cat.TabPages.AddRange(new[]{p,glossaryTab,rates});
             var split=new SplitContainer{Size=new Size(1300,500),Dock=DockStyle.Fill,Orientation=Orientation.Vertical,SplitterDistance=520};
             productGrouping=new ProductGroupingController(products,catalog);split.Panel1.Controls.Add(productGrouping.View);
             split.Panel2.Padding=new Padding(8);
@@ -239,20 +239,20 @@ namespace ReservasLocal
             productTabs.TabPages.Add(coverageTab);productTabs.TabPages.Add(sheetTab);
             split.Panel2.Controls.Add(productTabs);
             products.CurrentCellChanged+=delegate{SelectProductForEditing();};
-            var loc=new SplitContainer{Size=new Size(1300,500),Dock=DockStyle.Fill,SplitterDistance=540};loc.Panel1.Controls.Add(terms);loc.Panel2.Padding=new Padding(12);
-            loc.Panel2.Controls.Add(ReadPanel(glossaryDetail));
+            var glossarySplit=new SplitContainer{Size=new Size(1300,500),Dock=DockStyle.Fill,SplitterDistance=540};glossarySplit.Panel1.Controls.Add(terms);glossarySplit.Panel2.Padding=new Padding(12);
+            glossarySplit.Panel2.Controls.Add(ReadPanel(glossaryDetail));
             // CurrentRow can be null while the glossary is rebound, and the detail text is left
             // unchanged then.
-            location.Controls.Add(loc);terms.SelectionChanged+=delegate{if(terms.CurrentRow!=null)glossaryDetail.Text=catalog.GlossaryText(Convert.ToString(terms.CurrentRow.Cells["Sigla"].Value));};
+            glossaryTab.Controls.Add(glossarySplit);terms.SelectionChanged+=delegate{if(terms.CurrentRow!=null)glossaryDetail.Text=catalog.GlossaryText(Convert.ToString(terms.CurrentRow.Cells["Sigla"].Value));};
             var grids=new TableLayoutPanel{Dock=DockStyle.Fill,RowCount=2};
             grids.RowStyles.Add(new RowStyle(SizeType.Absolute,45));grids.RowStyles.Add(new RowStyle(SizeType.Percent,100));
             grids.Controls.Add(new Label{Text="Referencias literales de las fuentes. Pisos SEPT–OCT–NOV 2026; no se aplican automáticamente a los precios importados.\nLos guiones y las monedas no determinadas se conservan; los importes de períodos distintos no se mezclan.",Dock=DockStyle.Fill},0,0);
             grids.Controls.Add(tariffs,0,1);rates.Controls.Add(grids);
-            var gTbl=new DataTable();foreach(var c in new[]{"Sigla","Nombre"})gTbl.Columns.Add(c);
+            var glossaryTable=new DataTable();foreach(var c in new[]{"Sigla","Nombre"})glossaryTable.Columns.Add(c);
             // Each glossary row supplies only code and name. The full text is fetched on selection
             // by its code.
-            foreach(var row in catalog.Glossary)gTbl.Rows.Add(Catalog.Text(row,"code"),Catalog.Text(row,"name"));
-            terms.DataSource=gTbl;SizeColumns(terms);
+            foreach(var row in catalog.Glossary)glossaryTable.Rows.Add(Catalog.Text(row,"code"),Catalog.Text(row,"name"));
+            terms.DataSource=glossaryTable;SizeColumns(terms);
             // Tariff references: amounts that parse become decimals, the rest stay as literal text.
             var t=new DataTable();foreach(var c in new[]{"Tipo","Mercado","Clase","Período","Importe","Moneda","Vigencia","Fuente","Texto literal","Interpretación","Estado"})t.Columns.Add(c,c=="Importe"?typeof(object):typeof(string));
             // Importe is typed object so decimals and unparsed literal amounts can share the

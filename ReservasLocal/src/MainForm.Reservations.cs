@@ -155,11 +155,11 @@ namespace ReservasLocal
             Dictionary<string, ViewColumn> view = preservePosition && activeViewState != null ? (activeViewState.Columns ?? new Dictionary<string, ViewColumn>()) : CaptureView();
             applyLoadedColumnsNextRender = false;
             DataTable data = Table(filtered);
-            // pages is the last valid zero-based page index, not a page count: 0 rows gives 0, 50
-            // rows with PageSize 25 gives 1, 51 rows gives 2. The clamp below keeps page in range
+            // lastPage is the last valid zero-based page index: 0 rows gives 0, 50 rows with
+            // PageSize 25 gives 1, 51 rows gives 2. The clamp below keeps page in range
             // after filtering shrinks the result.
-            int pages = Math.Max(0, (int)Math.Ceiling(filtered.Count / (double)PageSize) - 1);
-            if (page > pages) page = pages;
+            int lastPage = Math.Max(0, (int)Math.Ceiling(filtered.Count / (double)PageSize) - 1);
+            if (page > lastPage) page = lastPage;
             DataTable shown = ReservationProductGrouping.Page(data, sortKey, descending, page, PageSize, GroupByProd);
             grid.DataSource = shown;
             var numeric = (HashSet<string>)data.ExtendedProperties["NumericColumns"];

@@ -340,10 +340,10 @@ namespace ReservasLocal {
             if (document != null && document.Options != null) {
                 foreach (var option in document.Options) {
                     if (option == null || string.IsNullOrWhiteSpace(option.Code)) continue;
-                    ClientCoverageOption shared;
+                    ClientCoverageOption existing;
                     // An existing entry takes the stored Hidden flag rather than being added
                     // again, so a code present in both the catalog and the document appears once.
-                    if (options.TryGetValue(option.Code.Trim(), out shared)) shared.Hidden = option.Hidden;
+                    if (options.TryGetValue(option.Code.Trim(), out existing)) existing.Hidden = option.Hidden;
                     else add(option.Code, option.Hidden);
                 }
             }

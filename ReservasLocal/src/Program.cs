@@ -120,11 +120,11 @@ namespace ReservasLocal {
     }
     if(args.Contains("--includes-test")){
      if(dataIndex<0)throw new ArgumentException("La prueba requiere --data-dir aislado.");
-     var ui=IncludesUiTests.Run(Path.Combine(baseDir,"catalog.json"),dataDir); ui["catalogChecks"]=IncludesTests.Run(new Catalog(Path.Combine(baseDir,"catalog.json"))); File.WriteAllText(Path.Combine(dataDir,"includes-tests.json"),new JavaScriptSerializer().Serialize(ui),Encoding.UTF8); return 0;
+     var result=IncludesUiTests.Run(Path.Combine(baseDir,"catalog.json"),dataDir); result["catalogChecks"]=IncludesTests.Run(new Catalog(Path.Combine(baseDir,"catalog.json"))); File.WriteAllText(Path.Combine(dataDir,"includes-tests.json"),new JavaScriptSerializer().Serialize(result),Encoding.UTF8); return 0;
     }
     if(args.Contains("--columns-test")){
      if(dataIndex<0)throw new ArgumentException("La prueba requiere --data-dir aislado.");
-     var ui=ColumnsUiTests.Run(Path.Combine(baseDir,"catalog.json"),dataDir); ui["groupingChecks"]=ProductGroupingTests.Run(new Catalog(Path.Combine(baseDir,"catalog.json"))); File.WriteAllText(Path.Combine(dataDir,"columns-tests.json"),new JavaScriptSerializer().Serialize(ui),Encoding.UTF8); return 0;
+     var result=ColumnsUiTests.Run(Path.Combine(baseDir,"catalog.json"),dataDir); result["groupingChecks"]=ProductGroupingTests.Run(new Catalog(Path.Combine(baseDir,"catalog.json"))); File.WriteAllText(Path.Combine(dataDir,"columns-tests.json"),new JavaScriptSerializer().Serialize(result),Encoding.UTF8); return 0;
     }
     if(args.Contains("--scroll-test")){
      if(dataIndex<0)throw new ArgumentException("La prueba requiere --data-dir aislado.");

@@ -127,8 +127,8 @@ namespace ReservasLocal {
       string normalized = Regex.Replace(header.Trim(), "\\s+", " ");
       // Only decimal and int values, plus the two named text columns, are ever turned into
       // numbers. Text in every other column is left as text.
-      bool money = value is decimal || value is int || string.Equals(normalized, "Exchange Rate", StringComparison.OrdinalIgnoreCase) || string.Equals(normalized, "Adv Book Days", StringComparison.OrdinalIgnoreCase);
-      if (!money || !decimal.TryParse(text.Trim(), NumberStyles.Float, Invariant, out result)) return text;
+      bool numericCandidate = value is decimal || value is int || string.Equals(normalized, "Exchange Rate", StringComparison.OrdinalIgnoreCase) || string.Equals(normalized, "Adv Book Days", StringComparison.OrdinalIgnoreCase);
+      if (!numericCandidate || !decimal.TryParse(text.Trim(), NumberStyles.Float, Invariant, out result)) return text;
       // Passing the value through "G15" simulates Excel's 15 significant digits. If the money
       // display differs after that trip, storing the cell as a number would change visible cents.
       decimal roundTrip = decimal.Parse(result.ToString("G15", Invariant), NumberStyles.Float, Invariant);
@@ -305,11 +305,11 @@ namespace ReservasLocal {
               else text = d.ToString("yyyy-MM-dd HH:mm:ss.fffffff", Invariant);
             } else if (value is decimal || value is int) {
               text = (value is decimal ? ((decimal)value).ToString("G29", Invariant) : Convert.ToString(value, Invariant));
-              bool control = headers[c]=="Diff" || headers[c]=="%Diff" || headers[c]=="Daily Rate";
+              bool alwaysNumeric = headers[c]=="Diff" || headers[c]=="%Diff" || headers[c]=="Daily Rate";
               // Diff, %Diff and Daily Rate are always written as numbers. Any other value is
               // written as a number only when it has at most 15 significant digits, so Excel does
               // not round it. For example, "1234567890123456" stays as text.
-              if (control || text.Replace(".", "").TrimStart('-', '0').Length <= 15) { style = headers[c] == "%Diff" ? 4 : 3; number = true; }
+              if (alwaysNumeric || text.Replace(".", "").TrimStart('-', '0').Length <= 15) { style = headers[c] == "%Diff" ? 4 : 3; number = true; }
             } else { text = Convert.ToString(value, Invariant); if (headers[c] == "Exchange Rate" || headers[c] == "Adv Book Days") { decimal n; if (!string.IsNullOrWhiteSpace(text) && "=+-@".IndexOf(text.TrimStart()[0]) < 0 && decimal.TryParse(text.Trim(), NumberStyles.Float, Invariant, out n)) { string norm = n.ToString("G29", Invariant); if (norm.Replace(".", "").TrimStart('0').Length <= 15) { text = norm; style = 3; number = true; } } } }
             Cell(x, Column(c + 1) + rowId, text, style, number);
           }

@@ -80,8 +80,8 @@ namespace ReservasLocal
             Padding padding = grid.Rows[e.RowIndex].Cells[e.ColumnIndex].InheritedStyle.Padding;
             // Left padding grows by the marker plus 5 pixels so the date text starts to the right
             // of the circle.
-            int diameter = Diameter(e.CellStyle.Font ?? grid.Font, grid.Rows[e.RowIndex].Height) + 5;
-            e.CellStyle.Padding = new Padding(padding.Left + diameter, padding.Top, padding.Right, padding.Bottom);
+            int markerWidth = Diameter(e.CellStyle.Font ?? grid.Font, grid.Rows[e.RowIndex].Height) + 5;
+            e.CellStyle.Padding = new Padding(padding.Left + markerWidth, padding.Top, padding.Right, padding.Bottom);
         }
 
         private void PaintPickup(object sender, DataGridViewCellPaintingEventArgs e)
@@ -98,14 +98,14 @@ namespace ReservasLocal
                 e.CellBounds.Top + (e.CellBounds.Height - diameter) / 2, diameter, diameter);
             // Clipping to the visible cell area keeps the marker from spilling onto neighbouring
             // cells or frozen columns when scrolled.
-            Rectangle text = Rectangle.Intersect(e.ClipBounds, grid.GetCellDisplayRectangle(e.ColumnIndex, e.RowIndex, true));
-            text = Rectangle.Intersect(text, grid.ClientRectangle);
+            Rectangle visibleCell = Rectangle.Intersect(e.ClipBounds, grid.GetCellDisplayRectangle(e.ColumnIndex, e.RowIndex, true));
+            visibleCell = Rectangle.Intersect(visibleCell, grid.ClientRectangle);
             var state = e.Graphics.Save();
             try
             {
                 // The Graphics state is saved and restored so the clip and antialiasing do not
                 // carry over to later cells.
-                e.Graphics.SetClip(text, System.Drawing.Drawing2D.CombineMode.Intersect);
+                e.Graphics.SetClip(visibleCell, System.Drawing.Drawing2D.CombineMode.Intersect);
                 e.Graphics.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
                 using (var brush = new SolidBrush(Amber)) e.Graphics.FillEllipse(brush, circle);
                 using (var marker = new Font(font, FontStyle.Bold))

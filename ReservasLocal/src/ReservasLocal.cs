@@ -83,8 +83,8 @@ public sealed class Catalog {
   var cov=IncludedCoverages(r.Prefix);string adj=Adjustment(r);
   // The summary keeps only the amount part of a resolved adjustment; the text from " respecto a "
   // on is cut, so that marker must stay in the Adjustment wording.
-  int dos=adj.IndexOf(" respecto a ",StringComparison.Ordinal);
-  if(dos>=0)adj=adj.Substring(0,dos);
+  int markerIndex=adj.IndexOf(" respecto a ",StringComparison.Ordinal);
+  if(markerIndex>=0)adj=adj.Substring(0,markerIndex);
   else adj=adj.Contains("No resuelto")?"Tramo ambiguo: consultar ajuste literal en la ficha.":"Consulte ajustes y vigencia en la ficha.";
   return r.ProductCode+" · "+p.Brand+" · "+p.Family+" / "+p.Variant+"\n"+(HasClientConfiguration(r.Prefix)?"Selección del cliente: ":"Incluidas según catálogo: ")+cov+"\n"+adj+"\nNo se suma al precio. Vigencia de la reserva no confirmada.\nClic o Enter para abrir la ficha y sus fuentes.";}
  public string Adjustment(Reservation r){
@@ -111,21 +111,21 @@ public sealed class Catalog {
  /// An empty reservation Id means a catalogue-only view with no booking data, so duration, brand
  /// check and tariff floors are skipped.
  /// </summary>
- public string Explain(Reservation r){var b=new StringBuilder();var p=Find(r.Prefix);bool repo=string.IsNullOrEmpty(r.Id);
+ public string Explain(Reservation r){var b=new StringBuilder();var p=Find(r.Prefix);bool catalogOnly=string.IsNullOrEmpty(r.Id);
   b.AppendLine("PRODUCTO "+r.ProductCode+"  ·  Prefijo "+r.Prefix);
-  if(repo)b.AppendLine("Referencia de catálogo. Seleccione una reserva para ver sus datos y duración.");else{b.AppendLine("El reporte informa: "+r.Brand+" · "+r.Days+" días · Clase "+r.VehicleClass);b.AppendLine("Vendedor: "+(string.IsNullOrWhiteSpace(r.Seller)?"No informado como campo independiente":r.Seller)+"\nContrato: "+r.ContractId+" · "+r.ContractName);b.AppendLine("Descripción original: "+r.ProductDescription);}if(HasClientConfiguration(r.Prefix))b.AppendLine("\n"+ClientCoverageDetails(r.Prefix));
+  if(catalogOnly)b.AppendLine("Referencia de catálogo. Seleccione una reserva para ver sus datos y duración.");else{b.AppendLine("El reporte informa: "+r.Brand+" · "+r.Days+" días · Clase "+r.VehicleClass);b.AppendLine("Vendedor: "+(string.IsNullOrWhiteSpace(r.Seller)?"No informado como campo independiente":r.Seller)+"\nContrato: "+r.ContractId+" · "+r.ContractName);b.AppendLine("Descripción original: "+r.ProductDescription);}if(HasClientConfiguration(r.Prefix))b.AppendLine("\n"+ClientCoverageDetails(r.Prefix));
   if(p==null){b.AppendLine("\nSIN CLASIFICAR\nNo existe equivalencia en la evidencia. No se infieren marca, familia ni coberturas a partir de letras o números.");return b.ToString();}
   b.AppendLine("\nEL CATÁLOGO INDICA\nMarca esperada: "+p.Brand+"\nMercado: "+p.Family+"\nVariante: "+p.Variant+"\nModalidad: "+p.Modality);
   // The brand comparison ignores case and surrounding spaces; a null brand counts as empty.
-  if(!repo&&!BrandMatches(r.Brand,p.Brand))b.AppendLine("ATENCIÓN: la marca del reporte difiere de la marca del catálogo.");
+  if(!catalogOnly&&!BrandMatches(r.Brand,p.Brand))b.AppendLine("ATENCIÓN: la marca del reporte difiere de la marca del catálogo.");
   foreach(var c in Maps(p.Data,"coverages"))b.AppendLine(Text(c,"code")+": "+CoverageState(Text(c,"state")));
   b.AppendLine("\nLas coberturas omitidas están NO ESPECIFICADAS; una omisión no demuestra exclusión.");
-  b.AppendLine("\nAJUSTES\n"+(repo?"Importes literales de referencia. Consulte una reserva para su contexto de duración.":Adjustment(r)));
+  b.AppendLine("\nAJUSTES\n"+(catalogOnly?"Importes literales de referencia. Consulte una reserva para su contexto de duración.":Adjustment(r)));
   foreach(var a in Maps(Data,"adjustments").Where(x=>Items(x,"prefixes").Any(y=>string.Equals(Convert.ToString(y),r.Prefix,StringComparison.OrdinalIgnoreCase)))){foreach(var s in Maps(a,"segments"))b.AppendLine("• "+Text(s,"literal"));b.AppendLine("Fuente: "+Text(a,"source")+"\nVigencia: "+Text(a,"validityText")+"\n"+Text(a,"warning"));}
-  b.AppendLine("\nNo hay evidencia para confirmar un importe cobrado por separado."+(repo?"":" Seat Price y Total Price se conservan exactamente como fueron importados."));
+  b.AppendLine("\nNo hay evidencia para confirmar un importe cobrado por separado."+(catalogOnly?"":" Seat Price y Total Price se conservan exactamente como fueron importados."));
   b.AppendLine("\nREFERENCIA TARIFARIA\nLos pisos fotografiados corresponden a SEPT–OCT–NOV 2026. Identificar el catálogo no valida el precio histórico ni su base fiscal/comercial. No se emite veredicto de precio incorrecto.");
   // Floors must match kind, market and vehicle class exactly and case-sensitively.
-  if(!repo){var floors=Tariffs.Where(x=>Text(x,"kind")=="floor"&&Text(x,"market")==p.Family&&Text(x,"vehicleClass")==r.VehicleClass).ToList();
+  if(!catalogOnly){var floors=Tariffs.Where(x=>Text(x,"kind")=="floor"&&Text(x,"market")==p.Family&&Text(x,"vehicleClass")==r.VehicleClass).ToList();
    if(floors.Count==0)b.AppendLine("No hay un piso con correspondencia exacta para clase "+r.VehicleClass+" y mercado "+p.Family+" en las tablas transcritas.");
    else{b.AppendLine("La clase coincide con estas referencias impresas:");foreach(var f in floors)b.AppendLine(Text(f,"period")+": "+Text(f,"amount")+" "+Text(f,"currency")+". "+Text(f,"validityText")+" ["+Text(f,"source")+"]");b.AppendLine("No se puede comparar con el cobro usando sólo estas referencias impresas: no identifican moneda ni acreditan una base fiscal/comercial o vigencia contractual para el retiro "+(r.Pickup.HasValue?r.Pickup.Value.ToString("dd/MM/yyyy"):"no informado")+". La comparación orientativa de la tabla utiliza una versión guardada y habilitada, con moneda identificada, y los tramos de duración acordados; su explicación aparece en la reserva.");}}
   // A note's market may list several markets separated by '/'; each piece must equal the product

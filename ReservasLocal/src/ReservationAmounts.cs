@@ -138,7 +138,7 @@ namespace ReservasLocal
         {
             // The difference error is checked first because the percentage cannot be computed
             // without it.
-            string diff = DifferenceError(reservation); if (diff.Length > 0) return "No se puede calcular el porcentaje: " + diff;
+            string differenceError = DifferenceError(reservation); if (differenceError.Length > 0) return "No se puede calcular el porcentaje: " + differenceError;
             // When d has a value, Difference has already confirmed that SeatPrice is set, so
             // reading .Value cannot throw.
             decimal? d = Difference(reservation); if (!d.HasValue || reservation.SeatPrice.Value == 0m) return "";

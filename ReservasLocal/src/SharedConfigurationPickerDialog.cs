@@ -186,12 +186,12 @@ namespace ReservasLocal
                 SharedConfigurationSaveDialog.FitWrappedLabel(explanation, 52);
                 // Date and sequence columns fit their longest text; the description takes the rest,
                 // less room for the list's own vertical scroll bar.
-                int date = TextRenderer.MeasureText("31/12/2026 23:59", entries.Font).Width + 24;
-                int sequence = TextRenderer.MeasureText("Secuencia", entries.Font).Width + 24;
-                int description = Math.Max(160, entries.ClientSize.Width - date - sequence - SystemInformation.VerticalScrollBarWidth - 4);
-                if (entries.Columns[0].Width != description) entries.Columns[0].Width = description;
-                if (entries.Columns[1].Width != date) entries.Columns[1].Width = date;
-                if (entries.Columns[2].Width != sequence) entries.Columns[2].Width = sequence;
+                int dateWidth = TextRenderer.MeasureText("31/12/2026 23:59", entries.Font).Width + 24;
+                int sequenceWidth = TextRenderer.MeasureText("Secuencia", entries.Font).Width + 24;
+                int descriptionWidth = Math.Max(160, entries.ClientSize.Width - dateWidth - sequenceWidth - SystemInformation.VerticalScrollBarWidth - 4);
+                if (entries.Columns[0].Width != descriptionWidth) entries.Columns[0].Width = descriptionWidth;
+                if (entries.Columns[1].Width != dateWidth) entries.Columns[1].Width = dateWidth;
+                if (entries.Columns[2].Width != sequenceWidth) entries.Columns[2].Width = sequenceWidth;
                 float fitScale = Math.Max(SmallScreenLayout.ContentScale(this), Font.SizeInPoints / 9F);
                 viewport.SetMinimumContentSize(new Size(620, Math.Max(330, (int)Math.Ceiling(330F * fitScale))));
             }

@@ -238,9 +238,9 @@ namespace ReservasLocal
             // stored import date flags reports older than one already applied. Equal dates pass
             // here.
             if(batch.ReportDate.HasValue && maxText!=null && string.CompareOrdinal(batch.ReportDate.Value.Date.ToString("yyyy-MM-dd",CoreCodec.Invariant),maxText)<0) pr.Errors.Add("Reporte antiguo: existe una carga con fecha de referencia posterior. No se aplicará este archivo.");
-            var ex=db.Query("SELECT id,brand,fingerprint,report_date FROM reservations").ToDictionary(r=>r["id"],StringComparer.Ordinal);
+            var existing=db.Query("SELECT id,brand,fingerprint,report_date FROM reservations").ToDictionary(r=>r["id"],StringComparer.Ordinal);
             foreach(var r in p.Rows) {
-                if(!ex.TryGetValue(r.Id,out var old)) { pr.NewCount++;p.New.Add(r.Id); continue; }
+                if(!existing.TryGetValue(r.Id,out var old)) { pr.NewCount++;p.New.Add(r.Id); continue; }
                 // A reservation id must keep its brand; a different brand is treated as an
                 // identity conflict.
                 if(old["brand"]!=r.Brand) pr.Errors.Add("Conflicto de identidad: marca distinta para una reserva existente en "+CoreCodec.RowLabel(r)+".");
@@ -325,7 +325,7 @@ namespace ReservasLocal
             // Enabled seasons are sorted by start date, and each must start after the previous one
             // ends. Ends are inclusive, so a season starting on the day another ends counts as an
             // overlap.
-            var episodes=enabled.Where(x=>!x.IsDefault).OrderBy(x=>x.ValidFrom,StringComparer.Ordinal).ToList();for(int i=1;i<episodes.Count;i++)if(string.CompareOrdinal(episodes[i].ValidFrom,episodes[i-1].ValidTo)<=0)throw new InvalidDataException("Hay temporadas habilitadas superpuestas.");
+            var seasons=enabled.Where(x=>!x.IsDefault).OrderBy(x=>x.ValidFrom,StringComparer.Ordinal).ToList();for(int i=1;i<seasons.Count;i++)if(string.CompareOrdinal(seasons[i].ValidFrom,seasons[i-1].ValidTo)<=0)throw new InvalidDataException("Hay temporadas habilitadas superpuestas.");
         }
         public List<FloorVersion> GetFloorVersions(){lock(gate){Ready();return db.Query(VersionSelect+" ORDER BY id DESC").Select(DecodeVersionRow).ToList();}}
         /// <summary>

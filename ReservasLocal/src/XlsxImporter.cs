@@ -213,10 +213,10 @@ namespace ReservasLocal
                     // Quoted literals, backslash-escaped characters and bracketed sections are
                     // removed before scanning. Without this, text such as "days" inside quotes or
                     // a colour tag would make a number format look like a date.
-                    var literal = Regex.Replace(code, "\"[^\"]*\"|\\\\.|\\[[^\\]]*\\]", "");
+                    var withoutLiterals = Regex.Replace(code, "\"[^\"]*\"|\\\\.|\\[[^\\]]*\\]", "");
                     // A custom code with the same id overrides the built-in range decision, in
                     // either direction.
-                    date = Regex.IsMatch(literal, "[ydhms]", RegexOptions.IgnoreCase);
+                    date = Regex.IsMatch(withoutLiterals, "[ydhms]", RegexOptions.IgnoreCase);
                 }
                 // The index i is the position of the xf in cellXfs. That position is exactly what
                 // a cell's s attribute refers to, so the order of this loop must not change.
