@@ -142,9 +142,9 @@ public static class CalendarEventsTests {
       // collide with this replacement.
       Check(replacement.Id != saved.Id, "ID eliminado nunca se reutiliza para otra regla");
       Reject(() => peer.SaveCalendarEvent(saved), "regla eliminada no sobrescribe evento nuevo");
-      string activeHash = Hash(backup);
+      string backupHash = Hash(backup);
       store.Restore(backup);
-      Check(Hash(backup) == activeHash && store.GetCalendarEvents().Single().Note == saved.Note,
+      Check(Hash(backup) == backupHash && store.GetCalendarEvents().Single().Note == saved.Note,
         "restore recupera eventos y no altera fuente");
     }
     using (Store restored = new Store(path)) {
@@ -242,9 +242,9 @@ public static class CalendarEventsTests {
       // A plain file named "backups" takes the place of the backup directory, so the snapshot
       // taken before migration cannot be created.
       string blocked=Path.Combine(directory,"blocked-migration");Directory.CreateDirectory(blocked);string blockedLegacy=Path.Combine(blocked,"legacy.sqlite");File.Copy(Path.Combine(directory,"source-v4.sqlite"),blockedLegacy);File.WriteAllText(Path.Combine(blocked,"backups"),"bloqueo sintético");
-      string blockedHash=Hash(blockedLegacy);bool blocked_=false;try{using(Store autoStore=new Store(blockedLegacy)){}}catch(IOException){blocked_=true;}
+      string blockedHash=Hash(blockedLegacy);bool openFailed=false;try{using(Store autoStore=new Store(blockedLegacy)){}}catch(IOException){openFailed=true;}
       // Opening must fail with IOException and leave the v4 file byte-for-byte unchanged.
-      Check(blocked_&&Hash(blockedLegacy)==blockedHash,"si no puede crear respaldo previo no ejecuta DDL ni cambia base v4");
+      Check(openFailed&&Hash(blockedLegacy)==blockedHash,"si no puede crear respaldo previo no ejecuta DDL ni cambia base v4");
       string concurrent=Path.Combine(directory,"concurrent-migration.sqlite"); File.Copy(Path.Combine(directory,"source-v4.sqlite"),concurrent);
       bool firstOpened=false,secondOpened=false;
       // Two Stores open the same v4 copy at the same time. Both must end up with a v5 schema and
@@ -253,14 +253,14 @@ public static class CalendarEventsTests {
         Task.Run(()=>{using(Store second=new Store(concurrent)) secondOpened=second.GetCalendarEvents().Count==0;}));
       Check(firstOpened && secondOpened, "dos conexiones abren migración concurrente sin eventos inventados");
       using(NativeDatabase concurrentDb=new NativeDatabase(concurrent,true)) { Store.ValidateDatabase(concurrentDb); Check(concurrentDb.Scalar("PRAGMA user_version")=="5","migración concurrente deja esquema final válido"); }
-      string good=Path.Combine(directory,"good.sqlite"); target.Backup(good); string activeHash=Logical(active);
+      string good=Path.Combine(directory,"good.sqlite"); target.Backup(good); string activeLogical=Logical(active);
       // Each case breaks one rule: an impossible date, a revision of 2147483648 (int.MaxValue +
       // 1), a name made of a NUL character, a schema version newer than 5, and an unknown extra
       // column. ignore_check_constraints lets these updates get past CHECK constraints.
       int corrupt=0; string[] updates={"UPDATE calendar_events SET start_date='2026-02-30'","UPDATE calendar_events SET revision=2147483648","UPDATE calendar_events SET name=char(0)","PRAGMA user_version=6","ALTER TABLE calendar_events ADD COLUMN surprise TEXT"};
       // Each corrupt copy must be refused by Restore without changing the active database, and
       // also refused when opened directly.
-      foreach(string update in updates){ string file=Path.Combine(directory,"corrupt-calendar-"+(++corrupt)+".sqlite"); File.Copy(good,file); using(NativeDatabase db=new NativeDatabase(file,false)){db.Exec("PRAGMA ignore_check_constraints=ON");db.Exec(update);} Reject(()=>target.Restore(file),"restore rechaza datos/esquema futuros o corruptos "+corrupt); Check(Logical(active)==activeHash,"restore inválido conserva activa "+corrupt); Reject(()=>new Store(file).Dispose(),"abrir base inválida rechaza antes DDL "+corrupt); }
+      foreach(string update in updates){ string file=Path.Combine(directory,"corrupt-calendar-"+(++corrupt)+".sqlite"); File.Copy(good,file); using(NativeDatabase db=new NativeDatabase(file,false)){db.Exec("PRAGMA ignore_check_constraints=ON");db.Exec(update);} Reject(()=>target.Restore(file),"restore rechaza datos/esquema futuros o corruptos "+corrupt); Check(Logical(active)==activeLogical,"restore inválido conserva activa "+corrupt); Reject(()=>new Store(file).Dispose(),"abrir base inválida rechaza antes DDL "+corrupt); }
     }
   }
   public static Dictionary<string,object> Run(string catalogPath, string dataDir) {

@@ -134,8 +134,8 @@ namespace ReservasLocal {
                     Check(checks,indicator.GetTooltip("DEMO-001")==""&&indicator.GetTooltip("DEMO-005")=="","eliminar regla anual quita avisos actuales y futuros");
                     Call(form,"NavigateTo","calendar");Pump(form);
                     view=Field<CalendarView>(form,"calendarView");
-                    var avoidanceRow=view.SavedEventsForTests.Rows.Cast<DataGridViewRow>().Single(r=>((CalendarEvent)r.Tag).Id==christmas.Id);
-                    view.SavedEventsForTests.CurrentCell=avoidanceRow.Cells[0];view.EditEventButtonForTests.PerformClick();Pump(form);
+                    var christmasRow=view.SavedEventsForTests.Rows.Cast<DataGridViewRow>().Single(r=>((CalendarEvent)r.Tag).Id==christmas.Id);
+                    view.SavedEventsForTests.CurrentCell=christmasRow.Cells[0];view.EditEventButtonForTests.PerformClick();Pump(form);
                     Check(checks,view.NameInputForTests.Text=="Navidad"&&!view.HasUnsavedChangesForTests,
                         "editor limpio conserva la regla elegida antes de restaurar");
                     string backupPath=Path.Combine(dataDir,"respaldo-otra-edicion.sqlite");

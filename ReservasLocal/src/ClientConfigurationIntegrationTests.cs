@@ -43,10 +43,10 @@ public static class ClientConfigurationIntegrationTests {
                 editor.SavePrompt = (owner, prefix) => true;
                 Call(form, "NavigateTo", "products"); SelectProduct(products, "AW");
                 Pump(form); Check(checks, editor.CurrentPrefix == "AW", "seleccionar el producto de la grilla abre su editor por prefijo");
-                Dictionary<string, CheckBox> checks1 = Field<Dictionary<string, CheckBox>>(editor, "checks");
-                checks1["CDW"].Checked = true;
-                checks1["KM LIBRE"].Checked = false;
-                checks1["GPS"].Checked = true;
+                Dictionary<string, CheckBox> coverageBoxes = Field<Dictionary<string, CheckBox>>(editor, "checks");
+                coverageBoxes["CDW"].Checked = true;
+                coverageBoxes["KM LIBRE"].Checked = false;
+                coverageBoxes["GPS"].Checked = true;
                 FindButton(editor, "Guardar cambios").PerformClick(); Pump(form);
                 // Expected order follows the stored option order, not the order the boxes were
                 // ticked; KM LIBRE is unticked, so it drops out of the list.
@@ -59,7 +59,7 @@ public static class ClientConfigurationIntegrationTests {
                 Check(checks, (decimal)grid.Rows[0].Cells["Seat Price"].Value == 100m && (decimal)grid.Rows[0].Cells["Total Price"].Value == 500m, "editar inclusiones conserva precios y tipos numéricos");
                 // The editor's checkbox dictionary is fetched again before each use because a save
                 // or a reselection may rebuild it.
-                checks1 = Field<Dictionary<string, CheckBox>>(editor, "checks"); checks1["TAX"].Checked = false;
+                coverageBoxes = Field<Dictionary<string, CheckBox>>(editor, "checks"); coverageBoxes["TAX"].Checked = false;
                 // Cancel must keep both the draft and the Products tab, so the tab and
                 // pending-state checks run before any discard.
                 editor.PendingPrompt = owner => ProductCoveragePendingDecision.Cancel;
@@ -95,17 +95,17 @@ public static class ClientConfigurationIntegrationTests {
                 // The backup is taken after the export and before the CDW change, so a restore
                 // must bring CDW back.
                 string backup = Path.Combine(dataDir, "restore-source.sqlite"); source.Backup(backup);
-                Call(form, "NavigateTo", "products"); SelectProduct(products, "AW"); checks1 = Field<Dictionary<string, CheckBox>>(editor, "checks"); checks1["CDW"].Checked = false;
+                Call(form, "NavigateTo", "products"); SelectProduct(products, "AW"); coverageBoxes = Field<Dictionary<string, CheckBox>>(editor, "checks"); coverageBoxes["CDW"].Checked = false;
                 // CDW is saved as unticked, while TAX is left unsaved as a draft; the cancelled
                 // restore must keep both states unchanged.
-                FindButton(editor, "Guardar cambios").PerformClick(); checks1 = Field<Dictionary<string, CheckBox>>(editor, "checks"); checks1["TAX"].Checked = false;
+                FindButton(editor, "Guardar cambios").PerformClick(); coverageBoxes = Field<Dictionary<string, CheckBox>>(editor, "checks"); coverageBoxes["TAX"].Checked = false;
                 editor.PendingPrompt = owner => ProductCoveragePendingDecision.Cancel;
                 Check(checks, !form.RestoreClientBackup(backup) && editor.HasPendingChanges && !sourceService.GetCoverageChoices("AW", false).Single(c => c.Code == "CDW").Included, "cancelar restauración conserva base y borrador de inclusiones");
                 editor.PendingPrompt = owner => ProductCoveragePendingDecision.Discard;
                 // Discard lets the restore proceed past the pending TAX draft.
                 Check(checks, form.RestoreClientBackup(backup), "restaurar un respaldo SQLite recarga la configuración del cliente");
-                SelectProduct(products, "AW"); checks1 = Field<Dictionary<string, CheckBox>>(editor, "checks");
-                Check(checks, checks1["CDW"].Checked && checks1["TAX"].Checked && Convert.ToString(grid.Rows[0].Cells["Incluye"].Value) == "CDW, TAX, GPS" &&
+                SelectProduct(products, "AW"); coverageBoxes = Field<Dictionary<string, CheckBox>>(editor, "checks");
+                Check(checks, coverageBoxes["CDW"].Checked && coverageBoxes["TAX"].Checked && Convert.ToString(grid.Rows[0].Cells["Incluye"].Value) == "CDW, TAX, GPS" &&
                     catalog.Summary(source.GetReservations().Single()).Contains("CDW, TAX, GPS"), "checklist, grilla y tooltip coinciden con la configuración restaurada sin reiniciar");
                 form.Close();
             }
@@ -127,8 +127,8 @@ public static class ClientConfigurationIntegrationTests {
                 DataGridView products = Field<DataGridView>(form, "products");
                 SelectProduct(products, "AW");
                 ProductCoverageEditor editor = Field<ProductCoverageEditor>(form, "productCoverageEditor");
-                Dictionary<string, CheckBox> checks1 = Field<Dictionary<string, CheckBox>>(editor, "checks");
-                Check(checks, checks1["GPS"].Checked && checks1["CDW"].Checked && !checks1["KM LIBRE"].Checked, "el checklist del segundo equipo refleja la personalización importada");
+                Dictionary<string, CheckBox> coverageBoxes = Field<Dictionary<string, CheckBox>>(editor, "checks");
+                Check(checks, coverageBoxes["GPS"].Checked && coverageBoxes["CDW"].Checked && !coverageBoxes["KM LIBRE"].Checked, "el checklist del segundo equipo refleja la personalización importada");
                 Field<ProductGroupingController>(form, "productGrouping").SelectedGrouping = "Mercado";
                 Pump(form);
                 // Grouping by "Mercado" inserts group header rows; the first one is selected to

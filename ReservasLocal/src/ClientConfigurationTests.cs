@@ -228,13 +228,13 @@ namespace ReservasLocal
             ClientConfigurationService.WriteFile(largeFile, large);
             Check(checks, ClientConfigurationService.Encode(
                 ClientConfigurationService.ReadFile(largeFile)) == largeJson, "Archivo máximo verificado se vuelve a leer íntegro");
-            string largeOptions = Path.Combine(work, "large.sqlite");
+            string largeDatabasePath = Path.Combine(work, "large.sqlite");
             ClientConfigurationService largeService;
             string before;
-            using (Store largeStore = new Store(largeOptions))
+            using (Store largeStore = new Store(largeDatabasePath))
             {
                 largeService = new ClientConfigurationService(largeStore, catalog);
-                before = OperationalSnapshot(largeOptions);
+                before = OperationalSnapshot(largeDatabasePath);
                 largeService.Import(large, 96);
                 Check(checks, largeService.Load().Products.Count == 512 &&
                     largeService.Load().Options.Count == 128,
@@ -242,7 +242,7 @@ namespace ReservasLocal
                 ClientConfigurationDocument largeRoundtrip = largeService.Export(96);
                 largeRoundtrip.ExportedAtUtc = large.ExportedAtUtc;
                 Check(checks, ClientConfigurationService.Encode(largeRoundtrip) == largeJson &&
-                    OperationalSnapshot(largeOptions) == before,
+                    OperationalSnapshot(largeDatabasePath) == before,
                     "SQLite máximo conserva roundtrip exacto y datos operativos");
             }
             string source = Path.Combine(work, "source.sqlite");
@@ -493,10 +493,10 @@ namespace ReservasLocal
                 Reject(checks, () => ClientConfigurationService.WriteFile(transfer, badWrite),
                     "Export inválido rechazado antes de sobrescribir");
                 Check(checks, File.ReadAllText(transfer) == transferAfter, "Export fallido conserva destino intacto");
-                ClientConfigurationDocument def = destinationService.Export(96);
+                ClientConfigurationDocument destinationExport = destinationService.Export(96);
                 // A 96 DPI document imported at 168 DPI gives 120 × 168 / 96 = 210 px physical
                 // width, while the source's transient Search value stays.
-                sourceService.Import(def, 168);
+                sourceService.Import(destinationExport, 168);
                 Check(checks, sourceStore.GetPreference("grid.view.next60").Contains("\"Width\":210") &&
                     sourceStore.GetPreference("grid.view.next60").Contains("SOURCE-PRIVATE"),
                     "Vuelta 96 a168 restaura anchura física y conserva transitorio origen");

@@ -46,10 +46,10 @@ namespace ReservasLocal
                 // bytes again must give back the exact same string.
                 Check(checks, key.Length == 47 && CloudConfigurationClient.FormatKey(binary) == key, "clave aleatoria de 256 bits con formato canónico recuperable");
                 Check(checks, clientA.IsLinked && clientA.RecoveryCode == key, "clave local protegida por usuario de Windows puede reabrirse");
-                var plainKey = storeA.GetPreference("cloud.configuration.key.v1");
+                var storedKeyBlob = storeA.GetPreference("cloud.configuration.key.v1");
                 // The stored preference must contain neither the formatted key nor its base64
                 // form.
-                Check(checks, !plainKey.Contains(key) && !plainKey.Contains(Convert.ToBase64String(binary)), "preferencia local no almacena la clave en claro");
+                Check(checks, !storedKeyBlob.Contains(key) && !storedKeyBlob.Contains(Convert.ToBase64String(binary)), "preferencia local no almacena la clave en claro");
                 Reject(checks, () => clientA.CreateProfile(), "no reemplazar silenciosamente una clave existente");
                 // Covers empty input, a trailing extra character, a wrong prefix version, and the
                 // right length with characters that are not valid.
@@ -63,9 +63,9 @@ namespace ReservasLocal
                 clientB.Link(key);
                 Check(checks, clientB.IsLinked && clientB.RecoveryCode == key, "segundo equipo se vincula con la misma clave");
 
-                var weekdays = new ClientConfigurationService(storeA, new Catalog(catalogPath));
-                weekdays.SaveProduct("AW", new[] { "CDW", "TPL" });
-                var document = weekdays.Export(96);
+                var configurationA = new ClientConfigurationService(storeA, new Catalog(catalogPath));
+                configurationA.SaveProduct("AW", new[] { "CDW", "TPL" });
+                var document = configurationA.Export(96);
                 var first_ciphertext = CloudConfigurationClient.Encrypt(binary, document);
                 var second_ciphertext = CloudConfigurationClient.Encrypt(binary, document);
                 // Encrypting the same document twice must give different ciphertext, which shows a
@@ -94,14 +94,14 @@ namespace ReservasLocal
                 var saved = clientA.SaveAsync(document, 0).GetAwaiter().GetResult();
                 Check(checks, saved.Revision == 1 && saved.UpdatedAtUtc.Kind == DateTimeKind.Utc, "guardado confirma revisión y fecha del servidor");
                 Check(checks, transport.LastToken == transport.AllowedToken && !transport.LastBody.Contains(key) && !transport.LastBody.Contains("AW\":") && !transport.LastBody.Contains("cloud.configuration.key"), "petición sólo contiene cifrado, revisión y token derivado");
-                var beforeDownloadDevice = storeB.ReadClientPreferences();
+                var preferencesBeforeDownload = storeB.ReadClientPreferences();
                 var downloaded = clientB.DownloadAsync().GetAwaiter().GetResult();
                 // Downloading only validates the document; the local preference count must stay
                 // the same until Import is called.
-                Check(checks, downloaded.Revision == 1 && storeB.ReadClientPreferences().Count == beforeDownloadDevice.Count, "descarga valida sin aplicar cambios locales");
-                var weekend = new ClientConfigurationService(storeB, new Catalog(catalogPath));
-                var result = weekend.Import(downloaded.Document, 96);
-                Check(checks, File.Exists(result.BackupPath) && weekend.GetCoverageChoices("AW", false).Single(c => c.Code == "CDW").Included, "importación explícita conserva respaldo SQLite y aplica preferencias");
+                Check(checks, downloaded.Revision == 1 && storeB.ReadClientPreferences().Count == preferencesBeforeDownload.Count, "descarga valida sin aplicar cambios locales");
+                var configurationB = new ClientConfigurationService(storeB, new Catalog(catalogPath));
+                var result = configurationB.Import(downloaded.Document, 96);
+                Check(checks, File.Exists(result.BackupPath) && configurationB.GetCoverageChoices("AW", false).Single(c => c.Code == "CDW").Included, "importación explícita conserva respaldo SQLite y aplica preferencias");
                 clientA.SaveAsync(document, 1).GetAwaiter().GetResult();
                 // Client A has moved the revision to 2, so B's save with expected revision 1 gets
                 // a 409 from the fake server.
@@ -131,8 +131,8 @@ namespace ReservasLocal
                 Reject(checks, () => clientA.SaveAsync(document, 2).GetAwaiter().GetResult(), "contenido anterior de PUT no confirma los bytes enviados");
                 transport.ReplyOverride = null;
 
-                var portable = ClientConfigurationService.Encode(weekend.Export(96));
-                Check(checks, !portable.Contains(key) && !portable.Contains(plainKey) && !portable.Contains("cloud.configuration"), "claves y rutas nunca forman parte del archivo portable");
+                var portable = ClientConfigurationService.Encode(configurationB.Export(96));
+                Check(checks, !portable.Contains(key) && !portable.Contains(storedKeyBlob) && !portable.Contains("cloud.configuration"), "claves y rutas nunca forman parte del archivo portable");
                 // Covers auth, missing, size, rate-limit, server and redirect statuses; none of
                 // them may reach the local preferences.
                 foreach (var status in new[] { 401, 403, 404, 413, 429, 503, 302 })
@@ -144,7 +144,7 @@ namespace ReservasLocal
                 // 80 zero bytes decode as base64 but fail authentication.
                 transport.Payload = Convert.ToBase64String(new byte[80]);
                 Reject(checks, () => clientB.DownloadAsync().GetAwaiter().GetResult(), "payload remoto inválido no llega a la importación");
-                Check(checks, weekend.GetCoverageChoices("AW", false).Single(c => c.Code == "CDW").Included, "fallos de red, límites y contenido conservan selecciones locales");
+                Check(checks, configurationB.GetCoverageChoices("AW", false).Single(c => c.Code == "CDW").Included, "fallos de red, límites y contenido conservan selecciones locales");
                 Check(checks, new CloudConfigurationClient(storeA, transport).RecoveryCode == key, "reabrir cliente conserva vinculación protegida");
 
                 // Writes the ciphertext and key to files so another implementation can check that

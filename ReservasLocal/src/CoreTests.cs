@@ -91,11 +91,11 @@ namespace ReservasLocal {
         using(var sheetStream=archive.GetEntry("xl/worksheets/sheet1.xml").Open())foreach(var cell in Xml(sheetStream).Descendants(Main+"c")){var value=(string)cell.Element(Main+"v");var type=(string)cell.Attribute("t");displayed[(string)cell.Attribute("r")]=type=="s"?shared[int.Parse(value,CultureInfo.InvariantCulture)]:value;}
         // The cached row is SourceRow-1, so source row 5 is compared with cells AC4, AD4 and so
         // on.
-        bool textMatch=true,priceMatch=true;foreach(var r in actual.Rows){var address=(r.SourceRow-1).ToString(CultureInfo.InvariantCulture);
-          textMatch=textMatch&&displayed["AC"+address]==r.DurationType&&displayed["AD"+address]==r.VehicleClass&&displayed["AF"+address]==r.Prefix&&displayed["AG"+address]==r.ProductDescription&&displayed["AH"+address]==r.SimplifiedDescription;
+        bool textMatch=true,priceMatch=true;foreach(var r in actual.Rows){var rowNumber=(r.SourceRow-1).ToString(CultureInfo.InvariantCulture);
+          textMatch=textMatch&&displayed["AC"+rowNumber]==r.DurationType&&displayed["AD"+rowNumber]==r.VehicleClass&&displayed["AF"+rowNumber]==r.Prefix&&displayed["AG"+rowNumber]==r.ProductDescription&&displayed["AH"+rowNumber]==r.SimplifiedDescription;
           // Excel caches about 15 significant digits while decimal division keeps more, so the
           // rates are compared within 1e-11 instead of for exact equality.
-          var cached=decimal.Parse(displayed["AB"+address],NumberStyles.Float,CultureInfo.InvariantCulture);priceMatch=priceMatch&&r.DailyRate.HasValue&&Math.Abs(cached-r.DailyRate.Value)<=0.00000000001m;
+          var cached=decimal.Parse(displayed["AB"+rowNumber],NumberStyles.Float,CultureInfo.InvariantCulture);priceMatch=priceMatch&&r.DailyRate.HasValue&&Math.Abs(cached-r.DailyRate.Value)<=0.00000000001m;
         }
         checks.Assert(textMatch,"625 cachés de texto de modificado coinciden con las derivadas");
         checks.Assert(priceMatch,"125 tarifas diarias coinciden con cachés dentro de precisión Excel");
@@ -225,14 +225,14 @@ namespace ReservasLocal {
       checks.Assert(missing.Errors.Count>0,"Encabezado crítico ausente bloquea lectura");
       // "1,234" is stored as text, so either separator reading is possible and the price has to
       // stay null with an error.
-      var badN=XlsxImporter.Read(Mutate(workbook,fixtures,"bad-number",t=>SetCell(Cell(t,workbook,"Z4"),"1,234",true)),TestReference);
-      checks.Assert(badN.Errors.Count>0&&badN.Rows[0].SeatPrice==null,"Número ambiguo no se convierte silenciosamente en cero");
+      var badNumber=XlsxImporter.Read(Mutate(workbook,fixtures,"bad-number",t=>SetCell(Cell(t,workbook,"Z4"),"1,234",true)),TestReference);
+      checks.Assert(badNumber.Errors.Count>0&&badNumber.Rows[0].SeatPrice==null,"Número ambiguo no se convierte silenciosamente en cero");
       var noId=XlsxImporter.Read(Mutate(workbook,fixtures,"missing-id",t=>SetCell(Cell(t,workbook,"L4"),"",true)),TestReference);checks.Assert(noId.Errors.Count>0,"Número de reserva vacío bloquea carga");
       var badDate=XlsxImporter.Read(Mutate(workbook,fixtures,"bad-date",t=>SetCell(Cell(t,workbook,"N4"),"30/04/2026 12:15",true)),TestReference);checks.Assert(badDate.Errors.Count>0,"Fecha operativa fuera del formato verificado bloquea carga");
       var missingSeat=XlsxImporter.Read(Mutate(workbook,fixtures,"blank-price",t=>SetCell(Cell(t,workbook,"Z4"),"",true)),TestReference);
       checks.Assert(missingSeat.Errors.Count==0&&missingSeat.Rows[0].SeatPrice==null&&missingSeat.Rows[0].DailyRate==null,"Importe vacío queda nulo con advertencia");
-      var spac=XlsxImporter.Read(Mutate(workbook,fixtures,"nbsp-description",t=>SetCell(Cell(t,workbook,"AS4"),"\u00A0 A7 7 DAY INCL \u00A0",true)),TestReference);
-      checks.Assert(spac.Errors.Count==0&&spac.Rows[0].ProductDescription=="\u00A0 A7 7 DAY INCL \u00A0"&&spac.Rows[0].SimplifiedDescription=="\u00A0 A INCL \u00A0","Descripción original con NBSP no se recorta");
+      var nbsp=XlsxImporter.Read(Mutate(workbook,fixtures,"nbsp-description",t=>SetCell(Cell(t,workbook,"AS4"),"\u00A0 A7 7 DAY INCL \u00A0",true)),TestReference);
+      checks.Assert(nbsp.Errors.Count==0&&nbsp.Rows[0].ProductDescription=="\u00A0 A7 7 DAY INCL \u00A0"&&nbsp.Rows[0].SimplifiedDescription=="\u00A0 A INCL \u00A0","Descripción original con NBSP no se recorta");
       var declaredPath=Mutate(workbook,fixtures,"declared-reference",t=>SetCell(Cell(t,workbook,"B2"),"Report Date: 2026-04-30",true));DateTime? explicitReference=null;
       var declared=XlsxImporter.Read(declaredPath,explicitReference);checks.Assert(declared.Errors.Count==0&&declared.ReportDate==TestReference&&declared.DeclaredReportDate==TestReference,"Fecha ISO de fuente detectada y conservada");
       using(var db=new Store(Path.Combine(outputDir,"provenance-test.sqlite"))){
@@ -243,8 +243,8 @@ namespace ReservasLocal {
       }
       // 04/05/2026 can be read day-first or month-first, so no date is chosen and a warning is
       // raised.
-      var ddmm=Mutate(workbook,fixtures,"ambiguous-reference",t=>SetCell(Cell(t,workbook,"B2"),"Fecha del reporte: 04/05/2026",true));explicitReference=null;
-      var ambiguous=XlsxImporter.Read(ddmm,explicitReference);checks.Assert(ambiguous.Errors.Count==0&&!ambiguous.ReportDate.HasValue&&ambiguous.Warnings.Any(s=>s.Contains("barras")),"Fecha de referencia con barras ambigua pide selección manual");
+      var ambiguousPath=Mutate(workbook,fixtures,"ambiguous-reference",t=>SetCell(Cell(t,workbook,"B2"),"Fecha del reporte: 04/05/2026",true));explicitReference=null;
+      var ambiguous=XlsxImporter.Read(ambiguousPath,explicitReference);checks.Assert(ambiguous.Errors.Count==0&&!ambiguous.ReportDate.HasValue&&ambiguous.Warnings.Any(s=>s.Contains("barras")),"Fecha de referencia con barras ambigua pide selección manual");
       // With date1904 the serials count days from 1904-01-01. The cells copy M4's style so they
       // are read as dates.
       var leap=XlsxImporter.Read(Mutate(workbook,fixtures,"date1904",t=>{t["xl/workbook.xml"].Root.Element(Main+"workbookPr").SetAttributeValue("date1904","true");SetCell(Cell(t,workbook,"N4"),(new DateTime(2026,4,30)-new DateTime(1904,1,1)).Days.ToString(CoreCodec.Invariant),false);Cell(t,workbook,"N4").SetAttributeValue("s",(string)Cell(t,workbook,"M4").Attribute("s"));SetCell(Cell(t,workbook,"O4"),(new DateTime(2026,5,6)-new DateTime(1904,1,1)).Days.ToString(CoreCodec.Invariant),false);Cell(t,workbook,"O4").SetAttributeValue("s",(string)Cell(t,workbook,"M4").Attribute("s"));}),TestReference);
@@ -258,7 +258,7 @@ namespace ReservasLocal {
       var duplicate=XlsxImporter.Read(duplicateXlsx,TestReference);checks.Assert(duplicate.Errors.Count==0&&duplicate.DuplicateCount==1&&duplicate.Rows.Count==count,"Duplicado idéntico real en XLSX se cuenta sin duplicar base");
       // The same copy with Z129 changed to 999.99 gives a contradictory duplicate.
       var conflictXlsx=Mutate(workbook,fixtures,"xlsx-conflict",t=>{var row=new XElement(t[PartPath(workbook)].Descendants(Main+"row").Single(r=>(string)r.Attribute("r")=="4"));row.SetAttributeValue("r","129");foreach(var cell in row.Elements(Main+"c"))cell.SetAttributeValue("r",Regex.Replace((string)cell.Attribute("r"),"[0-9]+$","129"));SetCell(row.Elements(Main+"c").Single(c=>(string)c.Attribute("r")=="Z129"),"999.99",false);t[PartPath(workbook)].Root.Element(Main+"sheetData").Add(row);});
-      var conflicting2=XlsxImporter.Read(conflictXlsx,TestReference);checks.Assert(conflicting2.Errors.Count>0&&conflicting2.DuplicateCount==1,"Duplicado contradictorio real en XLSX impide commit parcial");
+      var conflict=XlsxImporter.Read(conflictXlsx,TestReference);checks.Assert(conflict.Errors.Count>0&&conflict.DuplicateCount==1,"Duplicado contradictorio real en XLSX impide commit parcial");
       using(var db=new Store(main)){checks.Assert(db.Commit(initial).CanCommit&&db.GetReservations().Count==count,"Base final de QA contiene sólo reservas originales con fecha explícita de prueba");db.Backup(Path.Combine(outputDir,"reservas-test-backup.sqlite"));}
       checks.Passed.AddRange(Next60DaysTests.Run(Path.Combine(outputDir,"next60days"),true));
       timer.Stop();

@@ -176,8 +176,8 @@ public static class FloorComparisonIntegrationTests
                 search.Text = "CASE";
                 Call(form, "ApplyFilters");
                 Check(checks, grid.Rows.Count == 5 && Field<int>(form, "page") == 0, "filtrar vuelve a primera página y conserva cinco comparaciones");
-                System.Windows.Forms.DataGridViewRow abovePage = System.Linq.Enumerable.Single<System.Windows.Forms.DataGridViewRow>(System.Linq.Enumerable.Cast<System.Windows.Forms.DataGridViewRow>((System.Collections.IEnumerable)grid.Rows), (System.Windows.Forms.DataGridViewRow r) => System.Convert.ToString(r.Cells["Reserva"].Value) == "CASE-ABOVE");
-                grid.CurrentCell = abovePage.Cells["Seat Price"];
+                System.Windows.Forms.DataGridViewRow aboveRow = System.Linq.Enumerable.Single<System.Windows.Forms.DataGridViewRow>(System.Linq.Enumerable.Cast<System.Windows.Forms.DataGridViewRow>((System.Collections.IEnumerable)grid.Rows), (System.Windows.Forms.DataGridViewRow r) => System.Convert.ToString(r.Cells["Reserva"].Value) == "CASE-ABOVE");
+                grid.CurrentCell = aboveRow.Cells["Seat Price"];
                 Call(form, "ShowSelection", true);
                 Check(checks, MatchesFloorSummary(Field<System.Windows.Forms.RichTextBox>(form, "detail").Text, indicator.GetComparison("CASE-ABOVE")), "la ficha breve muestra el piso y la relación correctos de la reserva");
                 // Swapping in an empty map and re-rendering while the detail panel is open checks
@@ -188,10 +188,10 @@ public static class FloorComparisonIntegrationTests
                 string selectedReservation = System.Convert.ToString(grid.CurrentRow.Cells["Reserva"].Value);
                 Check(checks, MatchesFloorSummary(Field<System.Windows.Forms.RichTextBox>(form, "detail").Text, indicator.GetComparison(selectedReservation)), "reenlazar tabla con ficha abierta actualiza el resumen de piso después del nuevo mapa");
                 Field<System.Windows.Forms.SplitContainer>(form, "split").Panel2Collapsed = true;
-                abovePage = System.Linq.Enumerable.Single<System.Windows.Forms.DataGridViewRow>(System.Linq.Enumerable.Cast<System.Windows.Forms.DataGridViewRow>((System.Collections.IEnumerable)grid.Rows), (System.Windows.Forms.DataGridViewRow r) => System.Convert.ToString(r.Cells["Reserva"].Value) == "CASE-ABOVE");
+                aboveRow = System.Linq.Enumerable.Single<System.Windows.Forms.DataGridViewRow>(System.Linq.Enumerable.Cast<System.Windows.Forms.DataGridViewRow>((System.Collections.IEnumerable)grid.Rows), (System.Windows.Forms.DataGridViewRow r) => System.Convert.ToString(r.Cells["Reserva"].Value) == "CASE-ABOVE");
                 // The cell must still hold the raw decimal, so any arrow or text for the
                 // comparison is drawn during painting and not stored in the value.
-                Check(checks, abovePage.Cells["Seat Price"].Value is decimal && (decimal)abovePage.Cells["Seat Price"].Value == 155m, "precio subyacente sigue siendo decimal original");
+                Check(checks, aboveRow.Cells["Seat Price"].Value is decimal && (decimal)aboveRow.Cells["Seat Price"].Value == 155m, "precio subyacente sigue siendo decimal original");
                 grid.Columns["Seat Price"].Width = 150;
                 grid.HorizontalScrollingOffset = 170;
                 int xBeforeSort = grid.HorizontalScrollingOffset;

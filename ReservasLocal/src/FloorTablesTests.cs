@@ -120,7 +120,7 @@ namespace ReservasLocal {
                     for (int sign = 0; sign < 4; sign++) {
                         Catalog changed = new Catalog(catalogPath);
                         string[] signedTexts = sign == 0 ? new[]{"1,23","7,89","23,45"} : sign == 1 ? new[]{"(1,23)","(7,89)","(23,45)"} : sign == 2 ? new[]{"-","-","-"} : new[]{"0","0,00","0,0"};
-                        decimal[] factors = sign == 0 ? new[]{1.23m,7.89m,23.45m} : sign == 1 ? new[]{-1.23m,-7.89m,-23.45m} : new decimal[3];
+                        decimal[] expectedDeltas = sign == 0 ? new[]{1.23m,7.89m,23.45m} : sign == 1 ? new[]{-1.23m,-7.89m,-23.45m} : new decimal[3];
                         foreach (Dictionary<string,object> t in changed.Tariffs.Where(x=>Catalog.Text(x,"kind")=="dependencia" && Catalog.Text(x,"market")==market && Catalog.Text(x,"referenceClass")==baseClass)) t["amount"] = signedTexts[Array.IndexOf(FloorBook.Periods, Catalog.Text(t,"period"))];
                         FloorBook custom = new FloorBook(changed); FloorDraft cd = custom.NewDraft(market);
                         // Each base gets a distinct value (+i), so a row that picks up the wrong
@@ -129,7 +129,7 @@ namespace ReservasLocal {
                         foreach(FloorRow row in custom.GetRows(market, cd)) for(int i=0;i<3;i++){
                             // Base rows and rows referencing other bases keep their catalogue
                             // adjustment.
-                            decimal expected = (!row.IsBase && row.ReferenceClass==baseClass) ? factors[i] : ExpectedDelta(market,row.Class)[i];
+                            decimal expected = (!row.IsBase && row.ReferenceClass==baseClass) ? expectedDeltas[i] : ExpectedDelta(market,row.Class)[i];
                             decimal baseValue=BaseAmounts(cd.Bases.Single(x=>x.Class==row.ReferenceClass))[i]; decimal expectedAmount=baseValue+expected;
                             Check(row.Amounts[i]==expectedAmount && row.DeltaAmounts[i]==expected, market+" "+baseClass+" signo "+sign+" "+row.Class+" "+i+" independiente sin factores");
                         }
@@ -148,7 +148,7 @@ namespace ReservasLocal {
             // Every array of a returned row is overwritten, and the next call must still return
             // the catalogue values. This proves GetRows hands out new arrays on every call rather
             // than shared state.
-            List<FloorRow> isolatedDelta = book.GetRows("EMEA", book.NewDraft("EMEA")); FloorRow isolated = isolatedDelta.Single(x=>x.Class=="ECM"); isolated.Amounts[0]=999;isolated.SourceAmounts[0]=999;isolated.SourceTexts[0]="mutado";isolated.Deltas[0]="mutado";isolated.SourceDeltaAmounts[0]=999;isolated.DeltaAmounts[0]=999;isolated.CalculatedPeriods[0]=false;isolated.ChangedPeriods[0]=false;isolated.PendingPeriods[0]=true;
+            List<FloorRow> isolatedRows = book.GetRows("EMEA", book.NewDraft("EMEA")); FloorRow isolated = isolatedRows.Single(x=>x.Class=="ECM"); isolated.Amounts[0]=999;isolated.SourceAmounts[0]=999;isolated.SourceTexts[0]="mutado";isolated.Deltas[0]="mutado";isolated.SourceDeltaAmounts[0]=999;isolated.DeltaAmounts[0]=999;isolated.CalculatedPeriods[0]=false;isolated.ChangedPeriods[0]=false;isolated.PendingPeriods[0]=true;
             FloorRow fresh = book.GetRows("EMEA", book.NewDraft("EMEA")).Single(x=>x.Class=="ECM"); Check(fresh.Amounts[0]==37.05m&&fresh.SourceAmounts[0]==37.1m&&fresh.SourceTexts[0]=="37,1"&&fresh.Deltas[0]=="-"&&fresh.SourceDeltaAmounts[0]==0&&fresh.DeltaAmounts[0]==0&&fresh.CalculatedPeriods[0]&&fresh.ChangedPeriods[0]&&!fresh.PendingPeriods[0],"arrays de filas devueltas aislados profundamente");
             // Every literal here must make construction fail: empty, null, currency text, a dot
             // decimal, three decimals, unbalanced or nested parentheses, explicit signs,

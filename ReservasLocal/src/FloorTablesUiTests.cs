@@ -409,10 +409,10 @@ namespace ReservasLocal
                     // Monthly change of 0.5 (new decimal(5, 0, 0, false, 1)).
                     SelectMarket(view, "LAC");
                     view.MarketCurrencyInput.Text = "PYG";
-                    decimal eventBefore = AmountCell(view, "ECAR", 2);
+                    decimal lacMonthlyBefore = AmountCell(view, "ECAR", 2);
                     SelectClass(view, "ECAR");
                     view.AmountInputs[2].Value =
-                        eventBefore + new decimal(5, 0, 0, false, 1);
+                        lacMonthlyBefore + new decimal(5, 0, 0, false, 1);
                     Application.DoEvents();
                     Check(checks,
                         !view.DependenciesToggle.Checked &&
@@ -439,7 +439,7 @@ namespace ReservasLocal
                     Check(checks,
                         view.MarketCurrencyInput.Text == "PYG" &&
                         FindRow(view, "ECAR").Amounts[2] ==
-                            eventBefore + new decimal(5, 0, 0, false, 1),
+                            lacMonthlyBefore + new decimal(5, 0, 0, false, 1),
                         "El mercado conserva su moneda y base mientras se cambia de pestaña");
                     // Both dates are in the future: from today + 3 to today + 5. The activation
                     // checks later use today + 4, a day inside this range.

@@ -181,10 +181,10 @@ public static class FloorVersionsTests{
   using(var store=new Store(path)){
    var loaded=store.GetFloorVersions();
    var reopenedLegacy=loaded.Single(x=>x.Id==legacyId);var reopenedCustom=loaded.Single(x=>x.Id==customId);var reopenedSeason=loaded.Single(x=>x.Id==seasonId);
-   var legacyUs=book.GetRows("EMEA",reopenedLegacy.Markets.Single(x=>x.Market=="EMEA"),reopenedLegacy.Dependencies).Single(x=>x.Class=="ECM");
+   var legacyEmeaEcmRow=book.GetRows("EMEA",reopenedLegacy.Markets.Single(x=>x.Market=="EMEA"),reopenedLegacy.Dependencies).Single(x=>x.Class=="ECM");
    // Because Dependencies is null, the rows for an older version are derived from the current
    // reference values. The snapshot itself stays unchanged.
-   Assert(reopenedLegacy.Dependencies==null&&legacyUs.Amounts[0]==37.05m&&legacyUs.SourceAmounts[0]==37.1m,"reabrir legado recalcula fuente sin reescribir snapshot",checks);
+   Assert(reopenedLegacy.Dependencies==null&&legacyEmeaEcmRow.Amounts[0]==37.05m&&legacyEmeaEcmRow.SourceAmounts[0]==37.1m,"reabrir legado recalcula fuente sin reescribir snapshot",checks);
    Assert(Dependency(reopenedCustom,"US","SFAR").Daily==1.23m&&Dependency(reopenedCustom,"US","SFAR").Weekly==-7.13m&&Dependency(reopenedCustom,"US","SFAR").Monthly==0m&&Dependency(reopenedCustom,"LAC","SFAR").Weekly==54m,"reabrir conserva los tres ajustes y otros mercados",checks);
    var effective=store.GetEffectiveFloorVersion(new DateTime(2026,10,1));
    var effectiveRow=book.GetRows("US",effective.Markets.Single(x=>x.Market=="US"),effective.Dependencies).Single(x=>x.Class=="SFAR");

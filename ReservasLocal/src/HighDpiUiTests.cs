@@ -143,8 +143,8 @@ namespace ReservasLocal
                         var products = Field<DataGridView>(form, "products");
                         // First throws if no product row has prefix AW, so the catalog file must
                         // contain that product.
-                        var aWaysRow = products.Rows.Cast<DataGridViewRow>().First(r => Convert.ToString(r.Cells["Prefijo"].Value) == "AW");
-                        products.CurrentCell = aWaysRow.Cells["Prefijo"];
+                        var awRow = products.Rows.Cast<DataGridViewRow>().First(r => Convert.ToString(r.Cells["Prefijo"].Value) == "AW");
+                        products.CurrentCell = awRow.Cells["Prefijo"];
                         Pump(form);
                         Capture(form, Path.Combine(dataDir, "high-dpi-products.png"));
                         CheckMenuText(checks, navigation, items, "products", "next60", "activity", "cumulative");
@@ -312,22 +312,22 @@ namespace ReservasLocal
             // height. The 10000 px box is large enough that the measurement is not clipped.
             Size textSize = TextRenderer.MeasureText(string.IsNullOrEmpty(text) ? " " : text, combo.Font,
                 new Size(10000, 10000), TextFormatFlags.SingleLine | TextFormatFlags.NoPadding);
-            int rowInteriorHeight = combo.ClientRectangle.Height - combo.Padding.Vertical;
+            int comboInteriorHeight = combo.ClientRectangle.Height - combo.Padding.Vertical;
             var parent = combo.Parent;
-            var parentSource = parent as FlowLayoutPanel;
+            var fieldPanel = parent as FlowLayoutPanel;
             // A combo inside a field panel nested in a row panel must fit both levels; only the
             // two flow-panel levels are inspected.
-            var rowSource = parentSource == null ? null : parentSource.Parent as FlowLayoutPanel;
+            var rowPanel = fieldPanel == null ? null : fieldPanel.Parent as FlowLayoutPanel;
             bool renderedInside = parent.DisplayRectangle.Contains(combo.Bounds)
-                && (rowSource == null || rowSource.DisplayRectangle.Contains(parentSource.Bounds));
+                && (rowPanel == null || rowPanel.DisplayRectangle.Contains(fieldPanel.Bounds));
             Check(checks, combo.Visible && renderedInside,
                 name + " queda dentro del área interior de sus contenedores: celda=" + combo.Bounds
-                + ", padre=" + parent.DisplayRectangle + ", campo=" + (parentSource == null ? "none" : parentSource.Bounds.ToString())
-                + ", fila=" + (rowSource == null ? "none" : rowSource.DisplayRectangle.ToString()));
+                + ", padre=" + parent.DisplayRectangle + ", campo=" + (fieldPanel == null ? "none" : fieldPanel.Bounds.ToString())
+                + ", fila=" + (rowPanel == null ? "none" : rowPanel.DisplayRectangle.ToString()));
             Check(checks, Math.Abs(combo.Font.SizeInPoints - (9f * simulatedFontScale)) < 0.2f,
                 name + " usa realmente la fuente ampliada a " + ScaleLabel(combo.Font));
-            Check(checks, textSize.Height <= rowInteriorHeight,
-                name + " tiene " + textSize.Height + " px de texto para " + rowInteriorHeight
+            Check(checks, textSize.Height <= comboInteriorHeight,
+                name + " tiene " + textSize.Height + " px de texto para " + comboInteriorHeight
                 + " px interiores; la fuente ya representa " + ScaleLabel(combo.Font)
                 + " en la simulación");
             Check(checks, combo.GetPreferredSize(Size.Empty).Height <= combo.Height,

@@ -208,9 +208,9 @@ namespace ReservasLocal {
         }
 
         private static void CheckSampleCells(List<string> checks, DataGridView grid, Catalog catalog, Dictionary<string, string> expected) {
-            var row = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase) { { "PF", "SYNTH-000" }, { "PA", "SYNTH-001" }, { "AG", "SYNTH-002" }, { "AW", "SYNTH-003" }, { "88", "SYNTH-004" } };
+            var idByPrefix = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase) { { "PF", "SYNTH-000" }, { "PA", "SYNTH-001" }, { "AG", "SYNTH-002" }, { "AW", "SYNTH-003" }, { "88", "SYNTH-004" } };
             bool pass = true;
-            foreach (var pair in row) {
+            foreach (var pair in idByPrefix) {
                 var gridRow = FindRow(grid, pair.Value);
                 pass = pass && gridRow != null && string.Equals(Convert.ToString(gridRow.Cells[ColumnName].Value), expected[pair.Key], StringComparison.Ordinal);
             }

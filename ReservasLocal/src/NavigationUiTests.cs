@@ -370,11 +370,11 @@ public static class NavigationUiTests
                 mouseClickEvidence = "antes=" + before + ", lista=" + afterClick + ", modelo=" + modelAfterClick + ", ItemCheck=" + itemCheckEvents + ", pendiente=" + mouseDownIndex + ", seleccion=" + list.SelectedIndex + ", esperado=" + contract;
                 // Baseline count for the Space key, so only the toggle caused by the keystroke is
                 // counted.
-                int itemCheckEventsAfterDraw = itemCheckEvents;
+                int itemCheckEventsBeforeSpace = itemCheckEvents;
                 list.Focus();
                 SendNativeKey(list, (int)Keys.Space);
                 bool afterSpace = list.GetItemChecked(contract);
-                spaceToggleOk = afterSpace != afterClick && picker.GetVisibility()["Contract Name"] == afterSpace && itemCheckEvents - itemCheckEventsAfterDraw == 1;
+                spaceToggleOk = afterSpace != afterClick && picker.GetVisibility()["Contract Name"] == afterSpace && itemCheckEvents - itemCheckEventsBeforeSpace == 1;
 
                 int dragFrom = PickerIndex(list, "Contract Name"), dragTo = PickerIndex(list, "Days Reserved");
                 var visibilityBeforeDrag = picker.GetVisibility(); var orderBeforeDrag = picker.GetColumnOrder();
@@ -444,11 +444,11 @@ public static class NavigationUiTests
             }
             using (var picker = new ColumnPickerForm(source))
             {
-                var measuredFonts = new List<Font>();
+                var scaledFonts = new List<Font>();
                 // Scales every font in the picker by 1.4 before it is shown. The fonts are
                 // collected because the picker keeps using them until it closes, and they are
                 // disposed only after ShowDialog returns.
-                ScaleControlFonts(picker, 1.4f, measuredFonts);
+                ScaleControlFonts(picker, 1.4f, scaledFonts);
                 picker.Shown += delegate
                 {
                     var list = GetField<CheckedListBox>(picker, "list"); list.Focus();
@@ -485,7 +485,7 @@ public static class NavigationUiTests
                     GetField<Button>(picker, "cancel").PerformClick();
                 };
                 picker.ShowDialog(form);
-                foreach (var font in measuredFonts) font.Dispose();
+                foreach (var font in scaledFonts) font.Dispose();
             }
         }
         Check(results, wideFitOk, "53 columnas con encabezados reales caben en el diálogo horizontal a escala tipográfica 1,4 cuando la pantalla permite su tamaño amplio (" + wideFitEvidence + ")");

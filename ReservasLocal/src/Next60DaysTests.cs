@@ -122,9 +122,9 @@ namespace ReservasLocal
             // selection cannot depend on tab order.
             for (int position = 0; position < 3; position++) // posición real distinta entre hojas válidas
             {
-                var positions = new List<Tab>{ new Tab("Otros 60 días","OTHER-A"), new Tab("Histórico","OTHER-B") };
-                positions.Insert(position, new Tab("Next 60 Days","TARGET"));
-                target = XlsxImporter.Read(Workbook(directory, "position-" + position, positions.ToArray()), Reference);
+                var tabs = new List<Tab>{ new Tab("Otros 60 días","OTHER-A"), new Tab("Histórico","OTHER-B") };
+                tabs.Insert(position, new Tab("Next 60 Days","TARGET"));
+                target = XlsxImporter.Read(Workbook(directory, "position-" + position, tabs.ToArray()), Reference);
                 Assert(Only(target,"Next 60 Days","TARGET"), "Selecciona sólo Next 60 Days en posición " + (position+1) + " entre hojas con el mismo esquema", checks);
             }
             var single = XlsxImporter.Read(Workbook(directory, "single", new Tab("Next 60 Days","SINGLE")), Reference);

@@ -153,23 +153,23 @@ namespace ReservasLocal {
                 var idempotent=store.CommitReport(first);
                 Check(idempotent.CanCommit && idempotent.AlreadyImported && idempotent.IsCurrent && idempotent.CurrentReportId==firstId && Logical(path,true)==beforeRejected, "reimportación vigente exacta es idempotente");
                 var secondResult=store.CommitReport(corrected,firstId);
-                long second=secondResult.ReportId;
-                Check(secondResult.CanCommit && secondResult.CumulativeApplied && secondResult.IsCurrent && secondResult.CurrentReportId==second && secondResult.CurrentReportFileName==corrected.FileName, "reemplazo confirmado devuelve nuevo vigente");
-                Check(store.GetReports().Count==2 && store.GetReports().Single(r=>r.IsCurrent).Id==second && !store.GetReports().Single(r=>r.Id==firstId).IsCurrent, "ambas revisiones conservadas con un solo vigente");
+                long secondId=secondResult.ReportId;
+                Check(secondResult.CanCommit && secondResult.CumulativeApplied && secondResult.IsCurrent && secondResult.CurrentReportId==secondId && secondResult.CurrentReportFileName==corrected.FileName, "reemplazo confirmado devuelve nuevo vigente");
+                Check(store.GetReports().Count==2 && store.GetReports().Single(r=>r.IsCurrent).Id==secondId && !store.GetReports().Single(r=>r.Id==firstId).IsCurrent, "ambas revisiones conservadas con un solo vigente");
                 Check(store.GetReservations().Single(r=>r.Id=="SHARED").TotalPrice==125 && store.GetReservations().Any(r=>r.Id=="ABSENT"), "corrección actualiza importe y conserva reservas ausentes");
                 Check(store.GetReportReservations(firstId,"Next60Days").Single(r=>r.Id=="SHARED").TotalPrice==120, "snapshot reemplazado conserva importe original");
                 // Rows in Modified Yesterday are stored as a snapshot only. The 999 price and the
                 // cancellation must not reach the cumulative table, which keeps 125.
-                Check(store.GetReportReservations(second,"ModifiedYesterday").Single().TotalPrice==999 && !store.GetReservations().Single(r=>r.Id=="SHARED").CancelDate.HasValue, "Modified conserva snapshot sin aplicar cancelación o importe a acumulada");
+                Check(store.GetReportReservations(secondId,"ModifiedYesterday").Single().TotalPrice==999 && !store.GetReservations().Single(r=>r.Id=="SHARED").CancelDate.HasValue, "Modified conserva snapshot sin aplicar cancelación o importe a acumulada");
                 var historicalLogicalBefore=Logical(path,true);
                 var historicalPreview=store.PreviewReport(first);
-                Check(historicalPreview.CanCommit && historicalPreview.AlreadyImported && !historicalPreview.IsCurrent && !historicalPreview.RequiresReplacement && historicalPreview.ReportId==firstId && historicalPreview.CurrentReportId==second, "preview histórico identifica reporte original y vigente actual");
-                var historicalResult=store.CommitReport(first,second);
-                Check(historicalResult.CanCommit && historicalResult.AlreadyImported && !historicalResult.IsCurrent && historicalResult.ReportId==firstId && historicalResult.CurrentReportId==second && Logical(path,true)==historicalLogicalBefore, "reimportación histórica no reactiva ni modifica acumulada");
+                Check(historicalPreview.CanCommit && historicalPreview.AlreadyImported && !historicalPreview.IsCurrent && !historicalPreview.RequiresReplacement && historicalPreview.ReportId==firstId && historicalPreview.CurrentReportId==secondId, "preview histórico identifica reporte original y vigente actual");
+                var historicalResult=store.CommitReport(first,secondId);
+                Check(historicalResult.CanCommit && historicalResult.AlreadyImported && !historicalResult.IsCurrent && historicalResult.ReportId==firstId && historicalResult.CurrentReportId==secondId && Logical(path,true)==historicalLogicalBefore, "reimportación histórica no reactiva ni modifica acumulada");
                 var later=Report(Day.AddDays(1),"later",Row("SHARED",200));
                 // A confirmation id is valid only for its own date; passing the current id of 1
                 // Oct when committing 2 Oct must be rejected.
-                Check(!store.CommitReport(later,second).CanCommit && Logical(path,true)==historicalLogicalBefore, "confirmación obsoleta para otra fecha exige volver a preview");
+                Check(!store.CommitReport(later,secondId).CanCommit && Logical(path,true)==historicalLogicalBefore, "confirmación obsoleta para otra fecha exige volver a preview");
                 var laterResult=store.CommitReport(later);
                 Check(laterResult.CanCommit && laterResult.IsCurrent && !laterResult.RequiresReplacement && store.GetReports().Count(r=>r.IsCurrent)==2, "distintas fechas mantienen un vigente cada una");
                 // By now 2 Oct set SHARED to 200. A 1 Oct correction to 130 becomes current for
@@ -177,7 +177,7 @@ namespace ReservasLocal {
                 var older=Report(Day,"older-correction",Row("SHARED",130));
                 var oldPreview=store.PreviewReport(older);
                 Check(oldPreview.CanCommit && oldPreview.RequiresReplacement && !oldPreview.CumulativeApplied && oldPreview.Warnings.Any(w=>w.Contains("documental") && w.Contains("NO")), "corrección anterior a carga posterior avisa conservación documental");
-                var oldResult=store.CommitReport(older,second);
+                var oldResult=store.CommitReport(older,secondId);
                 Check(oldResult.CanCommit && !oldResult.CumulativeApplied && oldResult.IsCurrent && store.GetReservations().Single(r=>r.Id=="SHARED").TotalPrice==200, "corrección vieja conserva documento sin sobreescribir información posterior");
                 var conflict=Report(Day.AddDays(1),"identity-conflict",Row("SHARED",220));
                 // A different brand under the same reservation id is an identity conflict, so the
@@ -332,7 +332,7 @@ namespace ReservasLocal {
         /// </summary>
         private static void DocumentaryV3(string directory) {
             var source=Path.Combine(directory,"documentary-v3.sqlite");
-            var requested=Path.Combine(directory,"documentary-v3-source.sqlite");
+            var restoreSource=Path.Combine(directory,"documentary-v3-source.sqlite");
             var firstReport=Report(Day,"v3-applied",Row("V3-DOCUMENTARY",120));
             var documentary=Report(Day,"v3-documentary",Row("V3-DOCUMENTARY",125));
             long firstId;
@@ -353,26 +353,26 @@ namespace ReservasLocal {
                 // the commit lands.
                 db.Exec("DROP TABLE calendar_events"); db.Exec("DROP TABLE report_current"); db.Exec("PRAGMA user_version=3"); Store.ValidateDatabase(db); db.Exec("COMMIT");
             }
-            var afterMigration=Logical(source,false);
-            File.Copy(source,requested); var hashBeforeRestore=Hash(requested);
+            var preMigrationLogical=Logical(source,false);
+            File.Copy(source,restoreSource); var hashBeforeRestore=Hash(restoreSource);
             using(var store=new Store(source)) {
                 var reports=store.GetReports();
                 Check(reports.Count==2 && reports.Single(r=>r.IsCurrent).Id==secondId && !reports.Single(r=>r.IsCurrent).CumulativeApplied && reports.Single(r=>r.Id==firstId).CumulativeApplied,
                     "v3 fiel elige MAX(id) documental y conserva aplicado previo");
-                Check(Logical(source,false)==afterMigration && store.GetReservations().Single().TotalPrice==120 && store.GetImports().Count==1,
+                Check(Logical(source,false)==preMigrationLogical && store.GetReservations().Single().TotalPrice==120 && store.GetImports().Count==1,
                     "migración v3 documental no recalcula acumulada ni reescribe snapshots");
                 var preview=store.CommitReport(documentary);
-                Check(preview.AlreadyImported && preview.IsCurrent && !preview.CumulativeApplied && Logical(source,false)==afterMigration,
+                Check(preview.AlreadyImported && preview.IsCurrent && !preview.CumulativeApplied && Logical(source,false)==preMigrationLogical,
                     "reimportar vigente documental migrado no aplica corrección retroactiva");
                 bool validPreMigrationBackup=false;
                 foreach(var backup in Directory.GetFiles(Path.Combine(directory,"backups"),"antes-calendario-v5-*.sqlite")) using(var db=new NativeDatabase(backup,true)) {
-                    if(db.Scalar("PRAGMA user_version")=="3" && Logical(db,false)==afterMigration) { Store.ValidateDatabase(db); validPreMigrationBackup=true; }
+                    if(db.Scalar("PRAGMA user_version")=="3" && Logical(db,false)==preMigrationLogical) { Store.ValidateDatabase(db); validPreMigrationBackup=true; }
                 }
                 Check(validPreMigrationBackup,"v3 documental conserva respaldo verificado anterior a migración");
-                store.Restore(requested);
-                Check(Logical(source,false)==afterMigration && store.GetReports().Single(r=>r.IsCurrent).Id==secondId && store.GetReservations().Single().TotalPrice==120,"restore v3 documental conserva elección y acumulada anterior");
+                store.Restore(restoreSource);
+                Check(Logical(source,false)==preMigrationLogical && store.GetReports().Single(r=>r.IsCurrent).Id==secondId && store.GetReservations().Single().TotalPrice==120,"restore v3 documental conserva elección y acumulada anterior");
             }
-            Check(Hash(requested)==hashBeforeRestore,"restore no modifica fuente v3 documental");
+            Check(Hash(restoreSource)==hashBeforeRestore,"restore no modifica fuente v3 documental");
         }
 
         public static Dictionary<string,object> Run(string catalogPath,string dataDir) {

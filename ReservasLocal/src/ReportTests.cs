@@ -63,9 +63,9 @@ namespace ReservasLocal {
                 // The documentary batch has an earlier reference date and a different brand for
                 // the existing Id SHARED. It may be stored only as a document, without touching
                 // the cumulative data.
-                var cb=Row("SHARED");cb.Brand="Hertz";var documentary=Synthetic(Reference.AddDays(-1),"documentary",cb);
-                var dp=store.PreviewReport(documentary);Check(dp.CanCommit&&!dp.CumulativeApplied&&!dp.Next60Preview.CanCommit&&dp.Warnings.Any(w=>w.Contains("documental")&&w.Contains("NO")),"conflictos cronológicos/identidad permiten sólo conservación documental con aviso inequívoco");
-                var dsaved=store.CommitReport(documentary);Check(dsaved.CanCommit&&!dsaved.CumulativeApplied&&store.GetReportReservations(dsaved.ReportId,"Next60Days").Single().Brand=="Hertz"&&store.GetReservations().Single(r=>r.Id=="SHARED").Brand=="Alamo","reporte documental no altera consulta acumulada");
+                var documentaryRow=Row("SHARED");documentaryRow.Brand="Hertz";var documentary=Synthetic(Reference.AddDays(-1),"documentary",documentaryRow);
+                var documentaryPreview=store.PreviewReport(documentary);Check(documentaryPreview.CanCommit&&!documentaryPreview.CumulativeApplied&&!documentaryPreview.Next60Preview.CanCommit&&documentaryPreview.Warnings.Any(w=>w.Contains("documental")&&w.Contains("NO")),"conflictos cronológicos/identidad permiten sólo conservación documental con aviso inequívoco");
+                var documentarySaved=store.CommitReport(documentary);Check(documentarySaved.CanCommit&&!documentarySaved.CumulativeApplied&&store.GetReportReservations(documentarySaved.ReportId,"Next60Days").Single().Brand=="Hertz"&&store.GetReservations().Single(r=>r.Id=="SHARED").Brand=="Alamo","reporte documental no altera consulta acumulada");
                 var invalidDocument=Synthetic(Reference.AddDays(-2),"invalid-document",Row("INVALID"));invalidDocument.Next60.Rows[0].Days=0;Check(!store.CommitReport(invalidDocument).CanCommit,"conservación documental no elude validaciones de contenido");
                 var reportSnapshot=CoreCodec.Serializer().Serialize(store.GetReports());var reservationCount=store.GetReservations().Count;
                 // The trigger is installed through a second connection and aborts only
@@ -120,12 +120,12 @@ namespace ReservasLocal {
                 // The hash and full table dump are taken before any Store opens the file. They let
                 // the later checks prove the source file and the pre-upgrade snapshot are
                 // unchanged.
-                var bad=Path.Combine(dataDir,"legacy-v"+version+".sqlite");MakeLegacy(bad,version,catalogPath);string legacyHash=FileHash(bad);string legacyData=DatabaseData(bad);
-                string legacyPayload;using(var original=new NativeDatabase(bad,true))legacyPayload=original.Scalar("SELECT payload FROM reservations");
+                var legacyPath=Path.Combine(dataDir,"legacy-v"+version+".sqlite");MakeLegacy(legacyPath,version,catalogPath);string legacyHash=FileHash(legacyPath);string legacyData=DatabaseData(legacyPath);
+                string legacyPayload;using(var original=new NativeDatabase(legacyPath,true))legacyPayload=original.Scalar("SELECT payload FROM reservations");
                 // A copy is made before opening with Store, because opening upgrades the file in
                 // place. The copy is later fed to Restore as an untouched v1 or v2 source.
-                var restorePath=Path.Combine(dataDir,"restore-v"+version+".sqlite");File.Copy(bad,restorePath);using(var legacy=new Store(bad))Check(legacy.GetReports().Count==0&&legacy.GetReservations().Count==1&&legacy.GetPreference("f04.legacy")=="preservada"&&(version==1||legacy.GetFloorDrafts("US").Count==1),"migración v"+version+" conserva datos y no inventa pertenencias");
-                using(var upgraded=new NativeDatabase(bad,true)){Store.ValidateDatabase(upgraded);Check(upgraded.Scalar("PRAGMA user_version")=="5"&&upgraded.Scalar("SELECT payload FROM reservations")==legacyPayload,"upgrade v"+version+" a v5 conserva payload F01 exacto");}
+                var restorePath=Path.Combine(dataDir,"restore-v"+version+".sqlite");File.Copy(legacyPath,restorePath);using(var legacy=new Store(legacyPath))Check(legacy.GetReports().Count==0&&legacy.GetReservations().Count==1&&legacy.GetPreference("f04.legacy")=="preservada"&&(version==1||legacy.GetFloorDrafts("US").Count==1),"migración v"+version+" conserva datos y no inventa pertenencias");
+                using(var upgraded=new NativeDatabase(legacyPath,true)){Store.ValidateDatabase(upgraded);Check(upgraded.Scalar("PRAGMA user_version")=="5"&&upgraded.Scalar("SELECT payload FROM reservations")==legacyPayload,"upgrade v"+version+" a v5 conserva payload F01 exacto");}
                 // Snapshots from both versions accumulate in the same backups folder. Only one
                 // whose user_version and dump match this version's legacy data counts.
                 var snapshots=Directory.GetFiles(Path.Combine(dataDir,"backups"),"antes-calendario-v5-*.sqlite");bool legacySnapshot=false;

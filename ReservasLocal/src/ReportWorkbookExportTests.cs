@@ -407,10 +407,10 @@ namespace ReservasLocal
             Check(State(store) == state, "F11 exportar no reescribe datos, snapshots ni preferencias");
             // The header is stored with extra inner and trailing spaces. The export must still
             // recognise it as Exchange Rate while writing the header exactly as stored.
-            var aliasedFields = Row("ALIAS", 0, "Modified"); aliasedFields.Raw.Remove("Exchange Rate");
-            aliasedFields.Raw.Add("Exchange   Rate ", "0.87062499999999998");
+            var aliasedRow = Row("ALIAS", 0, "Modified"); aliasedRow.Raw.Remove("Exchange Rate");
+            aliasedRow.Raw.Add("Exchange   Rate ", "0.87062499999999998");
             var aliasedId = Commit(store, Batch("F11-alias", Reference.AddDays(11), true,
-                new List<Reservation> { Row("NEXT-ALIAS", 0, "Next") }, new List<Reservation> { aliasedFields }));
+                new List<Reservation> { Row("NEXT-ALIAS", 0, "Next") }, new List<Reservation> { aliasedRow }));
             var aliasOutput = Path.Combine(dataDir, "F11-exchange-alias.xlsx");
             ReportWorkbookExport.WriteModified(store, aliasedId, aliasOutput, catalog, new[] { "Exchange   Rate " });
             using (var zip = ZipFile.OpenRead(aliasOutput))
@@ -464,8 +464,8 @@ namespace ReservasLocal
                     (string)Cell(modified, "Seat Price", 2).Element(Main + "v") == "150.25", "snapshots distintos nunca sustituidos por Acumulada ni concatenados");
                 Check((string)Cell(next, "Days Reserved", 2).Element(Main + "v") == "2" && (string)Cell(next, "Seat Price", 2).Attribute("t") == null,
                     "días y precios conocidos son numéricos");
-                var retire = double.Parse((string)Cell(next, "Res Proj CO TS", 2).Element(Main + "v"), CultureInfo.InvariantCulture);
-                var dateValue = DateTime.FromOADate(retire);
+                var pickupSerial = double.Parse((string)Cell(next, "Res Proj CO TS", 2).Element(Main + "v"), CultureInfo.InvariantCulture);
+                var dateValue = DateTime.FromOADate(pickupSerial);
                 Check(Math.Abs((dateValue - Reference.AddDays(120).AddHours(13)).TotalSeconds) < .001 &&
                     (string)Cell(next, "Res Proj CO TS", 2).Attribute("s") == "2",
                     "fecha tipada desde snapshot acreditado sin reinterpretar calendario fuente");

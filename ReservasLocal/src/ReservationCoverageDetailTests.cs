@@ -36,7 +36,7 @@ namespace ReservasLocal {
      var detail=Field<RichTextBox>(form,"detail"); ClickProduct(grid,"F08-PF"); Pump(form);
      var checkBoxes=Field<Dictionary<string,CheckBox>>(summary,"checks");
      var states=Field<Dictionary<string,Label>>(summary,"states");
-     var buttons=Field<FlowLayoutPanel>(form,"termButtons"); var inner=Field<TabControl>(form,"tabs");
+     var buttons=Field<FlowLayoutPanel>(form,"termButtons"); var mainTabs=Field<TabControl>(form,"tabs");
      Check(checks,!split.Panel2Collapsed && tabs.TabPages.Count==2 && tabs.SelectedTab.Text=="Inclusiones" && tabs.TabPages[1].Text=="Reserva" && summary.CurrentPrefix=="PF" && summary.CurrentReservationId=="F08-PF","clic en Producto abre Inclusiones e identifica la reserva seleccionada");
      Check(checks,checkBoxes["CDW"].Checked && checkBoxes["TPL"].Checked && checkBoxes["DP"].Checked && !checkBoxes["RSP"].Checked && states["CDW"].Text=="Incluida" && states["RSP"].Text=="Por confirmar" && !states.Values.Any(label=>label.Text.IndexOf("evidencia",StringComparison.OrdinalIgnoreCase)>=0),"PF muestra estados breves sin texto de evidencia");
      Check(checks,checkBoxes.Values.All(box=>!box.AutoCheck && !box.TabStop && box.Enabled),"el checklist permanece legible y bloqueado frente a foco, mouse y teclado");
@@ -48,7 +48,7 @@ namespace ReservasLocal {
      Check(checks,ReferenceEquals(detail,tabs.TabPages[1].Controls[0]) && NormalizeLineEndings(detail.Text)==NormalizeLineEndings(expectedReservation),"la pestaña Reserva conserva el control y el resumen breve de la reserva");
      var tpl=FindButton(buttons,"TPL") ?? throw new InvalidOperationException("No aparece el botón TPL del prefijo PF.");
      tpl.PerformClick(); Pump(form); string tplText=catalog.GlossaryText("TPL");
-     Check(checks,inner.SelectedIndex==1 && tabs.SelectedTab.Text=="Inclusiones" && summary.CoverageDetailsText==tplText && !ContainsSourceMaterial(summary.CoverageDetailsText),"TPL explica qué cubre dentro de Inclusiones y la pantalla permanece en Reservas");
+     Check(checks,mainTabs.SelectedIndex==1 && tabs.SelectedTab.Text=="Inclusiones" && summary.CoverageDetailsText==tplText && !ContainsSourceMaterial(summary.CoverageDetailsText),"TPL explica qué cubre dentro de Inclusiones y la pantalla permanece en Reservas");
      ClickProduct(grid,"F08-AW"); Pump(form);
      Check(checks,summary.CurrentPrefix=="AW" && summary.CoverageDetailsText=="" && detail.Text.Contains("RESERVA F08-AW") && !detail.Text.Contains("F08-PF"),"cambiar de reserva actualiza sus datos y borra la explicación anterior");
      var initial=configurations.Load();
@@ -63,9 +63,9 @@ namespace ReservasLocal {
      checkBoxes=Field<Dictionary<string,CheckBox>>(summary,"checks"); states=Field<Dictionary<string,Label>>(summary,"states");
      Check(checks,summary.CurrentPrefix=="AW" && checkBoxes.ContainsKey("GPS") && checkBoxes["GPS"].Checked && checkBoxes["CDW"].Checked && !checkBoxes["KM LIBRE"].Checked && !checkBoxes.ContainsKey("TAX") && states["GPS"].Text=="Incluida" && states["KM LIBRE"].Text=="No seleccionada","guardar opciones actualiza la reserva abierta, incluye GPS, oculta TAX y conserva estados concisos");
      Check(checks,ButtonTexts(buttons).SetEquals(new[]{"CDW","GPS"}),"los botones del pie reflejan sólo CDW y GPS seleccionados para AW");
-     var gpsButton=FindButton(buttons,"CDW") ?? throw new InvalidOperationException("No aparece el botón CDW de inclusiones efectivas.");
-     gpsButton.PerformClick(); Pump(form);
-     Check(checks,inner.SelectedIndex==1 && tabs.SelectedTab.Text=="Inclusiones" && summary.CoverageDetailsText==catalog.GlossaryText("CDW"),"la explicación de CDW aparece inline sin salir de Reservas");
+     var cdwButton=FindButton(buttons,"CDW") ?? throw new InvalidOperationException("No aparece el botón CDW de inclusiones efectivas.");
+     cdwButton.PerformClick(); Pump(form);
+     Check(checks,mainTabs.SelectedIndex==1 && tabs.SelectedTab.Text=="Inclusiones" && summary.CoverageDetailsText==catalog.GlossaryText("CDW"),"la explicación de CDW aparece inline sin salir de Reservas");
      var gps=checkBoxes["GPS"];
      // Preferences, seat prices and totals are captured before the native input, so the check
      // after it can prove the locked checkbox wrote nothing.
@@ -76,14 +76,14 @@ namespace ReservasLocal {
      Pump(form);
      // The row count and each Id are compared as well as the prices, so an added or dropped
      // reservation also fails the check.
-     bool noPricing=store.GetReservations().Count==reservationsBeforeClick.Count && store.GetReservations().All(row=>reservationsBeforeClick.ContainsKey(row.Id) && reservationsBeforeClick[row.Id].Item1==row.SeatPrice && reservationsBeforeClick[row.Id].Item2==row.TotalPrice);
-     Check(checks,gps.Checked && PreferencesEqual(preferencesBeforeClick,PreferencesSnapshot(store)) && noPricing,"click y espacio no cambian inclusiones guardadas, precios ni registros de la reserva");
+     bool pricesUnchanged=store.GetReservations().Count==reservationsBeforeClick.Count && store.GetReservations().All(row=>reservationsBeforeClick.ContainsKey(row.Id) && reservationsBeforeClick[row.Id].Item1==row.SeatPrice && reservationsBeforeClick[row.Id].Item2==row.TotalPrice);
+     Check(checks,gps.Checked && PreferencesEqual(preferencesBeforeClick,PreferencesSnapshot(store)) && pricesUnchanged,"click y espacio no cambian inclusiones guardadas, precios ni registros de la reserva");
      ClickProduct(grid,"F08-PF"); Pump(form);
      checkBoxes=Field<Dictionary<string,CheckBox>>(summary,"checks");
      Check(checks,summary.CurrentPrefix=="PF" && checkBoxes["CDW"].Checked && checkBoxes.ContainsKey("GPS") && !checkBoxes["GPS"].Checked && summary.CoverageDetailsText=="" && detail.Text.Contains("RESERVA F08-PF"),"cambiar a PF limpia detalles y muestra GPS global desmarcado sin evidencia");
      ClickProduct(grid,"F08-AW"); Pump(form);
-     gpsButton=FindButton(buttons,"CDW");
-     gpsButton.PerformClick(); Pump(form);
+     cdwButton=FindButton(buttons,"CDW");
+     cdwButton.PerformClick(); Pump(form);
      float dpi;using(var graphics=form.CreateGraphics())dpi=graphics.DpiY;
      // The expected point size after scaling equals 1512/dpi. At 96 dpi that is 15.75 pt, and
      // 168/96 is a factor of 1.75. Since 1512 = 9 × 168, the check at the size assertion only
@@ -94,27 +94,27 @@ namespace ReservasLocal {
      float scale=SmallScreenLayout.ContentScale(form);
      Check(checks,Math.Abs(form.Font.Size-largeScreenPoints)<.05f && Math.Abs(scale-1.4f)<.03f && form.Width==1093 && form.Height==574,"la vista se representa en 1093x574 con fuente de "+form.Font.Size.ToString("0.00",System.Globalization.CultureInfo.InvariantCulture)+" pt, equivalente tipográfico a 175%");
      var close=FindButton(form,"Cerrar ficha");
-     gpsButton=FindButton(buttons,"CDW");
+     cdwButton=FindButton(buttons,"CDW");
      var viewport=FindViewport(form);
-     if(close==null || gpsButton==null || viewport==null) throw new InvalidOperationException("No se encontraron las acciones accesibles de la ficha.");
+     if(close==null || cdwButton==null || viewport==null) throw new InvalidOperationException("No se encontraron las acciones accesibles de la ficha.");
      // This screenshot records the small window before any scrolling. The one after the
      // reachability checks shows the scrolled state.
      form.SaveScreenshot(Path.Combine(dataDir,"reservation-coverage-detail.png"));
      ScrollIntoView(viewport,close);
      Check(checks,IsWithinViewport(close,viewport),"Cerrar ficha queda alcanzable con desplazamiento en ventana pequeña");
-     buttons.ScrollControlIntoView(gpsButton); ScrollIntoView(viewport,gpsButton);
-     bool coverageButtonVisible=IsWithinViewport(gpsButton,viewport);
+     buttons.ScrollControlIntoView(cdwButton); ScrollIntoView(viewport,cdwButton);
+     bool coverageButtonVisible=IsWithinViewport(cdwButton,viewport);
      // A layout dump is written only when the button cannot be reached. The Check call just below
      // still fails the run.
-     if(!coverageButtonVisible) File.WriteAllText(Path.Combine(dataDir,"reservation-coverage-detail-layout.txt"),DescribeBounds(gpsButton,buttons,viewport));
+     if(!coverageButtonVisible) File.WriteAllText(Path.Combine(dataDir,"reservation-coverage-detail-layout.txt"),DescribeBounds(cdwButton,buttons,viewport));
      Check(checks,coverageButtonVisible,"un botón de inclusión efectiva queda alcanzable con desplazamiento en ventana pequeña");
      form.SaveScreenshot(Path.Combine(dataDir,"reservation-coverage-detail-reachable.png"));
      close.PerformClick(); Pump(form);
      Check(checks,split.Panel2Collapsed,"Cerrar ficha conserva su acción en el panel de consulta");
      ClickProduct(grid,"F08-AW"); Pump(form);
-     gpsButton=FindButton(buttons,"CDW");
-     gpsButton.PerformClick();Pump(form);
-     Check(checks,inner.SelectedIndex==1 && tabs.SelectedTab.Text=="Inclusiones" && summary.CoverageDetailsText==catalog.GlossaryText("CDW"),"el botón del pie abre la explicación inline dentro de la sección Reservas");
+     cdwButton=FindButton(buttons,"CDW");
+     cdwButton.PerformClick();Pump(form);
+     Check(checks,mainTabs.SelectedIndex==1 && tabs.SelectedTab.Text=="Inclusiones" && summary.CoverageDetailsText==catalog.GlossaryText("CDW"),"el botón del pie abre la explicación inline dentro de la sección Reservas");
      // The search text matches no reservation, so filtering leaves no selection. Passing false is
      // taken over unchanged for ApplyFilters.
      var search=Field<TextBox>(form,"search"); search.Text="NO-RESERVA-SINTETICA"; Call(form,"ApplyFilters",false);

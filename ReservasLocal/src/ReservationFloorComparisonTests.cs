@@ -86,18 +86,18 @@ namespace ReservasLocal {
       // The day counts 5/6, 20/21 and 24 sit on both sides of each period boundary, so an
       // off-by-one in the bracket shows up as a wrong divisor.
       foreach (var market in FloorBook.Markets) foreach (var days in new[] { 1, 5, 6, 20, 21, 24, 60 }) {
-        var period = days <= 5 ? 17.13m : days <= 20 ? 120.06m : 240.07m;
+        var periodFloor = days <= 5 ? 17.13m : days <= 20 ? 120.06m : 240.07m;
         var divisor = days <= 5 ? 1 : days <= 20 ? 6 : 24;
         foreach (var ticks in new[] { -1, 0, 1 }) {
-          // The expected period floor is the daily floor times the days: 1 to 5 days use Daily/1,
+          // The expected periodFloor floor is the daily floor times the days: 1 to 5 days use Daily/1,
           // 6 to 20 use Weekly/6 and 21 and up use Monthly/24. For 6 days this gives 120.06*6/6 =
           // 120.06, and one cent either way should flip the direction to -1 or +1.
-          var seat = period * days / divisor + ticks * .01m;
+          var seat = periodFloor * days / divisor + ticks * .01m;
           var reservation = ReservationFor(catalog, market, days, seat, new DateTime(2026, 10, 2));
           var snapshot = CoreCodec.Encode(reservation);
           var comparison = comparer.Compare(reservation);
           Check(checks, comparison.Direction == ticks && comparison.Divisor == divisor &&
-            comparison.PeriodFloor == period && comparison.DailyFloor == period / divisor &&
+            comparison.PeriodFloor == periodFloor && comparison.DailyFloor == periodFloor / divisor &&
             comparison.DailyRate == seat / days, "Frontera/período/dirección " + market + " " + days + " días " + ticks);
           Check(checks, comparison.Market == market && comparison.VehicleClass == "ECAR" && comparison.VersionId == saved.Id && comparison.VersionName == saved.Name,
             "Identidad exacta de mercado/clase/versión " + market + " " + days + " " + ticks);
@@ -126,11 +126,11 @@ namespace ReservasLocal {
       Check(checks, nearPrecision.Direction == 1, "Diferencia menor que precisión visible conserva dirección exacta");
       Check(checks, nearPrecision.Tooltip.StartsWith("Daily Rate por encima"),
         "Tooltip usa dirección exacta aunque cocientes visibles coincidan");
-      var product = periodicDivision.Compare(ReservationFor(catalog, "US", int.MaxValue,
+      var crossProduct = periodicDivision.Compare(ReservationFor(catalog, "US", int.MaxValue,
         79228162514264337593543950335m, new DateTime(2026, 10, 2)));
       // decimal.MaxValue divided by int.MaxValue; the seat times the day count would exceed
       // decimal.MaxValue, so the direction must come without multiplying out.
-      Check(checks, product.Direction == 1 && product.DailyRate == 36893488164598972424.000000003m,
+      Check(checks, crossProduct.Direction == 1 && crossProduct.DailyRate == 36893488164598972424.000000003m,
         "Producto cruzado que supera Decimal.MaxValue se compara sin overflow");
       var extreme = periodicDivision.Compare(ReservationFor(catalog, "US", 21,
         -79228162514264337593543950335m, new DateTime(2026, 10, 2)));

@@ -208,12 +208,12 @@ public static class ReservationStatusStyleTests
             cancelled.Cells["Estado"].Value = " ";
             var empty = grid.FormattedStyle(cancelled.Cells["Reserva"]);
             cancelled.Cells["Estado"].Value = "Confirmado";
-            var formerCurrent = grid.FormattedStyle(cancelled.Cells["Reserva"]);
+            var confirmado = grid.FormattedStyle(cancelled.Cells["Reserva"]);
             // Confirmado is expected to keep default colours, unlike Confirmada just above.
             Check(checks, Same(sold.BackColor, grid.DefaultCellStyle.BackColor)
                 && Same(sold.SelectionBackColor, grid.DefaultCellStyle.SelectionBackColor)
                 && Same(empty.BackColor, grid.DefaultCellStyle.BackColor)
-                && Same(formerCurrent.BackColor, grid.DefaultCellStyle.BackColor),
+                && Same(confirmado.BackColor, grid.DefaultCellStyle.BackColor),
                 "Sold, estado vacío y Confirmado conservan los fondos originales");
             Check(checks, RowHasColors(grid, grid.Rows[2], grid.DefaultCellStyle.BackColor, grid.DefaultCellStyle.SelectionBackColor)
                 && RowHasColors(grid, grid.Rows[3], grid.DefaultCellStyle.BackColor, grid.DefaultCellStyle.SelectionBackColor),

@@ -262,11 +262,11 @@ namespace ReservasLocal
                 var firstColumn = grid.Columns[first];
                 var firstDisplayed = grid.GetCellDisplayRectangle(firstColumn.Index, -1, false);
                 int rowHeaders = grid.RowHeadersVisible ? grid.RowHeadersWidth : 0;
-                int remainder = grid.HorizontalScrollingOffset;
+                int actualOffset = grid.HorizontalScrollingOffset;
                 int clippedBy = firstColumn.Width - firstDisplayed.Width;
                 diagnostic += ", first=" + firstColumn.Name + ", bounds=" + firstDisplayed.Left + ".." + firstDisplayed.Right +
                     ", clipped=" + clippedBy + ", width=" + firstColumn.Width;
-                if (remainder == targetStart + 37 && firstColumn.Name == "Order Key" && firstDisplayed.Left == rowHeaders &&
+                if (actualOffset == targetStart + 37 && firstColumn.Name == "Order Key" && firstDisplayed.Left == rowHeaders &&
                     firstDisplayed.Width > 0 && clippedBy == 37 && clippedBy < firstColumn.Width)
                     return;
             }
@@ -431,16 +431,16 @@ namespace ReservasLocal
             int textLeft = textRight - textWidth;
             int arrowWidth = ArrowWidth;
             int gap = ArrowGap;
-            int afterArrow = textLeft - gap - arrowWidth;
+            int arrowLeft = textLeft - gap - arrowWidth;
             // When the full arrow does not fit, it shrinks to 5 px with a 1 px gap. If even that
             // does not fit, the cell is left to default painting.
-            if (afterArrow < contentLeft)
+            if (arrowLeft < contentLeft)
             {
                 arrowWidth = CompactArrowWidth;
                 gap = 1;
-                afterArrow = textLeft - gap - arrowWidth;
+                arrowLeft = textLeft - gap - arrowWidth;
             }
-            if (afterArrow < contentLeft) return;
+            if (arrowLeft < contentLeft) return;
             // The cell is painted normally first and the arrow is drawn over it. Handled stops the
             // grid from painting the cell a second time.
             e.Paint(e.ClipBounds, DataGridViewPaintParts.All);
@@ -449,7 +449,7 @@ namespace ReservasLocal
             // over neighbouring cells or row headers.
             var clipBounds = Rectangle.Intersect(e.ClipBounds, cellArea);
             clipBounds = Rectangle.Intersect(clipBounds, grid.ClientRectangle);
-            DrawArrow(e.Graphics, afterArrow, arrowWidth, e.CellBounds, clipBounds, comparison.Direction.Value > 0 ? AboveColor : BelowColor, comparison.Direction.Value > 0);
+            DrawArrow(e.Graphics, arrowLeft, arrowWidth, e.CellBounds, clipBounds, comparison.Direction.Value > 0 ? AboveColor : BelowColor, comparison.Direction.Value > 0);
             e.Handled = true;
         }
 

@@ -166,9 +166,9 @@ namespace ReservasLocal
                           grid.Columns["Seat Price"].DefaultCellStyle.Alignment == DataGridViewContentAlignment.MiddleRight &&
                           Convert.ToDecimal(FindRow(grid, "SYNTH-00").Cells["Seat Price"].Value, CultureInfo.InvariantCulture) == 102.50m,
                         "Redimensionar Seat Price a 74 px conserva el valor y la alineación");
-                    var narrowImine = Path.Combine(dataDir, "seat-price-indicator-narrow.png");
-                    Capture(grid, narrowImine);
-                    Check(checks, CountColor(grid, narrowImine, "SYNTH-00", Green) > 0,
+                    var narrowImage = Path.Combine(dataDir, "seat-price-indicator-narrow.png");
+                    Capture(grid, narrowImage);
+                    Check(checks, CountColor(grid, narrowImage, "SYNTH-00", Green) > 0,
                         "La flecha permanece dentro del límite de la celda con ancho estrecho");
                     // Width is restored so the later scroll and clip cases start from the same
                     // layout.
@@ -210,7 +210,7 @@ namespace ReservasLocal
                     Check(checks, CountColorAcrossGrid(horizontal, Green) + CountColorAcrossGrid(horizontal, Red) == 0 &&
                           CountColorOutsideSeatPrice(grid, horizontal) == 0,
                         "El clip horizontal impide que flechas parciales invadan celdas vecinas o barras de desplazamiento");
-                    Check(checks, File.Exists(overview) && File.Exists(sorted) && File.Exists(selected) && File.Exists(narrowImine) && File.Exists(horizontal) && new FileInfo(overview).Length > 0 && new FileInfo(sorted).Length > 0 && new FileInfo(selected).Length > 0 && new FileInfo(narrowImine).Length > 0 && new FileInfo(horizontal).Length > 0,
+                    Check(checks, File.Exists(overview) && File.Exists(sorted) && File.Exists(selected) && File.Exists(narrowImage) && File.Exists(horizontal) && new FileInfo(overview).Length > 0 && new FileInfo(sorted).Length > 0 && new FileInfo(selected).Length > 0 && new FileInfo(narrowImage).Length > 0 && new FileInfo(horizontal).Length > 0,
                         "Se guardan capturas sintéticas inicial, ordenada, estrecha, vertical y horizontal");
                 }
                 finally

@@ -221,8 +221,8 @@ namespace ReservasLocal
             // memory.
             using (Store reopened = new Store(targetPath))
                 Check(checks, new ClientConfigurationService(reopened, catalog).GetCoverageChoices("AW", false).Single(c => c.Code == "TPL").Included && reopened.GetReservations().Single().Id == "F10-TARGET", "reabrir segundo equipo conserva preferencias importadas y reserva propia");
-            using (Store script = new Store(targetPath))
-                Check(checks, LiteralNames(new ClientConfigurationService(script, catalog).Export(144)), "reabrir equipo después de nube conserva identidad literal de columnas y SortKey");
+            using (Store reopenedAgain = new Store(targetPath))
+                Check(checks, LiteralNames(new ClientConfigurationService(reopenedAgain, catalog).Export(144)), "reabrir equipo después de nube conserva identidad literal de columnas y SortKey");
             return new Dictionary<string, object>
             {
                 {"passed", true}, {"checks", checks}, {"count", checks.Count},

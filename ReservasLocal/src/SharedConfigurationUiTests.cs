@@ -62,7 +62,7 @@ namespace ReservasLocal {
             } finally { emptyDialog.Dispose(); }
 
             var requestedBefore=new List<int?>();
-            Func<int?,Task<SharedConfigurationPage>> firstPage=before=>{
+            Func<int?,Task<SharedConfigurationPage>> loadPage=before=>{
                 requestedBefore.Add(before);
                 if(before==null){
                     // The first page holds sequences 100 down to 51 with NextBefore 51; a second
@@ -75,7 +75,7 @@ namespace ReservasLocal {
                 if(before==51) return Task.FromResult(new SharedConfigurationPage{ Items={Entry(50)} });
                 throw new InvalidOperationException("Cursor sintético inesperado.");
             };
-            var picker=new SharedConfigurationPickerDialog(firstPage);
+            var picker=new SharedConfigurationPickerDialog(loadPage);
             try {
                 Check(checks,picker.Text=="Importar configuración" && picker.HeadingLabel.Text=="Configuraciones disponibles","el historial presenta el título de importación y las configuraciones disponibles");
                 Check(checks,!picker.Visible && picker.FormBorderStyle==FormBorderStyle.Sizable && picker.MaximizeBox,"el selector es redimensionable y no se muestra durante QA");
@@ -107,7 +107,7 @@ namespace ReservasLocal {
             using(var store=new Store(databasePath)) using(var form=new MainForm(store,new Catalog(catalogPath),databasePath,()=>new DateTime(2026,10,14))) {
                 // Buttons are collected once before Show, so the lookups below search this
                 // snapshot; a button added later by the form would not be found.
-                var formControls=Descendants(form).OfType<Button>().ToArray(); var tabs=Field<TabControl>(form,"tabs"); var toolsTab=Field<TabPage>(form,"toolsTab"); tabs.SelectedTab=toolsTab;
+                var formButtons=Descendants(form).OfType<Button>().ToArray(); var tabs=Field<TabControl>(form,"tabs"); var toolsTab=Field<TabPage>(form,"toolsTab"); tabs.SelectedTab=toolsTab;
                 string toolsPath=Path.Combine(root,"tools-tab.png"); CaptureMainForm(form,tabs,toolsTab,toolsPath);
                 var screenshots=new[]{ toolsPath, Path.Combine(root,"shared-save-dialog.png"), Path.Combine(root,"shared-picker-first-page.png") };
                 int saveClicks=0,importClicks=0; SharedConfigurationSaveDialog presentedSaveDialog=null; SharedConfigurationPickerDialog presentedPickerDialog=null; ContextMenuStrip presentedFileMenu=null; string presentedSaveTitle=null,presentedSaveButton=null,presentedPickerTitle=null,presentedPickerHeading=null,exportDialogTitle=null,importDialogTitle=null; SaveFileDialog localExportDialog=null; OpenFileDialog localImportDialog=null; int localExportCalls=0,localImportCalls=0;
@@ -118,9 +118,9 @@ namespace ReservasLocal {
                 // or menu opens and nothing is saved or loaded.
                 form.ConfigurationFileMenuPresenter=(menu,_)=>presentedFileMenu=menu; form.ConfigurationSaveFileDialogPresenter=shown=>{ localExportDialog=shown; exportDialogTitle=shown.Title; localExportCalls++; return DialogResult.Cancel; }; form.ConfigurationOpenFileDialogPresenter=shown=>{ localImportDialog=shown; importDialogTitle=shown.Title; localImportCalls++; return DialogResult.Cancel; };
                 form.Show(); Application.DoEvents(); tabs.SelectedTab=toolsTab; Application.DoEvents();
-                var saveButton=formControls.FirstOrDefault(button=>button.Text=="Guardar configuración");
-                var importButton=formControls.FirstOrDefault(button=>button.Text=="Importar configuración");
-                var localButton=formControls.FirstOrDefault(button=>button.Text=="Archivos de configuración…");
+                var saveButton=formButtons.FirstOrDefault(button=>button.Text=="Guardar configuración");
+                var importButton=formButtons.FirstOrDefault(button=>button.Text=="Importar configuración");
+                var localButton=formButtons.FirstOrDefault(button=>button.Text=="Archivos de configuración…");
                 Check(checks,saveButton!=null&&importButton!=null&&localButton!=null,"Herramientas presenta las dos acciones de nube y el menú secundario de archivos");
                 // PerformClick runs only on a visible, enabled button, so the form is activated
                 // and focused first. The extra handler counts the click independently of the
@@ -143,7 +143,7 @@ namespace ReservasLocal {
                 Check(checks,localExportCalls==1 && localExportDialog!=null && localImportCalls==1 && localImportDialog!=null,"sólo las acciones del menú abren los selectores de archivo");
                 Check(checks,exportDialogTitle=="Exportar configuración a archivo" && importDialogTitle=="Importar configuración desde archivo","los selectores locales identifican claramente que trabajan con archivos");
                 Check(checks,Field<SharedConfigurationClient>(form,"sharedConfigurationClient")==null,"las acciones locales no inicializan el cliente de nube");
-                Check(checks,!formControls.Any(button=>button.Text.IndexOf("Clave",StringComparison.OrdinalIgnoreCase)>=0 || button.Text.IndexOf("dispositivos",StringComparison.OrdinalIgnoreCase)>=0),"MainForm ya no presenta acciones para vincular claves o dispositivos");
+                Check(checks,!formButtons.Any(button=>button.Text.IndexOf("Clave",StringComparison.OrdinalIgnoreCase)>=0 || button.Text.IndexOf("dispositivos",StringComparison.OrdinalIgnoreCase)>=0),"MainForm ya no presenta acciones para vincular claves o dispositivos");
                 string description=Field<Label>(form,"cloudStatus").Text;
                 Check(checks,description.IndexOf("Internet",StringComparison.OrdinalIgnoreCase)>=0 && description.IndexOf("nube",StringComparison.OrdinalIgnoreCase)>=0,"la descripción explica el uso de nube e Internet");
                 form.SharedConfigurationBusy(true); Check(checks,!form.Enabled,"la descarga e importación bloquean la edición mientras se completa la operación");

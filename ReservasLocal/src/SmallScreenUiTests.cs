@@ -144,12 +144,12 @@ namespace ReservasLocal
    // reachability at every size.
    var newVersion=view.NewVersionButton;view.NewVersionButton.PerformClick();Application.DoEvents();view.VersionNameInput.Text="F07 pantalla pequeña";view.MarketCurrencyInput.Text="USD";Application.DoEvents();Check(checks,view.HasUnsavedChangesForTests&&view.SaveVersionButton.Enabled,"Nueva versión habilita Guardar con valores sintéticos válidos");
    for(int i=0;i<TestSizes.Length;i++){var area=TestArea(TestSizes[i]);SetFormArea(form,area);CheckFits(checks,form,area,"Pisos en edición "+area.Width+"×"+area.Height);var viewport=FindViewport(form);EnsureReachable(checks,newVersion,viewport,"acción Nueva versión en "+area.Width+"×"+area.Height);EnsureReachable(checks,view.SaveVersionButton,viewport,"acción Guardar versión en "+area.Width+"×"+area.Height);EnsureReachable(checks,view.DiscardButton,viewport,"acción Descartar versión en "+area.Width+"×"+area.Height);EnsureReachable(checks,view.VersionSelector,viewport,"selector de versión en "+area.Width+"×"+area.Height);EnsureReachable(checks,view.MarketTabs,viewport,"pestañas de mercado en "+area.Width+"×"+area.Height);Check(checks,view.Grid.ColumnHeadersHeight>0&&view.Grid.Rows.Count>0,"grilla de Pisos conserva encabezado y filas en "+area.Width+"×"+area.Height);Capture(form,Path.Combine(outputDir,"small-screen-floors-edit-"+area.Width+"x"+area.Height+".png"));}
-   view.SaveVersionButton.PerformClick();Application.DoEvents();Check(checks,!view.HasUnsavedChangesForTests&&storeHasSyntheticFloor(view),"Guardar versión persiste sólo la versión sintética de prueba");
+   view.SaveVersionButton.PerformClick();Application.DoEvents();Check(checks,!view.HasUnsavedChangesForTests&&SelectorListsSyntheticFloor(view),"Guardar versión persiste sólo la versión sintética de prueba");
    TestFloorModal(checks,form,view,view.VigenciesButton,"vigencias",outputDir);
    // The discard draft is created at the smallest size, where Descartar is hardest to reach.
    view.NewVersionButton.PerformClick();Application.DoEvents();view.VersionNameInput.Text="Borrador descartable F07";Application.DoEvents();var discardArea=TestArea(TestSizes[TestSizes.Length-1]);SetFormArea(form,discardArea);CheckFits(checks,form,discardArea,"Pisos para descartar en 820×440");var discardViewport=FindViewport(form);EnsureReachable(checks,view.DiscardButton,discardViewport,"acción Descartar antes de confirmar");view.DiscardButton.PerformClick();Application.DoEvents();Check(checks,!view.HasUnsavedChangesForTests,"Descartar cierra el borrador sintético tras la confirmación de prueba");view.DialogForTests=null;view.NoticeForTests=null;
   }
-  static bool storeHasSyntheticFloor(FloorTablesView view){return view.VersionSelector.Items.Cast<object>().Any(x=>Convert.ToString(x).Contains("F07 pantalla pequeña"));}
+  static bool SelectorListsSyntheticFloor(FloorTablesView view){return view.VersionSelector.Items.Cast<object>().Any(x=>Convert.ToString(x).Contains("F07 pantalla pequeña"));}
   static void TestFloorModal(List<string> checks,MainForm owner,FloorTablesView view,Button trigger,string name,string outputDir)
   {
    // The modal is shown through the ModalForTests hook instead of ShowDialog, which would block
@@ -224,15 +224,15 @@ namespace ReservasLocal
    if(action==null)throw new InvalidOperationException("No se encontró "+label+".");
    // directToDialog is the action's ancestor that is a direct child of the form, or the topmost
    // ancestor if the action is not under the form at all.
-   Control directToDialog=action;while(directToDialog.Parent!=null&&directToDialog.Parent!=form)directToDialog=directToDialog.Parent;bool inside=IsDescendant(action,viewport);bool fixedLast=true;
+   Control directToDialog=action;while(directToDialog.Parent!=null&&directToDialog.Parent!=form)directToDialog=directToDialog.Parent;bool inside=IsDescendant(action,viewport);bool actionOnTop=true;
    if(!inside&&directToDialog.Parent==form&&viewport!=null)
    {
     // An action outside the viewport that overlaps it must come earlier in the form's Controls
     // collection. In WinForms a lower child index is drawn on top, so the viewport cannot cover
-    // the pinned button. If there is no overlap, fixedLast stays true.
-    var actionScreen=directToDialog.RectangleToScreen(directToDialog.ClientRectangle);var viewportScreen=viewport.RectangleToScreen(viewport.ClientRectangle);if(actionScreen.IntersectsWith(viewportScreen))fixedLast=form.Controls.GetChildIndex(directToDialog)<form.Controls.GetChildIndex(viewport);
+    // the pinned button. If there is no overlap, actionOnTop stays true.
+    var actionScreen=directToDialog.RectangleToScreen(directToDialog.ClientRectangle);var viewportScreen=viewport.RectangleToScreen(viewport.ClientRectangle);if(actionScreen.IntersectsWith(viewportScreen))actionOnTop=form.Controls.GetChildIndex(directToDialog)<form.Controls.GetChildIndex(viewport);
    }
-   Check(checks,action.Visible&&action.Width>0&&action.Height>0&&IsFullyVisible(action,form)&&fixedLast,label+" queda visible y no lo cubre el viewport");
+   Check(checks,action.Visible&&action.Width>0&&action.Height>0&&IsFullyVisible(action,form)&&actionOnTop,label+" queda visible y no lo cubre el viewport");
   }
   static bool IsDescendant(Control control,Control ancestor){if(control==null||ancestor==null)return false;for(Control c=control;c!=null;c=c.Parent)if(c==ancestor)return true;return false;}
   static SmallScreenViewport FindViewport(Control root)

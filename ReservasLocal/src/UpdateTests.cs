@@ -174,21 +174,21 @@ namespace ReservasLocal {
 					// Disposal removes the whole per-download staging directory. The check below
 					// confirms that unrelated sibling directories are kept.
 					Assert(!Directory.Exists(staging), "Dispose elimina solamente su staging completo");
-					using(PreparedUpdate changedTogether = Download(client, release, directory, null)) {
-						string changedPath = changedTogether.InstallerPath;
+					using(PreparedUpdate tamperedInstaller = Download(client, release, directory, null)) {
+						string changedPath = tamperedInstaller.InstallerPath;
 						byte[] changed = (byte[])feed.Installer.Clone();
 						changed[0] ^= 1;
 						// Overwriting the file succeeds here, unlike the earlier write attempt,
 						// which shows this check targets content re-hashing at install time.
 						File.WriteAllBytes(changedPath, changed);
-						Rejected(changedTogether.VerifyBeforeInstall, "Revalidación detecta manipulación después de descargar");
+						Rejected(tamperedInstaller.VerifyBeforeInstall, "Revalidación detecta manipulación después de descargar");
 					}
-					using(PreparedUpdate verified = Download(client, release, directory, null)) {
+					using(PreparedUpdate signatureTampered = Download(client, release, directory, null)) {
 						// Mutating the release's signature after download must cause the
 						// pre-install verification to fail. This shows the signature is checked
 						// again rather than cached.
 						release.Signature[0] = 33;
-						Rejected(verified.VerifyBeforeInstall, "Revalidación comprueba otra vez la firma");
+						Rejected(signatureTampered.VerifyBeforeInstall, "Revalidación comprueba otra vez la firma");
 					}
 					// Firma malformada y otra clave válida.
 					feed = Make(rsa, null, null);
