@@ -148,7 +148,7 @@ run_app() {  # dir, then the app's arguments; output to dir/output.log, returns 
 }
 
 selected=("$@")
-passed=0; failed=0; skipped=0
+passed=0; failed=0; uncounted=0
 for entry in "${all[@]}"; do
   IFS='|' read -r switch file <<<"$entry"
   if [ ${#selected[@]} -gt 0 ] && ! printf '%s\n' "${selected[@]}" | grep -qx -- "$switch"; then continue; fi
@@ -179,8 +179,8 @@ for entry in "${all[@]}"; do
   elif [ -s "$data/failure.txt" ]; then detail="exit $code: $(first_line "$data/failure.txt")"
   elif [ ! -s "$data/$file" ]; then
     detail="exit $code, no $file"
-    last=$(grep -v '^\s*$' "$dir/output.log" | grep -m1 -E 'Exception|Error' || true)
-    [ -n "$last" ] && detail="$detail: ${last:0:300}"
+    first_error=$(grep -v '^\s*$' "$dir/output.log" | grep -m1 -E 'Exception|Error' || true)
+    [ -n "$first_error" ] && detail="$detail: ${first_error:0:300}"
   else
     IFS=$'\t' read -r result info < <(verdict "$data/$file")
     if [ "$result" = ok ] && [ $code -eq 0 ]; then ok=1; detail=$info
@@ -189,12 +189,12 @@ for entry in "${all[@]}"; do
     fi
   fi
   if [ $ok -eq 0 ] && [ -n "${not_counted[$switch]:-}" ] && [[ $detail == *"${not_counted[$switch]#*|}"* ]]; then
-    state="failed (not counted: ${not_counted[$switch]%%|*})"; skipped=$((skipped+1))
+    state="failed (not counted: ${not_counted[$switch]%%|*})"; uncounted=$((uncounted+1))
   elif [ $ok -eq 1 ]; then state=passed; passed=$((passed+1))
   else state=failed; failed=$((failed+1))
   fi
   printf '%-34s %s [%ss] %s\n' "$switch" "$state" "$secs" "${detail:0:400}"
 done
-[ $skipped -gt 0 ] && echo "$skipped not counted"
+[ $uncounted -gt 0 ] && echo "$uncounted not counted"
 echo "$passed passed, $failed failed"
 [ $failed -eq 0 ]
