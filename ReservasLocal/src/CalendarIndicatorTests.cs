@@ -72,7 +72,7 @@ namespace ReservasLocal {
                     Check(checks,CountAmber(grid,calendarPng,"DEMO-001")>10&&CountAmber(grid,calendarPng,"DEMO-002")==0,"pintado real muestra círculo ámbar sólo en retiro coincidente");
                     // The same cell is formatted repeatedly. If the handler added icon padding
                     // each time, Left would grow with every pass.
-                    var pad=Formatting(grid,cell).CellStyle.Padding;int left=pad.Left;for(int i=0;i<8;i++)Formatting(grid,cell);
+                    int left=Formatting(grid,cell).CellStyle.Padding.Left;for(int i=0;i<8;i++)Formatting(grid,cell);
                     var repeated=Formatting(grid,cell);
                     // The underline and this back colour are the cell state already applied, and
                     // they must survive formatting.

@@ -612,8 +612,7 @@ namespace ReservasLocal
         public bool ConfirmDiscard()
         {
             if (!IsDirty()) return true;
-            DialogResult answer = AskConfirmation("Hay cambios sin guardar. ¿Descartarlos?");
-            if (answer != DialogResult.Yes) return false;
+            if (AskConfirmation("Hay cambios sin guardar. ¿Descartarlos?") != DialogResult.Yes) return false;
             RestoreBaseline(); return true;
         }
 

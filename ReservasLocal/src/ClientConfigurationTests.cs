@@ -452,10 +452,7 @@ namespace ReservasLocal
                 {
                     string bad = Path.Combine(work, "invalid-" + i + ".json");
                     File.WriteAllText(bad, invalidJson[i], new UTF8Encoding(false));
-                    // Copies the loop variable so the lambda's message uses this iteration's
-                    // value.
-                    int captured = i;
-                    Reject(checks, () => ClientConfigurationService.ReadFile(bad), "Rechaza JSON no confiable caso " + captured);
+                    Reject(checks, () => ClientConfigurationService.ReadFile(bad), "Rechaza JSON no confiable caso " + i);
                 }
                 string oversized = Path.Combine(work, "oversize.json");
                 // 1,048,577 bytes is one past 1 MiB.

@@ -78,8 +78,7 @@ namespace ReservasLocal {
             Dictionary<string, object> request = new Dictionary<string, object>();
             request.Add("payload", outer);
             request.Add("expectedRevision", expectedRevision);
-            string json = serializer.Serialize(request);
-            CloudHttpReply reply = await transport.SendAsync("PUT", Token(key), json).ConfigureAwait(false);
+            CloudHttpReply reply = await transport.SendAsync("PUT", Token(key), serializer.Serialize(request)).ConfigureAwait(false);
             RequireSuccess(reply);
             CloudConfigurationSnapshot result = ReadSnapshot(reply.Body, key);
             // Any success other than 200 is not accepted here. The service must return the exact

@@ -416,9 +416,8 @@ namespace ReservasLocal
                 var markDestination = dragging && e.Index == dropIndex && dropIndex >= 0;
                 if (!markDestination) { base.OnDrawItem(e); return; }
 
-                var itemState = e.State;
                 var highlightedDrawEvent = new DrawItemEventArgs(e.Graphics, e.Font, e.Bounds, e.Index,
-                    itemState, e.ForeColor, Color.FromArgb(218, 240, 243));
+                    e.State, e.ForeColor, Color.FromArgb(218, 240, 243));
                 base.OnDrawItem(highlightedDrawEvent);
                 var outline = e.Bounds;
                 outline.Inflate(-1, -1);

@@ -198,8 +198,7 @@ namespace ReservasLocal
             ReservationGridFormatting existing;
             // Attaching the same grid twice is a no-op, so handlers and fonts are never doubled.
             if (ReservationGrids.TryGetValue(grid, out existing)) return;
-            ReservationGridFormatting formatting = new ReservationGridFormatting(grid);
-            ReservationGrids.Add(grid, formatting);
+            ReservationGrids.Add(grid, new ReservationGridFormatting(grid));
         }
 
         private static NumberFormatInfo MakeMoneyCulture()

@@ -43,7 +43,7 @@ public static class FloorComparisonIntegrationTests
     /// </summary>
     private static void Call(object instance, string name, params object[] args)
     {
-        System.Linq.Enumerable.Single<System.Reflection.MethodInfo>((System.Collections.Generic.IEnumerable<System.Reflection.MethodInfo>)instance.GetType().GetMethods(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic), new System.Func<System.Reflection.MethodInfo, bool>((System.Reflection.MethodInfo m) =>
+        System.Linq.Enumerable.Single<System.Reflection.MethodInfo>(instance.GetType().GetMethods(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic), new System.Func<System.Reflection.MethodInfo, bool>((System.Reflection.MethodInfo m) =>
         {
             return m.Name == name && m.GetParameters().Length == args.Length;
         })).Invoke(instance, args);
@@ -85,7 +85,7 @@ public static class FloorComparisonIntegrationTests
         foreach (FloorDraft market in version.Markets)
         {
             market.Currency = "USD";
-            FloorBaseValue ecar = System.Linq.Enumerable.Single<FloorBaseValue>((System.Collections.Generic.IEnumerable<FloorBaseValue>)market.Bases, new System.Func<FloorBaseValue, bool>((FloorBaseValue b) => b.Class == "ECAR"));
+            FloorBaseValue ecar = System.Linq.Enumerable.Single<FloorBaseValue>(market.Bases, new System.Func<FloorBaseValue, bool>((FloorBaseValue b) => b.Class == "ECAR"));
             ecar.Daily = daily;
             ecar.Weekly = weekly;
             ecar.Monthly = monthly;
@@ -107,7 +107,7 @@ public static class FloorComparisonIntegrationTests
         System.Collections.Generic.List<string> checks = new System.Collections.Generic.List<string>();
         Catalog catalog = new Catalog(catalogPath);
         FloorBook floors = new FloorBook(catalog);
-        Product us = System.Linq.Enumerable.First<Product>((System.Collections.Generic.IEnumerable<Product>)catalog.Products, new System.Func<Product, bool>((Product p) => p.Family == "US"));
+        Product us = System.Linq.Enumerable.First<Product>(catalog.Products, new System.Func<Product, bool>((Product p) => p.Family == "US"));
         using (Store store = new Store(databasePath))
         {
             FloorVersion defaultVersion = store.SaveFloorVersion(Version(floors, "Default sintética", 30m, 120m, 480m));
@@ -151,7 +151,7 @@ public static class FloorComparisonIntegrationTests
             Check(checks, store.CommitReport(report).CanCommit, "reporte sintético persiste con observaciones diferentes por hoja");
             // Snapshot of the stored reservations, compared at the end to show that viewing and
             // comparing never write back to them.
-            string persisted = string.Join("|", System.Linq.Enumerable.Select<Reservation, string>((System.Collections.Generic.IEnumerable<Reservation>)System.Linq.Enumerable.OrderBy<Reservation, string>((System.Collections.Generic.IEnumerable<Reservation>)store.GetReservations(), new System.Func<Reservation, string>((Reservation r) => r.Id)), new System.Func<Reservation, string>((Reservation r) => r.Id + ":" + r.SeatPrice + ":" + r.Days)));
+            string persisted = string.Join("|", System.Linq.Enumerable.Select<Reservation, string>(System.Linq.Enumerable.OrderBy<Reservation, string>(store.GetReservations(), new System.Func<Reservation, string>((Reservation r) => r.Id)), new System.Func<Reservation, string>((Reservation r) => r.Id + ":" + r.SeatPrice + ":" + r.Days)));
             using (MainForm form = new MainForm(store, catalog, databasePath, () => Day))
             {
                 form.Show();
@@ -176,7 +176,7 @@ public static class FloorComparisonIntegrationTests
                 search.Text = "CASE";
                 Call(form, "ApplyFilters");
                 Check(checks, grid.Rows.Count == 5 && Field<int>(form, "page") == 0, "filtrar vuelve a primera página y conserva cinco comparaciones");
-                System.Windows.Forms.DataGridViewRow aboveRow = System.Linq.Enumerable.Single<System.Windows.Forms.DataGridViewRow>(System.Linq.Enumerable.Cast<System.Windows.Forms.DataGridViewRow>((System.Collections.IEnumerable)grid.Rows), (System.Windows.Forms.DataGridViewRow r) => System.Convert.ToString(r.Cells["Reserva"].Value) == "CASE-ABOVE");
+                System.Windows.Forms.DataGridViewRow aboveRow = System.Linq.Enumerable.Single<System.Windows.Forms.DataGridViewRow>(System.Linq.Enumerable.Cast<System.Windows.Forms.DataGridViewRow>(grid.Rows), (System.Windows.Forms.DataGridViewRow r) => System.Convert.ToString(r.Cells["Reserva"].Value) == "CASE-ABOVE");
                 grid.CurrentCell = aboveRow.Cells["Seat Price"];
                 Call(form, "ShowSelection", true);
                 Check(checks, MatchesFloorSummary(Field<System.Windows.Forms.RichTextBox>(form, "detail").Text, indicator.GetComparison("CASE-ABOVE")), "la ficha breve muestra el piso y la relación correctos de la reserva");
@@ -188,7 +188,7 @@ public static class FloorComparisonIntegrationTests
                 string selectedReservation = System.Convert.ToString(grid.CurrentRow.Cells["Reserva"].Value);
                 Check(checks, MatchesFloorSummary(Field<System.Windows.Forms.RichTextBox>(form, "detail").Text, indicator.GetComparison(selectedReservation)), "reenlazar tabla con ficha abierta actualiza el resumen de piso después del nuevo mapa");
                 Field<System.Windows.Forms.SplitContainer>(form, "split").Panel2Collapsed = true;
-                aboveRow = System.Linq.Enumerable.Single<System.Windows.Forms.DataGridViewRow>(System.Linq.Enumerable.Cast<System.Windows.Forms.DataGridViewRow>((System.Collections.IEnumerable)grid.Rows), (System.Windows.Forms.DataGridViewRow r) => System.Convert.ToString(r.Cells["Reserva"].Value) == "CASE-ABOVE");
+                aboveRow = System.Linq.Enumerable.Single<System.Windows.Forms.DataGridViewRow>(System.Linq.Enumerable.Cast<System.Windows.Forms.DataGridViewRow>(grid.Rows), (System.Windows.Forms.DataGridViewRow r) => System.Convert.ToString(r.Cells["Reserva"].Value) == "CASE-ABOVE");
                 // The cell must still hold the raw decimal, so any arrow or text for the
                 // comparison is drawn during painting and not stored in the value.
                 Check(checks, aboveRow.Cells["Seat Price"].Value is decimal && (decimal)aboveRow.Cells["Seat Price"].Value == 155m, "precio subyacente sigue siendo decimal original");
@@ -246,7 +246,7 @@ public static class FloorComparisonIntegrationTests
                 Field<FloorTablesView>(form, "floorView").RefreshVersions();
                 Call(form, "Reload");
                 Check(checks, indicator.GetComparison("CASE-ABOVE").Direction == 1 && indicator.GetComparison("CASE-ABOVE").VersionId == defaultVersion.Id, "restauración real y recarga recuperan comparaciones del respaldo");
-                Check(checks, string.Join("|", System.Linq.Enumerable.Select<Reservation, string>((System.Collections.Generic.IEnumerable<Reservation>)System.Linq.Enumerable.OrderBy<Reservation, string>((System.Collections.Generic.IEnumerable<Reservation>)store.GetReservations(), new System.Func<Reservation, string>((Reservation r) => r.Id)), new System.Func<Reservation, string>((Reservation r) => r.Id + ":" + r.SeatPrice + ":" + r.Days))) == persisted, "consultar/pintar/comparar preserva reservas persistidas");
+                Check(checks, string.Join("|", System.Linq.Enumerable.Select<Reservation, string>(System.Linq.Enumerable.OrderBy<Reservation, string>(store.GetReservations(), new System.Func<Reservation, string>((Reservation r) => r.Id)), new System.Func<Reservation, string>((Reservation r) => r.Id + ":" + r.SeatPrice + ":" + r.Days))) == persisted, "consultar/pintar/comparar preserva reservas persistidas");
                 form.Close();
             }
         }

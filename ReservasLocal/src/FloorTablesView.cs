@@ -155,8 +155,7 @@ namespace ReservasLocal
             marketTabs.SelectedIndexChanged += MarketChanged;
             root.Controls.Add(marketTabs, 0, 1);
 
-            Control metadataEditor = BuildMetadataEditor();
-            root.Controls.Add(metadataEditor, 0, 2);
+            root.Controls.Add(BuildMetadataEditor(), 0, 2);
 
             TableLayoutPanel controls = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 2, Padding = new Padding(0, 1, 0, 0) };
             controls.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
@@ -1115,8 +1114,7 @@ namespace ReservasLocal
                 RichTextBox view = new RichTextBox { Dock = DockStyle.Fill, ReadOnly = true, ScrollBars = RichTextBoxScrollBars.Vertical, BackColor = Color.White, BorderStyle = BorderStyle.None, Font = new Font("Segoe UI", 9), Text = text.ToString(), AccessibleName = "Detalle de cambios y cálculos" };
                 layout.Controls.Add(view, 0, 0);
                 FlowLayoutPanel buttons = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 50, FlowDirection = FlowDirection.RightToLeft, WrapContents = false, Padding = new Padding(0, 8, 0, 0) };
-                Button close = ActionButton("Cerrar", delegate { form.Close(); });
-                buttons.Controls.Add(close);
+                buttons.Controls.Add(ActionButton("Cerrar", delegate { form.Close(); }));
                 form.Controls.Add(buttons);
                 SmallScreenLayout.Attach(form, layout, new Size(620, 360));
                 ShowModal(form);

@@ -176,9 +176,7 @@ namespace ReservasLocal
             HttpWebResponse owned = null;
             try
             {
-                var webResponse = (WebResponse)(await request.GetResponseAsync()
-                    .ConfigureAwait(false));
-                owned = (HttpWebResponse)webResponse;
+                owned = (HttpWebResponse)await request.GetResponseAsync().ConfigureAwait(false);
                 return new UpdateResponse {
                     Uri = owned.ResponseUri,
                     Status = owned.StatusCode,

@@ -160,8 +160,7 @@ namespace ReservasLocal
             // after filtering shrinks the result.
             int lastPage = Math.Max(0, (int)Math.Ceiling(filtered.Count / (double)PageSize) - 1);
             if (page > lastPage) page = lastPage;
-            DataTable shown = ReservationProductGrouping.Page(data, sortKey, descending, page, PageSize, GroupByProd);
-            grid.DataSource = shown;
+            grid.DataSource = ReservationProductGrouping.Page(data, sortKey, descending, page, PageSize, GroupByProd);
             var numeric = (HashSet<string>)data.ExtendedProperties["NumericColumns"];
             foreach (DataGridViewColumn c in grid.Columns)
             {

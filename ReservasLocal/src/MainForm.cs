@@ -56,7 +56,7 @@ public sealed partial class MainForm : Form {
     // unrecognised value counts as expanded.
     preferredNavigationExpanded=store.GetPreference("navigation.collapsed")!="true";
     Text=AppReleaseInfo.WindowTitle;Width=1480;Height=920;MinimumSize=new Size(1040,650);StartPosition=FormStartPosition.CenterScreen;Font=new Font("Segoe UI",9);BackColor=Paper;
-    string updateText="Actualizar";updateButton=Button(updateText,delegate{BeginUpdate();},false);
+    updateButton=Button("Actualizar",delegate{BeginUpdate();},false);
     TableLayoutPanel root=new TableLayoutPanel{Dock=DockStyle.Fill,RowCount=3,ColumnCount=1,Padding=new Padding(14,10,14,8)};root.RowStyles.Add(new RowStyle(SizeType.AutoSize));root.RowStyles.Add(new RowStyle(SizeType.Percent,100));root.RowStyles.Add(new RowStyle(SizeType.AutoSize));Controls.Add(root);
     FlowLayoutPanel header=new FlowLayoutPanel{Dock=DockStyle.Fill,AutoSize=true,AutoSizeMode=AutoSizeMode.GrowAndShrink,WrapContents=true,BackColor=Navy,Padding=new Padding(15,6,15,6)};
     header.Controls.Add(new Label{Text="RESERVAS AMIGOS",Font=new Font("Segoe UI",19,FontStyle.Bold),ForeColor=Color.White,AutoSize=true,Margin=new Padding(0,0,18,0)});

@@ -112,7 +112,7 @@ namespace ReservasLocal {
             // commit add nothing. The last listed report, with the oldest reference date, is the
             // documentary import whose Brand stays Hertz.
             using(var reopened=new Store(db))Check(reopened.GetReports().Count==4&&reopened.GetReportReservations(reopened.GetReports().Last().Id,"Next60Days").Single().Brand=="Hertz","reapertura conserva pertenencias y datos documentales");
-            var same=Path.Combine(dataDir,"concurrent.sqlite");Reservation[] concurrentRows={Row("CONCURRENT")};var concurrentBatch=Synthetic(Reference,"concurrent",concurrentRows);
+            var same=Path.Combine(dataDir,"concurrent.sqlite");var concurrentBatch=Synthetic(Reference,"concurrent",Row("CONCURRENT"));
             // Two Store instances on the same file commit the same batch at once. Both must
             // succeed and return one report Id, leaving exactly one report and one import.
             using(var s1=new Store(same))using(var s2=new Store(same)){ReportImportPreview left=null,right=null;System.Threading.Tasks.Task.WaitAll(System.Threading.Tasks.Task.Run(()=>left=s1.CommitReport(concurrentBatch)),System.Threading.Tasks.Task.Run(()=>right=s2.CommitReport(concurrentBatch)));Check(left.CanCommit&&right.CanCommit&&left.ReportId==right.ReportId&&s1.GetReports().Count==1&&s1.GetImports().Count==1,"dos conexiones confirman el mismo reporte sin duplicación");}

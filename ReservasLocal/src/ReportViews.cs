@@ -258,8 +258,7 @@ namespace ReservasLocal
             // makes clear that validation covers every row. For example, with 250 rows the note
             // reads "100 de 250".
             List<Reservation> sample = all.Take(100).ToList();
-            DataTable table = ReservationTable.Build(sample, all, catalog);
-            grid.DataSource = table;
+            grid.DataSource = ReservationTable.Build(sample, all, catalog);
             note.Text = all.Count > sample.Count
                 ? "Vista previa: " + sample.Count.ToString("N0") + " de " + all.Count.ToString("N0") + " filas. La validación abarca el reporte completo."
                 : "Filas de la hoja: " + all.Count.ToString("N0");

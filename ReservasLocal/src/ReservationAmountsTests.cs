@@ -93,7 +93,7 @@ namespace ReservasLocal {
          // 1e-28 is the smallest positive decimal, so the difference (MaxValue minus a tiny
          // amount) still fits while dividing it by the seat price overflows; only %Diff must go
          // empty with an error.
-         extreme.SeatPrice = (decimal?)1e-28m;
+         extreme.SeatPrice = 1e-28m;
          extreme.TotalPrice = decimal.MaxValue;
          extremeTable = ReservationTable.Build(new[] { extreme }, new[] { extreme }, catalog);
          Check(checks, extremeTable.Rows[0]["Diff"] is decimal && extremeTable.Rows[0]["%Diff"] == DBNull.Value && extremeTable.Rows[0].GetColumnError("%Diff").Length > 0,

@@ -111,9 +111,8 @@ namespace ReservasLocal {
                 string toolsPath=Path.Combine(root,"tools-tab.png"); CaptureMainForm(form,tabs,toolsTab,toolsPath);
                 var screenshots=new[]{ toolsPath, Path.Combine(root,"shared-save-dialog.png"), Path.Combine(root,"shared-picker-first-page.png") };
                 int saveClicks=0,importClicks=0; SharedConfigurationSaveDialog presentedSaveDialog=null; SharedConfigurationPickerDialog presentedPickerDialog=null; ContextMenuStrip presentedFileMenu=null; string presentedSaveTitle=null,presentedSaveButton=null,presentedPickerTitle=null,presentedPickerHeading=null,exportDialogTitle=null,importDialogTitle=null; SaveFileDialog localExportDialog=null; OpenFileDialog localImportDialog=null; int localExportCalls=0,localImportCalls=0;
-                Func<SharedConfigurationSaveDialog,DialogResult> savePresenter=shown=>{ presentedSaveDialog=shown; presentedSaveTitle=shown.Text; presentedSaveButton=shown.SaveButton.Text; return DialogResult.Cancel; };
-                Func<SharedConfigurationPickerDialog,DialogResult> pickerPresenter=shown=>{ presentedPickerDialog=shown; presentedPickerTitle=shown.Text; presentedPickerHeading=shown.HeadingLabel.Text; return DialogResult.Cancel; };
-                form.SharedConfigurationSaveDialogPresenter=savePresenter; form.SharedConfigurationPickerDialogPresenter=pickerPresenter;
+                form.SharedConfigurationSaveDialogPresenter=shown=>{ presentedSaveDialog=shown; presentedSaveTitle=shown.Text; presentedSaveButton=shown.SaveButton.Text; return DialogResult.Cancel; };
+                form.SharedConfigurationPickerDialogPresenter=shown=>{ presentedPickerDialog=shown; presentedPickerTitle=shown.Text; presentedPickerHeading=shown.HeadingLabel.Text; return DialogResult.Cancel; };
                 // Each presenter records what it was given and returns Cancel, so no real dialog
                 // or menu opens and nothing is saved or loaded.
                 form.ConfigurationFileMenuPresenter=(menu,_)=>presentedFileMenu=menu; form.ConfigurationSaveFileDialogPresenter=shown=>{ localExportDialog=shown; exportDialogTitle=shown.Title; localExportCalls++; return DialogResult.Cancel; }; form.ConfigurationOpenFileDialogPresenter=shown=>{ localImportDialog=shown; importDialogTitle=shown.Title; localImportCalls++; return DialogResult.Cancel; };
