@@ -88,15 +88,15 @@ namespace ReservasLocal {
     }
 
     /// <summary>
-    /// The return value is a fill index for styles.Get. Cancelled statuses get 3 and confirmed ones
-    /// get 4, checked in Spanish and English regardless of case. All other rows alternate between 0
-    /// and 5 by their position in the table.
+    /// The return value is a fill index for styles.Get. Cancelled statuses get Cancelled and
+    /// confirmed ones Confirmed, checked in Spanish and English regardless of case. All other rows
+    /// alternate between Normal and Alternate by their position in the table.
     /// </summary>
     static int RowFill(DataRow row, int index) {
       string status = Convert.ToString(row["Estado"], Invariant).Trim();
-      if (new[] { "Cancelled", "Canceled", "Cancelada", "Cancelado" }.Any(s => string.Equals(s, status, StringComparison.OrdinalIgnoreCase))) return 3;
-      if (new[] { "Confirmed", "Confirmada" }.Any(s => string.Equals(s, status, StringComparison.OrdinalIgnoreCase))) return 4;
-      return index % 2 == 0 ? 0 : 5;
+      if (new[] { "Cancelled", "Canceled", "Cancelada", "Cancelado" }.Any(s => string.Equals(s, status, StringComparison.OrdinalIgnoreCase))) return ReportWorkbookStyles.Cancelled;
+      if (new[] { "Confirmed", "Confirmada" }.Any(s => string.Equals(s, status, StringComparison.OrdinalIgnoreCase))) return ReportWorkbookStyles.Confirmed;
+      return index % 2 == 0 ? ReportWorkbookStyles.Normal : ReportWorkbookStyles.Alternate;
     }
     /// <summary>
     /// A column name matches after dropping an optional "Excel:" prefix and all whitespace, so
@@ -117,12 +117,12 @@ namespace ReservasLocal {
     /// number format id for styles.Get and say whether the text is written as a number.
     /// </summary>
     static string StyledValue(object value, string header, List<string> warnings, out int format, out bool numeric) {
-      format = 0; numeric = false;
+      format = ReportWorkbookStyles.General; numeric = false;
       if (value == null || value == DBNull.Value) return null;
       // Dates before 1900 cannot be Excel serials, so they are kept as text. Creation,
-      // modification and cancellation dates always use format 164. Pickup and return dates, and
-      // any date with a time part, use 165.
-      if (value is DateTime) { var d = (DateTime)value; if (d < new DateTime(1900,1,1)) return d.ToString("dd/MM/yyyy HH:mm", Invariant); numeric = true; bool date = header=="Creación" || header=="Modificación" || header=="Cancelación"; format = !date && (header=="Retiro"||header=="Devolución" || d.TimeOfDay!=TimeSpan.Zero)?165:164; return ExcelDate(d); }
+      // modification and cancellation dates always use format Date. Pickup and return dates, and
+      // any date with a time part, use DateTime.
+      if (value is DateTime) { var d = (DateTime)value; if (d < new DateTime(1900,1,1)) return d.ToString("dd/MM/yyyy HH:mm", Invariant); numeric = true; bool date = header=="Creación" || header=="Modificación" || header=="Cancelación"; format = !date && (header=="Retiro"||header=="Devolución" || d.TimeOfDay!=TimeSpan.Zero)?ReportWorkbookStyles.DateTime:ReportWorkbookStyles.Date; return ExcelDate(d); }
       string text = Convert.ToString(value, Invariant); decimal result;
       string normalized = Regex.Replace(header.Trim(), "\\s+", " ");
       // Only decimal and int values, plus the two named text columns, are ever turned into
@@ -144,12 +144,13 @@ namespace ReservasLocal {
         // text.
         if (!warnings.Contains(message)) warnings.Add(message); return text;
       }
-      // A positive %Diff whose display is exactly "10,00 %" gets format 170, which is also made
-      // bold below. Money columns pick 166 or 167 depending on whether the value rounds to a whole
-      // number at 2 decimals. Other numbers use built-in format 1 for integers, or 168 otherwise.
-      numeric = true; if (header=="%Diff") format = result > 0 && DisplayFormats.Percent(result)=="10,00 %" ? 170 : 169;
-      else if (DisplayFormats.IsMoneyColumn(header)) format = decimal.Truncate(decimal.Round(roundTrip, 2, MidpointRounding.AwayFromZero)) == decimal.Round(roundTrip, 2, MidpointRounding.AwayFromZero) ? 166 : 167;
-      else format = decimal.Truncate(roundTrip) == roundTrip ? 1 : 168; return roundTrip.ToString("G29", Invariant);
+      // A positive %Diff whose display is exactly "10,00 %" gets format Iva, which is also made
+      // bold below. Money columns pick MoneyInteger or MoneyFraction depending on whether the value
+      // rounds to a whole number at 2 decimals. Other numbers use built-in format Integer for
+      // integers, or Rate otherwise.
+      numeric = true; if (header=="%Diff") format = result > 0 && DisplayFormats.Percent(result)=="10,00 %" ? ReportWorkbookStyles.Iva : ReportWorkbookStyles.Percent;
+      else if (DisplayFormats.IsMoneyColumn(header)) format = decimal.Truncate(decimal.Round(roundTrip, 2, MidpointRounding.AwayFromZero)) == decimal.Round(roundTrip, 2, MidpointRounding.AwayFromZero) ? ReportWorkbookStyles.MoneyInteger : ReportWorkbookStyles.MoneyFraction;
+      else format = decimal.Truncate(roundTrip) == roundTrip ? ReportWorkbookStyles.Integer : ReportWorkbookStyles.Rate; return roundTrip.ToString("G29", Invariant);
     }
     static void StyledTableSheet(ZipArchive zip, DataTable table, string[] selected, string notice, ReportWorkbookStyles styles, List<string> warnings) {
       var headers = notice == null ? selected : new[] { "Estado de la hoja" };
@@ -174,20 +175,19 @@ namespace ReservasLocal {
         x.WriteEndElement();
         x.WriteStartElement("sheetData"); x.WriteStartElement("row"); x.WriteAttributeString("r", "1");
         x.WriteAttributeString("ht", "24"); x.WriteAttributeString("customHeight", "1");
-        for (int c=0;c<headers.Length;c++) Cell(x, Column(c+1)+"1", headers[c], styles.Get(0,17,2), false); x.WriteEndElement();
+        for (int c=0;c<headers.Length;c++) Cell(x, Column(c+1)+"1", headers[c], styles.Get(ReportWorkbookStyles.General,ReportWorkbookStyles.Bold|ReportWorkbookStyles.White,ReportWorkbookStyles.Header), false); x.WriteEndElement();
         if (notice != null) { x.WriteStartElement("row"); x.WriteAttributeString("r","2"); Cell(x,"A2",notice,0,false); x.WriteEndElement(); }
         else for (int r=0;r<table.Rows.Count;r++) {
-          DataRow row = table.Rows[r]; int rowFill=RowFill(row,r); int rowStyle=HasMember(row)?2:0;
+          DataRow row = table.Rows[r]; int rowFill=RowFill(row,r); int rowStyle=HasMember(row)?ReportWorkbookStyles.Underline:0;
           x.WriteStartElement("row"); x.WriteAttributeString("r", (r+2).ToString(Invariant));
           for (int c=0;c<headers.Length;c++) {
             string h=headers[c]; object value=row[h]; int format; bool numeric;
             string text=StyledValue(value,h,warnings,out format,out numeric); int style=rowStyle;
-            // The style value is a bit set for styles.Get. The meanings are inferred from the
-            // legend: 1 is bold, 2 is underline, 4 is red, and 8 is only ever set together with 1
-            // here.
-            if (h=="Total Price" || format==170) style|=1;
-            if (h=="Prod" || h=="Producto" || h=="Incluye") style|=8|1;
-            if ((h=="Diff" || h=="%Diff") && value is decimal && (decimal)value<0) style|=4;
+            // The style value is the font flag set for styles.Get; Teal is only ever set together
+            // with Bold here.
+            if (h=="Total Price" || format==ReportWorkbookStyles.Iva) style|=ReportWorkbookStyles.Bold;
+            if (h=="Prod" || h=="Producto" || h=="Incluye") style|=ReportWorkbookStyles.Teal|ReportWorkbookStyles.Bold;
+            if ((h=="Diff" || h=="%Diff") && value is decimal && (decimal)value<0) style|=ReportWorkbookStyles.Red;
             int styleId;
             // An empty value still gets a cell with only a style, so the row fill and underline
             // continue across blank cells.
@@ -204,9 +204,9 @@ namespace ReservasLocal {
         for (int i=0;i<Legend.Length;i++) {
           // Each legend line takes the fill or font style that it describes. Line 0 is the bold
           // title.
-          int r=tableLastRow+2+i; int fill=i==2?4:(i==1?3:0); int style=i==0||i==4||i==6?1:(i==5?4:(i==3?2:0));
+          int r=tableLastRow+2+i; int fill=i==2?ReportWorkbookStyles.Confirmed:(i==1?ReportWorkbookStyles.Cancelled:ReportWorkbookStyles.Normal); int style=i==0||i==4||i==6?ReportWorkbookStyles.Bold:(i==5?ReportWorkbookStyles.Red:(i==3?ReportWorkbookStyles.Underline:0));
           x.WriteStartElement("row"); x.WriteAttributeString("r",r.ToString(Invariant));
-          Cell(x,"A"+r.ToString(Invariant),Legend[i],styles.Get(0,style,fill),false);
+          Cell(x,"A"+r.ToString(Invariant),Legend[i],styles.Get(ReportWorkbookStyles.General,style,fill),false);
           x.WriteEndElement();
         }
         x.WriteEndElement();

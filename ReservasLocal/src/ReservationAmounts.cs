@@ -40,10 +40,10 @@ namespace ReservasLocal
         private readonly List<int[]> styles = new List<int[]>();
         private readonly Dictionary<string, int> ids = new Dictionary<string, int>(StringComparer.Ordinal);
         /// <summary>
-        /// Registering (0, 0, 0) first makes cell style 0 the plain default that unstyled cells
-        /// use.
+        /// Registering (General, 0, Normal) first makes cell style 0 the plain default that
+        /// unstyled cells use.
         /// </summary>
-        internal ReportWorkbookStyles() { Get(0, 0, 0); }
+        internal ReportWorkbookStyles() { Get(General, 0, Normal); }
 
         /// <summary>
         /// Returns the cellXfs index for this combination. A repeated combination gets the same

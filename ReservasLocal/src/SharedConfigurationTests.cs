@@ -253,7 +253,7 @@ namespace ReservasLocal
         {
             // This limit, 2,097,152 plus 4,096 characters, is also used when reading bridge
             // responses, so large configurations serialize and parse under the same bound.
-            return new JavaScriptSerializer { MaxJsonLength = 2048 * 1024 + 4096 }.Serialize(value);
+            return new JavaScriptSerializer { MaxJsonLength = SharedConfigurationClient.MaxEnvelopeBytes }.Serialize(value);
         }
 
         private static CloudHttpReply Ok(string body)
@@ -379,7 +379,7 @@ namespace ReservasLocal
                     string error = process.StandardError.ReadToEnd();
                     if (process.ExitCode != 0) throw new IOException("Bridge SQLite falló: " + error);
                 }
-                Dictionary<string, object> response = new JavaScriptSerializer { MaxJsonLength = 2048 * 1024 + 4096 }.Deserialize<Dictionary<string, object>>(File.ReadAllText(responsePath));
+                Dictionary<string, object> response = new JavaScriptSerializer { MaxJsonLength = SharedConfigurationClient.MaxEnvelopeBytes }.Deserialize<Dictionary<string, object>>(File.ReadAllText(responsePath));
                 // These casts require the bridge to write status as an integer and body as a
                 // string. Any other shape throws here.
                 return Task.FromResult(new CloudHttpReply { Status = (int)response["status"], Body = (string)response["body"] });
