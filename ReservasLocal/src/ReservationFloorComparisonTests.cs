@@ -5,7 +5,7 @@ using System.IO;
 using System.Linq;
 
 namespace ReservasLocal {
-  // Pruebas sintéticas de R14: comparación comercial de reservas con pisos guardados.
+  // Pruebas sintéticas: comparación comercial de reservas con pisos guardados.
   // Exponen comprobaciones nombradas a Program sin mezclar la UI viva ni datos reales.
   public static class ReservationFloorComparisonTests {
     /// <summary>

@@ -161,7 +161,7 @@ namespace ReservasLocal
                 fake.Reply = delegate { return new CloudHttpReply { Status = 201, Body = Snapshot(IdA, encoded.Replace("\"CDW\":true", "\"CDW\":false")) }; };
                 Reject(checks, delegate { client.SaveAsync(document, "Copia sintética", IdA).GetAwaiter().GetResult(); }, "confirmación de otro contenido rechazada");
                 // Redirects, client errors and server errors are all refused, and the body is
-                // never parsed. Line 129 then confirms that none of these left local state
+                // never parsed. A later check confirms that none of these left local state
                 // changed.
                 foreach (int code in new[] {301, 400, 401, 403, 404, 409, 413, 429, 500, 503})
                 {
@@ -185,7 +185,7 @@ namespace ReservasLocal
                 sourceService.SaveProduct("AW", new string[] {"CDW"});
                 ClientConfigurationDocument later = sourceService.Export(96);
                 // The later document is raised to schema 2 with grouping turned on for both views.
-                // Line 146 then confirms that two copies with the same description are both kept,
+                // A later check confirms that two copies with the same description are both kept,
                 // newest first.
                 later.SchemaVersion = 2;
                 later.Views["next60"].GroupByProd = true;

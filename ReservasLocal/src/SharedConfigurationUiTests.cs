@@ -23,7 +23,7 @@ namespace ReservasLocal {
             var checks=new List<string>(); int saveCalls=0; string firstId=null,secondId=null; string savedDescription=null;
             var dialog=new SharedConfigurationSaveDialog(async (description,id)=>{
                 saveCalls++;
-                // The first call records the id and fails, so the retry on line 44 can be checked
+                // The first call records the id and fails, so the retry below can be checked
                 // to reuse the same id rather than mint a new one.
                 if(saveCalls==1){ firstId=id; throw new IOException("Fallo sintético de conexión."); }
                 secondId=id; savedDescription=description;
@@ -33,7 +33,7 @@ namespace ReservasLocal {
                 Check(checks,dialog.Text=="Guardar configuración" && dialog.HeadingLabel.Text.Contains("Nombre o descripción") && dialog.SaveButton.Text=="Guardar configuración","el diálogo de nube presenta el título, nombre y acción de guardado de configuración");
                 Check(checks,!dialog.Visible && dialog.FormBorderStyle==FormBorderStyle.Sizable && dialog.MaximizeBox,"el diálogo de guardado es redimensionable y no se muestra durante QA");
                 Check(checks,dialog.Viewport!=null && dialog.Viewport.AutoScroll && dialog.Viewport.AccessibleName.Length>0,"el diálogo de guardado usa contenido desplazable y con nombre accesible");
-                // The surrounding spaces let line 46 verify the description is trimmed before it
+                // The surrounding spaces let a later check verify the description is trimmed before it
                 // reaches the callback.
                 dialog.DescriptionInput.Text="  Copia sintética  "; dialog.AttemptSaveAsync().GetAwaiter().GetResult();
                 string firstOperation=dialog.OperationId;
@@ -70,7 +70,7 @@ namespace ReservasLocal {
                     // throws so an unexpected request fails the run.
                     var p=new SharedConfigurationPage{ NextBefore=51 }; for(int i=100;i>=51;i--) p.Items.Add(Entry(i)); return Task.FromResult(p);
                 }
-                // NextBefore is left unset here, which is what the check on line 80 relies on to
+                // NextBefore is left unset here, which is what a later check relies on to
                 // expect LoadMoreButton disabled.
                 if(before==51) return Task.FromResult(new SharedConfigurationPage{ Items={Entry(50)} });
                 throw new InvalidOperationException("Cursor sintético inesperado.");

@@ -86,8 +86,8 @@ namespace ReservasLocal
                 // extent does not also require a bar.
                 bool vertical = minimumContentSize.Height > availableHeight;
                 bool horizontal = minimumContentSize.Width > availableWidth - (vertical ? SystemInformation.VerticalScrollBarWidth : 0);
-                // A horizontal bar takes height away, which can force a vertical bar too; line 85
-                // then rechecks width. Two passes settle both bars.
+                // A horizontal bar takes height away, which can force a vertical bar too; the next
+                // line then rechecks width. Two passes settle both bars.
                 if (horizontal && minimumContentSize.Height > availableHeight - SystemInformation.HorizontalScrollBarHeight) vertical = true;
                 if (vertical && minimumContentSize.Width > availableWidth - SystemInformation.VerticalScrollBarWidth) horizontal = true;
                 // Content fills the visible client area minus any bar it needs, but never drops
