@@ -167,6 +167,10 @@ namespace ReservasLocal
                     // "iva" marker and the comma-decimal currency text, so the check reads
                     // FormattedValue rather than Value.
                     Check(checks, Convert.ToString(ivaRow.Cells["%Diff"].FormattedValue) == "iva" && Convert.ToString(ivaRow.Cells["Seat Price"].FormattedValue) == "$ 122,4", "grilla principal integra iva y moneda con coma sin cambiar el dato");
+                    // Referencias tarifarias: the catalogue's es-ES amounts read as FloorBook reads them.
+                    var tariffs = Field<DataGridView>(form, "tariffs").Rows.Cast<DataGridViewRow>().ToList();
+                    Func<string, string, string, DataGridViewCell> amount = (kind, vehicle, period) => tariffs.Single(r => Convert.ToString(r.Cells["Tipo"].Value) == kind && Convert.ToString(r.Cells["Mercado"].Value) == "US" && Convert.ToString(r.Cells["Clase"].Value) == vehicle && Convert.ToString(r.Cells["Período"].Value) == period).Cells["Importe"];
+                    Check(checks, 1440m.Equals(amount("floor", "PFAR", "Mensual").Value) && Convert.ToString(amount("floor", "PFAR", "Mensual").FormattedValue) == "$ 1440" && 32m.Equals(amount("floor", "ECAR", "Diario").Value) && (-12m).Equals(amount("dependencia", "XXMR", "Semanal").Value) && "-".Equals(amount("dependencia", "ECMR", "Diario").Value), "Referencias tarifarias: 1.440, 32,00 y (12,00) son importes y el guion queda literal");
                     Call(form, "ApplyDefaultOrder");
                     // Each size is checked with the menu both expanded and collapsed, giving four
                     // layouts and four screenshots.
@@ -196,6 +200,7 @@ namespace ReservasLocal
                     Check(checks, Field<Dictionary<string, Button>>(navigation, "routeButtons")["activity"].AccessibleName == "Modified", "menú de Actividad renombrado Modified");
                     Call(form, "NavigateTo", "cumulative");
                     Check(checks, !Field<Label>(form, "todayBadge").Visible && !selector.Enabled, "Acumulada no muestra HOY ni selecciona un lote");
+                    Check(checks, !Field<Button>(form, "exportReportButton").Enabled, "Acumulada deshabilita Exportar Modified a Excel");
                     Call(form, "NavigateTo", "imports");
                     var imports = Field<DataGridView>(form, "imports");
                     Check(checks, imports.Rows.Count == 3 && imports.Columns.Contains("Versión"), "historial conserva versiones y columna de vigencia");

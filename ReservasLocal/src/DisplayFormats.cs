@@ -290,7 +290,7 @@ namespace ReservasLocal
                 // Only a sign or an opening parenthesis may come before "$": "-$ 5", "($ 5)" and
                 // "$ 5" are accepted, "x$ 5" and "$ 5 $" are not.
                 if (prefix != "" && prefix != "-" && prefix != "+" && prefix != "(") return false;
-                text = text.Remove(dollar, 1).Trim();
+                text = prefix + text.Substring(dollar + 1).Trim();
             }
             // "(12,5)" becomes "-12,5", the accounting form of a negative amount.
             bool negative = text.StartsWith("(", StringComparison.Ordinal) && text.EndsWith(")", StringComparison.Ordinal);

@@ -278,6 +278,9 @@ namespace ReservasLocal {
             }
             // Spanish thousands separators are read as such, so "1.080,0" becomes 1080.
             Check(book.GetRows("US", null).Single(x=>x.Class=="SFAR").Amounts.SequenceEqual(new[]{54m,319.5m,1278m}),"US SFAR 54 / 319,5 / 1.278");Check(book.GetRows("US", null).Single(x=>x.Class=="CFAR").Amounts[2]==1080,"miles españoles: 1.080,0 = 1080");Check(book.GetRows("EMEA", null).Single(x=>x.Class=="ECAR").Amounts[0]==37.05m,"EMEA ECAR decimal 37,05 exacto");Check(book.GetRows("US", null).Single(x=>x.Class=="ECMR").Deltas.All(x=>x=="-"),"guiones de dependencia preservados");
+            // A dependency typed into a Pisos cell may carry a sign before "$".
+            System.Reflection.MethodInfo typed=typeof(FloorTablesView).GetMethod("TryDependencyInput",System.Reflection.BindingFlags.NonPublic|System.Reflection.BindingFlags.Static);Func<string,decimal?> cell=delegate(string text){object[] args={text,null};return (bool)typed.Invoke(null,args)?(decimal?)args[1]:null;};
+            Check(cell("-$ 5")==-5m&&cell("+$ 5")==5m&&cell("($ 5)")==-5m&&cell("x$ 5")==null&&cell("$ 5 $")==null,"celda de ajuste: -$ 5 y +$ 5 aceptados, x$ 5 y $ 5 $ rechazados");
             ArithmeticMatrix(catalogPath,book);PersistedProjections(book,outputDir);
             FloorDraft invalid=book.NewDraft("US");invalid.Name="";Reject(delegate{FloorBook.Validate(invalid);},"nombre obligatorio");
             invalid=book.NewDraft("US");invalid.Bases[0].Daily=0.001m;Reject(delegate{FloorBook.Validate(invalid);},"máximo 2 decimales");

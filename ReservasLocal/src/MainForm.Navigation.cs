@@ -440,6 +440,7 @@ namespace ReservasLocal
             search.Enabled = !waiting;
             foreach (var button in currentReportButton.Parent.Controls.OfType<Button>())
                 button.Enabled = !waiting;
+            UpdateReportTransferControls();
             if (waiting) { split.Panel2Collapsed = true; dailyNotice.BringToFront(); }
             else grid.BringToFront();
             // These layout rows hold controls that make no sense without a report, so they are

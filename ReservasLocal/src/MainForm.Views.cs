@@ -362,11 +362,10 @@ namespace ReservasLocal
         private static bool TryCatalogAmount(string text,out decimal amount)
         {
             amount=0;
-            if(string.IsNullOrWhiteSpace(text))return false;
-            // Commas and currency symbols are rejected before parsing. "12.50" and "-3" are
-            // accepted, while "1,5" and "$12" are not.
-            if(text.IndexOf(',')>=0||text.IndexOf('$')>=0||text.IndexOf('€')>=0)return false;
-            return decimal.TryParse(text.Trim(),NumberStyles.AllowLeadingSign|NumberStyles.AllowDecimalPoint,CultureInfo.InvariantCulture,out amount);
+            if(string.IsNullOrWhiteSpace(text)||text=="-")return false;
+            // Amounts are es-ES source text, read as FloorBook reads them: "1.440" is 1440, "32,00"
+            // is 32 and "(12,00)" is -12. A dash stays text.
+            try{amount=FloorBook.ParseDependency(text,false,"");return true;}catch(InvalidDataException){return false;}
         }
         public void SaveScreenshot(string path)
         {

@@ -59,9 +59,13 @@ namespace ReservasLocal
             if (tab.Kind == "bad-header") headers[4] = "Invalid Currency";
             if (tab.Kind == "missing-required") headers[6] = "Invalid Brand";
             if (tab.Kind == "bad-row") values[1] = "invalid";
+            if (tab.Kind == "repeated-header") headers = headers.Select(h => h.ToUpperInvariant()).ToArray();
             var rows = new XElement(Main + "sheetData", new XElement(Main + "row", new XAttribute("r", 1), headers.Select((v,i) => Cell(i,1,v))));
             // The "empty" kind keeps the header row but has no data rows.
             if (tab.Kind != "empty") rows.Add(new XElement(Main + "row", new XAttribute("r", 2), values.Select((v,i) => Cell(i,2,v))));
+            // The "repeated-header" kind writes the header again at row 150, as on a page break,
+            // then a second data row.
+            if (tab.Kind == "repeated-header") rows.Add(new XElement(Main + "row", new XAttribute("r", 150), headers.Select((v,i) => Cell(i,150,v))), new XElement(Main + "row", new XAttribute("r", 151), values.Select((v,i) => Cell(i,151,i == 0 ? v + "-2" : v))));
             return new XDocument(new XElement(Main + "worksheet", rows));
         }
         private static void Part(ZipArchive zip, string path, XDocument document)
@@ -149,6 +153,8 @@ namespace ReservasLocal
             // choice is ambiguous.
             Assert(duplicate.Errors.Any(e=>e.Contains("Next 60 Days")) && duplicate.Rows.Count == 0, "Nombres equivalentes ambiguos bloquean antes de leer filas", checks);
             invalidBatches.Add(duplicate);
+            var repeatedHeader = XlsxImporter.Read(Workbook(directory, "repeated-header", new Tab("Next 60 Days","REPEATED","repeated-header")), Reference);
+            Assert(repeatedHeader.Errors.Count == 0 && repeatedHeader.Rows.Count == 2 && repeatedHeader.Warnings.Contains("Encabezado repetido omitido en fila 150."), "Encabezado en mayúsculas repetido en la fila 150 se omite con aviso", checks);
             var legacy = XlsxImporter.Read(Workbook(directory, "legacy", new Tab("Original prox 60 dias ","LEGACY")), Reference);
             // The legacy tab name has no "Next 60 Days", so acceptance must come from its layout
             // and must carry a warning.

@@ -260,7 +260,7 @@ namespace ReservasLocal
                 if (cells.Values.All(v => string.IsNullOrWhiteSpace(v.Text) && !v.Formula)) continue;
                 // A repeated header inside the data, such as a header written again on a page
                 // break, is skipped with a warning.
-                if (Text(source, cells, "Reservation#") == "Reservation#") { batch.Warnings.Add("Encabezado repetido omitido en fila " + rowNo + "."); continue; }
+                if (Header(Text(source, cells, "Reservation#")) == Header("Reservation#")) { batch.Warnings.Add("Encabezado repetido omitido en fila " + rowNo + "."); continue; }
                 foreach (var cell in cells) { if (cell.Value.Formula) batch.Errors.Add("Fórmula en datos originales de la fila " + rowNo + "; exporte valores calculados desde el sistema."); if (cell.Value.Kind == "e") batch.Errors.Add("Celda de error Excel en la fila " + rowNo + "."); }
                 var reservationRaw = Get(source, cells, "Reservation#"); string reservation = (reservationRaw.Text ?? "").Trim();
                 // A numeric reservation number is normalised to its integer text, so 1234.0 and
