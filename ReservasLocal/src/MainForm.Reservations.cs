@@ -101,7 +101,6 @@ namespace ReservasLocal
         }
         void UpdateViewBanner()
         {
-            UpdateReportTransferControls();
             UpdateDailyStatus();
             StoredReport report = SelectedReport();
             if (reportView == "cumulative")
